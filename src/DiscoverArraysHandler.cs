@@ -162,7 +162,7 @@ namespace SelsaVio
             }
         }
 
-        private static string GetArrayIDForSRM(string arrayName, string arraySerial)
+        internal static string GetArrayIDForSRM(string arrayName, string arraySerial)
         {
             // For example, name "fa1" and serial "123" give "fa1(123)".
             return arrayName + "(" + arraySerial + ")";

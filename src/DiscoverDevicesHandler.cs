@@ -773,7 +773,7 @@ namespace SelsaVio
             }
         }
 
-        private string GetTargetGroupId(LogicalArray array)
+        internal static string GetTargetGroupId(LogicalArray array)
         {
             return TargetKeyPrefix + array.ArrayId;
         }

@@ -661,9 +661,9 @@ namespace SelsaVio
         }
         private Dictionary<string, IList<Tuple<string, Connection>>> GetAllVolumeConnectionsOfVolumesOnArray(SRMCommand command, LogicalArray array)
         {
-            // Initiators are resolved so that the read-write host lookups can match connections to
-            // hosts.
-            return array.GetAllVolumeConnectionsFromRest2Client(command, resolveInitiator: true);
+            // Only connections with a host are kept, so the read-write host lookups can match
+            // connections to hosts.
+            return array.GetAllVolumeConnectionsFromRest2Client(command);
 
         }
 

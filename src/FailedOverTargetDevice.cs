@@ -22,16 +22,16 @@ namespace SelsaVio
         /// The display name strips the "-selsavio-demoted" suffix from the raw source name. The key
         /// and id both come from the source name.
         /// </summary>
-        public FailedOverTargetDevice(LogicalArray array, Volume localVolume, string rawSourceVolumeName, string sourceVolumeName, string naaId, bool readWrite, Utils.IdentifierType type)
+        public FailedOverTargetDevice(LogicalArray peerArray, Volume targetVolume, string sourceName, string subscriberName, string identifier, bool masked, Utils.IdentifierType identifierType)
         {
-            name = "Replica of " + Utils.RemoveSuffix(rawSourceVolumeName, "-selsavio-demoted");
-            key = Utils.GetTargetDeviceId(array, sourceVolumeName);
+            name = "Replica of " + Utils.RemoveSuffix(sourceName, "-selsavio-demoted");
+            key = Utils.GetTargetDeviceId(peerArray, subscriberName);
             id = key;
-            this.naaId = naaId;
-            this.localVolume = localVolume;
+            this.naaId = identifier;
+            this.localVolume = targetVolume;
             // The readWrite flag is reported as "read-write" or "read-only".
-            state = readWrite ? "read-write" : "read-only";
-            identifierType = type;
+            state = masked ? "read-write" : "read-only";
+            this.identifierType = identifierType;
         }
     }
 }

@@ -7,7 +7,7 @@ namespace SelsaVio
     [SRMCommandHandler(
         "failover",
         "FailoverResults",
-        nameof(FailoverParameters),
+        "FailoverParameters",
         RequiredArrays.LocalOnly)]
     internal class Failover : FailoverBase
     {

@@ -370,7 +370,7 @@ namespace SelsaVio
                         logger.Warning("Disconnecting stretched volume {0} on protected site.", volume);
                         var peerArrayOnProtectedSite = volumeToPhysicalArrayMap[volume];
                         var result = this.helper.TagAndDisconnectStretchedVolumeFromArray(command, volume, peerArrayOnProtectedSite);
-                        if (result != FailoverHelperBase.FailoverResult.DisconnectSuccess)
+                        if (result != FailoverHelperBase.FailoverResult.Success)
                         {
                             logger.Warning("Failed to disconnect volume on peer array");
                         }

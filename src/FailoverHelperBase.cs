@@ -40,6 +40,7 @@ namespace SelsaVio
 			AsyncVolumeExceedsCharacterLimit,
 			SyncVolumeExceedsCharacterLimit,
 			FailedToDisconnectStretchedVolumeOnProtectedSite,
+			CannotFindArrayForPod,
 		}
 
 		/// <summary>

@@ -158,13 +158,13 @@ namespace SelsaVio
         public override void AddVolumesToPgroup(string pgroupName, string[] volumeNames)
         {
 
-            rest2Client.API.Post_ProtectionGroupsVolumes(member_names: volumeNames.ToList(), group_names: new List<string>() { pgroupName });
+            rest2Client.API.Post_ProtectionGroupsVolumes(memberNames: volumeNames.ToList(), groupNames: new List<string>() { pgroupName });
         }
 
 
         public override void RemoveVolumesFromPgroup(string pgroupName, string[] volumeNames)
         {
-            rest2Client.API.Delete_ProtectionGroupsVolumes(member_names: volumeNames.ToList(), group_names: new List<string>() { pgroupName });
+            rest2Client.API.Delete_ProtectionGroupsVolumes(memberNames: volumeNames.ToList(), groupNames: new List<string>() { pgroupName });
         }
 
         public override HashSet<string> GetVolumesOfArrayConnectedToHost(ILoggerMaker command, string hostName, List<string> protocolEndpoints)
@@ -175,7 +175,7 @@ namespace SelsaVio
 
                 // The filter drops hosts and host groups whose names contain ':', and volumes
                 // named with '::' are skipped below, so pod volumes never appear in the result.
-                foreach (Connection conn in rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))", host_names: new List<string>() { hostName }).Data.Items)
+                foreach (Connection conn in rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))", hostNames: new List<string>() { hostName }).Data.Items)
                 {
                     if (!protocolEndpoints.Contains(conn.Volume.Name))
                     {
@@ -200,7 +200,7 @@ namespace SelsaVio
             {
                 HashSet<string> volumesConnectedToHostGroup = new HashSet<string>();
 
-                List<Connection> conns = rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))", host_group_names: new List<string>() { hgroupName }).Data.Items;
+                List<Connection> conns = rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))", hostGroupNames: new List<string>() { hgroupName }).Data.Items;
 
                 foreach (Connection conn in conns)
                 {
@@ -219,7 +219,7 @@ namespace SelsaVio
                 {
                     string hostName = host.Member.Name;
                     logger.Verbose("Checking volumes in host {0} contained in hostgroup {1}", hostName, hgroupName);
-                    foreach (Connection conn in rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))", host_names: new List<string>() { hostName }).Data.Items)
+                    foreach (Connection conn in rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))", hostNames: new List<string>() { hostName }).Data.Items)
                     {
                         if (!protocolEndpoints.Contains(conn.Volume.Name))
                         {

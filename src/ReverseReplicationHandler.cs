@@ -12,10 +12,10 @@ namespace SelsaVio
     /// Handler for the reverseReplication command.
     /// </summary>
     [SRMCommandHandler(
-        command: "reverseReplication",
-        resultsTag: "ReverseReplicationResults",
-        requestXmlNode: "ReverseReplicationParameters",
-        requiredArrays: RequiredArrays.LocalAndPeer)]
+        commandName: "reverseReplication",
+        rootElement: "ReverseReplicationResults",
+        parameterName: "ReverseReplicationParameters",
+        reqArrays: RequiredArrays.LocalAndPeer)]
     class ReverseReplicationHandler : SRMCommandHandlerBase
     {
         

@@ -260,6 +260,7 @@ namespace SelsaVio
                         writer.WriteStartElement("Response");
                         writer.WriteAttributeString("xmlns", "http://www.vmware.com/srm/sra/v2");
                         writer.WriteAttributeString("xmlns:purestorage", "http://www.storagevendor.example/sra");
+                        writer.WriteAttributeString("xmlns:northwindarrays", "http://www.northwindarrays.example/sra");
 
                         // derivations now have more freedom, which makes the root element an optional
                         string rootElement = Utils.GetCommandAttribute(GetType()).rootElement;

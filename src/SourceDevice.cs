@@ -1,4 +1,3 @@
-using SelsaVio.Schema;
 using PureStorage.Rest;
 using static SelsaVio.CustomCode;
 
@@ -19,23 +18,23 @@ namespace SelsaVio
             }
         }
         public SourceDevice(
-            LogicalArray array,
-            string sourceVolumeName,
-            string naaId,
-            bool readWrite,
-            bool stretched,
-            Utils.IdentifierType type)
+            LogicalArray localArray,
+            string volumeName,
+            string identifier,
+            bool masked,
+            bool syncTarget,
+            Utils.IdentifierType identifierType)
         {
             // The suffix is removed so the device id and target key match the volume's plain name.
-            this.id = Utils.RemoveSuffix(sourceVolumeName, "-selsavio-demoted");
+            this.id = Utils.RemoveSuffix(volumeName, "-selsavio-demoted");
             this.name = this.id;
             // A stretched volume keeps its own id as the target key. Other volumes are mapped
             // through the array.
-            this.targetKey = stretched ? this.id : Utils.GetTargetDeviceId(array, this.id);
-            this.readWrite = readWrite;
-            this.naaId = naaId;
-            this.stretched = stretched;
-            this.identifierType = type;
+            this.targetKey = syncTarget ? this.id : Utils.GetTargetDeviceId(localArray, this.id);
+            this.readWrite = masked;
+            this.naaId = identifier;
+            this.stretched = syncTarget;
+            this.identifierType = identifierType;
         }
     }
 }

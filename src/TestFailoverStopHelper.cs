@@ -40,9 +40,9 @@ namespace SelsaVio
 
         static bool AllVolumesInPodAreDisconnected(SRMCommand command, PodLogicalArray pod, IList<Volume> allPodVolumes)
         {
-            // throwOnException makes a failure to read connections surface as an exception instead
-            // of being read as "no connections".
-            var podConnections = pod.GetAllVolumeConnectionsFromRest2Client(command, throwOnException: true);
+            // Host-group connections without a host count too, so any connection keeps the pod
+            // from counting as disconnected.
+            var podConnections = pod.GetAllVolumeConnectionsFromRest2Client(command, ignoreConnectionsWithoutHost: false);
             // Connections report physical-array names, so pod volume names are translated before
             // the comparison.
             var physicalVolumeNamesAsSet = new HashSet<string>(allPodVolumes.Select(v => pod.TranslateToNameOfVolumeOrPgroupOnPhysicalArray(v.Name)));

@@ -55,7 +55,7 @@ namespace SelsaVio
             return volumeWithoutVgroup;
         }
 
-        protected string getVGroupName(string volume)
+        internal static string getVGroupName(string volume)
         {
             // For "vg1/vol1" this gives "vg1". With no '/', IndexOf returns -1, Max clamps it to
             // 0, and the result is empty.
