@@ -1,7 +1,6 @@
 // Stand-in for the array REST client library: clients, options, errors, telemetry.
 using System.Diagnostics;
 using System.Net;
-using PureStorage.FlashArray.Rest.Model;
 using PureStorage.Rest2;
 
 namespace PureStorage.Rest
@@ -132,7 +131,7 @@ namespace PureStorage.Rest
 
     internal static class Trace
     {
-        private static readonly TraceSource Source = new TraceSource("PureStorage.Rest");
+        private static readonly TraceSource Source = new TraceSource("PureStorage.Rest", SourceLevels.Verbose);
 
         public static void Log(string format, params object[] args) =>
             Source.TraceEvent(TraceEventType.Verbose, 0, format, args);

@@ -18,6 +18,13 @@ namespace SelsaVio.Tests
 
         public void WriteArray(string address, string json) => File.WriteAllText(Path.Combine(Folder, address + ".json"), json);
 
+        /// <summary>
+        /// Writes an array file with the boilerplate every array needs (controller, API versions,
+        /// user admin/secret); body holds the rest of its members as JSON, without braces.
+        /// </summary>
+        public void WriteArray(string address, string name, string id, string body = null) => WriteArray(address,
+            $$"""{"name":"{{name}}","id":"{{id}}","version":"6.5.0","controllers":[{"name":"CT0","model":"X20"}],"api_versions":["1.16","2.4","2.9","2.16","2.26"],"users":[{"name":"admin","password":"secret","role":"storage_admin"},{"name":"viewer","password":"secret","role":"readonly"}]{{(body == null ? "" : "," + body)}}}""");
+
         public JsonObject ReadArray(string address) => JsonNode.Parse(File.ReadAllText(Path.Combine(Folder, address + ".json"))).AsObject();
 
         static string ProgramPath()
