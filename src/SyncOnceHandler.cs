@@ -305,7 +305,8 @@ namespace SelsaVio
                 HashSet<String> pgroupNames = new HashSet<String>();
 
                 // Volumes with no mapping are sorted into missing (not on the array) or orphaned
-                // (no pgroup); both are reported per device, and neither aborts the command.
+                // (no pgroup replicating to the peer); both are reported per device, and neither
+                // aborts the command.
                 foreach (String volumeName in sourceVolumeNames)
                 {
                     if (!volumeToPGroupMapping.ContainsKey(volumeName))

@@ -48,8 +48,8 @@ namespace SelsaVio
         }
 
         /// <summary>
-        /// Each source volume maps to one local pgroup; volumes that are in no active pgroup get no
-        /// entry.
+        /// Each source volume maps to one local pgroup that replicates to the peer; volumes that are
+        /// in no such pgroup get no entry.
         /// </summary>
         public override Dictionary<string, ProtectionGroup> MapSourceToPGroups(SRMCommand command, LogicalArray localArray, LogicalArray peerArray, HashSet<string> sourceVolumeIds)
         {
@@ -65,6 +65,11 @@ namespace SelsaVio
                     foreach (ProtectionGroup localPGroup in Utils.GetActiveLocalProtectionGroups(command, localArray))
                     {
                         logger.Verbose("Inspecting pgroup {0}", localPGroup.Name);
+                        // A snapshot of a pgroup that does not replicate to the peer never reaches it.
+                        if (!Utils.PGroupTargetsArray(command, localArray.GetProtectionGroupTargetsFromRest2Client(new List<string>() { localPGroup.Name }), peerArray))
+                        {
+                            continue;
+                        }
                         
                         HashSet<string> volumesInPgroup = Utils.GetVolumesInProtectionGroup(command, localArray, localPGroup.Name, null);
                         logger.Verbose("PGroup {0} has {1} volume(s).", localPGroup.Name, volumesInPgroup.Count);
