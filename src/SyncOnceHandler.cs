@@ -211,8 +211,9 @@ namespace SelsaVio
                     else
                     {
                         PodReplicaLink? replicaLink = Utils.GetReplicaLinkBetweenPods(localPod, peerPod, logger);
-                        // A link with no paused state counts as running.
-                        if (replicaLink.Paused.HasValue)
+                        // A missing link, or one with no paused state, counts as running;
+                        // querySyncStatus then reports the missing link.
+                        if (replicaLink?.Paused.HasValue == true)
                         {
                             if (replicaLink.Paused.Value)
                             {
