@@ -25,7 +25,12 @@ namespace SelsaVio
 
         public override InitiatorGroup CreateInitiatorGroup(string initiatorGroupId, Host host, long lun)
         {
-            return new InitiatorGroup(initiatorGroupId, host, lun);
+            InitiatorGroup initiatorGroup = new InitiatorGroup(initiatorGroupId, host, lun);
+            // The host's initiators, typed as FailoverHelperImpl.MapAccessGroupToHosts types them.
+            host.Iqns?.ForEach(iqn => initiatorGroup.AddInitiator(new StoragePort("iSCSI", iqn)));
+            host.Wwns?.ForEach(wwn => initiatorGroup.AddInitiator(new StoragePort("FC", wwn)));
+            host.Nqns?.ForEach(nqn => initiatorGroup.AddInitiator(new StoragePort("NVMe", nqn)));
+            return initiatorGroup;
         }
 
         public Host GetHost(string hostName, HashSet<Host> allHosts)
