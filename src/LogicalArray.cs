@@ -522,9 +522,8 @@ namespace SelsaVio
             List<Tuple<String, Connection>> eligibleConnections = new List<Tuple<string, Connection>>();
             foreach (Tuple<String, Connection> connection in allConnections)
             {
-                // HostGroup is dereferenced without a null check, so a connection with a null
-                // HostGroup throws NullReferenceException here.
-                if (connection.Item2.HostGroup.Name != null)
+                // A direct host connection may carry no HostGroup at all; it is not kept.
+                if (connection.Item2.HostGroup?.Name != null)
                 {
                     eligibleConnections.Add(new Tuple<string, Connection>(connection.Item1, connection.Item2));
                 }

@@ -830,10 +830,8 @@ namespace SelsaVio
                     }
                     log.Verbose("Volume {0} has {1} host group connection(s).", device.Name, hgroupSet.Count);
 
-                    // The host-group list is keyed by the raw volume name, while the host list
-                    // below is keyed by GetLogicalName. The response looks up both maps by the
-                    // requested id.
-                    this.volumeToHGroupMapping[device.Name] = new List<string>(hgroupSet);
+                    // Both lists are keyed by the logical name, the id the response looks them up by.
+                    this.volumeToHGroupMapping[this.localArray.GetLogicalName(device.Name)] = new List<string>(hgroupSet);
 
                     IList<Tuple<string, Connection>> hostConnectionsFromBothArrays2 = this.localArray.GetHostConnections(arrayConnectionTuple);
                     HashSet<string> hostSet = new HashSet<string>();
