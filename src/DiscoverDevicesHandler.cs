@@ -302,7 +302,7 @@ namespace SelsaVio
                         localArray,
                         cachedPeerArrayName
                     );
-                testFailedOverSourceVolumes = helper.GetTestFailedOverVolumes(command,localArrayVolumesThatHavePeerAsSource);
+                testFailedOverSourceVolumes = helper.GetTestFailedOverVolumes(command,localArrayVolumesThatHavePeerAsSource,localArray);
                 failedOverSourceVolumes = helper.GetFailedOverVolumes(command, localArrayVolumesThatHavePeerAsSource,localArray);
                 var testFailedOverVolumeReadWriteHosts =
                     helper.GetVolumeReadWriteHosts(command, testFailedOverSourceVolumes, localArray);

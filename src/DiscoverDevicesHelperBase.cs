@@ -26,7 +26,7 @@ public abstract class DiscoverDevicesHelperBase
 
     public abstract Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> GetLocalArrayVolumesThatHavePeerAsSource(SRMCommand command, LogicalArray localArray, string peerArrayName);
 
-    public abstract Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> GetTestFailedOverVolumes(SRMCommand command, Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> volumesWithPeerAsSource);
+    public abstract Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> GetTestFailedOverVolumes(SRMCommand command, Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> volumesWithPeerAsSource, LogicalArray localArray);
     public abstract Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> GetFailedOverVolumes(SRMCommand command, Dictionary<string, PureStorage.FlashArray.Rest.Model.Volume> volumesWithPeerAsSource, LogicalArray localArray);
 
     /// <summary>

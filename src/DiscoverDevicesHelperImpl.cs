@@ -372,18 +372,21 @@ namespace SelsaVio
         }
 
         /**
-         * Test failed over volumes are suffixed with -selsavio-testFailover
+         * Test failed over volumes are tagged with selsavio-testFailover, or, without tagging,
+         * suffixed with -selsavio-testFailover
          */
-        public override Dictionary<string, Volume> GetTestFailedOverVolumes(SRMCommand command, Dictionary<string, Volume> volumesWithPeerAsSource)
+        public override Dictionary<string, Volume> GetTestFailedOverVolumes(SRMCommand command, Dictionary<string, Volume> volumesWithPeerAsSource, LogicalArray localArray)
         {
             using (var log = command.MakeLogger())
             {
                 var testFailedOverVolumes = new Dictionary<string, Volume>();
+                var tagsOfVolumes = localArray.GetTagsOfVolumes(new HashSet<string>(volumesWithPeerAsSource.Keys));
                 foreach (var volumeName in volumesWithPeerAsSource.Keys)
                 {
                     // The suffix match is exact, so a numbered name like
                     // "x-selsavio-testFailover-1" does not count.
-                    if (volumeName.EndsWith("-selsavio-testFailover"))
+                    if (volumeName.EndsWith("-selsavio-testFailover") ||
+                        (tagsOfVolumes.ContainsKey(volumeName) && tagsOfVolumes[volumeName].ContainsKey(FailoverBase.TestFailoverTag)))
                     {
                         log.Verbose("Volume {0} is a test failed over volume.", volumeName);
                         var testFailedOverVolume = Utils.RemoveSuffix(volumeName, "-selsavio-testFailover");
