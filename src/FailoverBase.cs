@@ -418,7 +418,7 @@ namespace SelsaVio
             {
                 foreach (string activeDRVolumeName in this.activeDRTargetVolumes)
                 {
-                    var activeDRVolume = this.localArray.GetVolumeByName(activeDRVolumeName);
+                    var activeDRVolume = Utils.VolumeExistsOnArray(logger, this.localArray, activeDRVolumeName);
                     if (activeDRVolume != null)
                     {
                         logger.Verbose("Connecting volume {0}", activeDRVolumeName);
@@ -746,9 +746,10 @@ namespace SelsaVio
                             volumeName = Utils.ExtractPeerVolumeName(device);
                         }
 
-                        // A key that could not be parsed, or a volume with no result, is reported
-                        // as CannotFindArrayForPod.
-                        FailoverHelperBase.FailoverResult result = !String.IsNullOrEmpty(volumeName) && this.failoverResult.ContainsKey(volumeName) ? this.failoverResult[volumeName] : FailoverHelperBase.FailoverResult.CannotFindArrayForPod;
+                        // A key that could not be parsed, or a volume with no result (no
+                        // completed replicated snapshot was found for it), is reported as
+                        // CannotFindSnapshot.
+                        FailoverHelperBase.FailoverResult result = !String.IsNullOrEmpty(volumeName) && this.failoverResult.ContainsKey(volumeName) ? this.failoverResult[volumeName] : FailoverHelperBase.FailoverResult.CannotFindSnapshot;
                         var currentArrayName = cachedLocalArrayName;
                         if (result == FailoverHelperBase.FailoverResult.TestFailoverVolumeExists)
                         {

@@ -47,10 +47,10 @@ namespace SelsaVio
             // the comparison.
             var physicalVolumeNamesAsSet = new HashSet<string>(allPodVolumes.Select(v => pod.TranslateToNameOfVolumeOrPgroupOnPhysicalArray(v.Name)));
 
-            foreach (var hostOrHGName in podConnections.Keys)
+            // The map is keyed by volume name; one connected pod volume is enough to return false.
+            foreach (var volumeName in podConnections.Keys)
             {
-                // One connected pod volume on any host or host group is enough to return false.
-                if (podConnections[hostOrHGName].Where(t => physicalVolumeNamesAsSet.Contains(t.Item1)).Count() > 0)
+                if (physicalVolumeNamesAsSet.Contains(volumeName) && podConnections[volumeName].Count > 0)
                 {
                     return false;
                 }
