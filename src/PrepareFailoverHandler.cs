@@ -387,7 +387,7 @@ namespace SelsaVio
                         else
                         {
                             writer.WriteElementString("Success", "");
-                            if (warningPrepares.Contains(outputSourceVolume))
+                            if (warningPrepares.Contains(expectedDemotedVolumeName))
                             {
                                 command.errorWriter.StartWarningsTag(writer);
                                 command.errorWriter.AppendSingleWarning(writer, CustomCode.WarningPrepareFailoverInProgress, outputSourceVolume);

@@ -11,15 +11,16 @@ namespace SelsaVio.Tests
         public void Dispose() => harness.Dispose();
 
         /// <summary>
-        /// A protects vol1 and vol2 in pg1 towards B; B holds the replicated group A:pg1 with two
-        /// completed snapshots (A:pg1.2 the newer) and host esx2 with initiator iqn.b.
+        /// A protects host esx1, and so vol1 and vol2 connected to it, in pg1 towards B; B holds the
+        /// replicated group A:pg1 with two completed snapshots (A:pg1.2 the newer) and host esx2
+        /// with initiator iqn.b.
         /// </summary>
         internal static void WriteReplicatedPair(Harness harness)
         {
             harness.WriteArray("arraya", "A", "a-1", """
                 "volumes":[{"name":"vol1"},{"name":"vol2"}],"hosts":[{"name":"esx1","iqns":["iqn.a"]}],
                 "connections":[{"volume":"vol1","host":"esx1"},{"volume":"vol2","host":"esx1"}],
-                "protection_groups":[{"name":"pg1","volumes":["vol1","vol2"],"targets":[{"name":"B"}]}],
+                "protection_groups":[{"name":"pg1","hosts":["esx1"],"targets":[{"name":"B"}]}],
                 "array_connections":[{"name":"B","management_address":"arrayb"}]
                 """);
             harness.WriteArray("arrayb", "B", "b-2", """
@@ -101,13 +102,20 @@ namespace SelsaVio.Tests
             Assert.Equal(4, b["volume_snapshots"].AsArray().Count);
         }
 
+        /// <summary>Pod podS stretched across A and B holds podS::sv1, connected to esx1 on A.</summary>
+        internal static void WriteStretchedPair(Harness harness)
+        {
+            const string pod = "\"volumes\":[{\"name\":\"podS::sv1\"}],\"pods\":[{\"name\":\"podS\",\"arrays\":[{\"name\":\"A\"},{\"name\":\"B\"}]}]";
+            harness.WriteArray("arraya", "A", "a-1", pod + ",\"hosts\":[{\"name\":\"esx1\",\"iqns\":[\"iqn.a\"]}],\"connections\":[{\"volume\":\"podS::sv1\",\"host\":\"esx1\"}]," +
+                "\"array_connections\":[{\"name\":\"B\",\"management_address\":\"arrayb\",\"type\":\"sync-replication\"}]");
+            harness.WriteArray("arrayb", "B", "b-2", pod + ",\"hosts\":[{\"name\":\"esx2\",\"iqns\":[\"iqn.b\"]}]," +
+                "\"array_connections\":[{\"name\":\"A\",\"management_address\":\"arraya\",\"type\":\"sync-replication\"}]");
+        }
+
         [Fact]
         public void StretchedVolumeStartConnectsACopyOutsideThePodAndStopEradicatesIt()
         {
-            const string pod = "\"volumes\":[{\"name\":\"podS::sv1\"}],\"pods\":[{\"name\":\"podS\",\"arrays\":[{\"name\":\"A\"},{\"name\":\"B\"}]}]";
-            harness.WriteArray("arraya", "A", "a-1", pod + ",\"array_connections\":[{\"name\":\"B\",\"management_address\":\"arrayb\",\"type\":\"sync-replication\"}]");
-            harness.WriteArray("arrayb", "B", "b-2", pod + ",\"hosts\":[{\"name\":\"esx2\",\"iqns\":[\"iqn.b\"]}]," +
-                "\"array_connections\":[{\"name\":\"A\",\"management_address\":\"arraya\",\"type\":\"sync-replication\"}]");
+            WriteStretchedPair(harness);
 
             var start = RunOnB(harness, "testFailoverStart", "B(b-2)", TargetDevices("podS::sv1"));
 
