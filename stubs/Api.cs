@@ -24,10 +24,9 @@ namespace PureStorage.Rest2
         // ---------------------------------------------------------------- connections
 
         public ApiResponse<ListResponse<Connection>> Get_Connections(string filter = null, List<string> hostNames = null,
-            List<string> hostGroupNames = null, List<string> memberNames = null, List<string> host_names = null,
-            List<string> host_group_names = null) => Read(a =>
+            List<string> hostGroupNames = null, List<string> memberNames = null) => Read(a =>
         {
-            List<string> hosts = hostNames ?? host_names, groups = hostGroupNames ?? host_group_names;
+            List<string> hosts = hostNames, groups = hostGroupNames;
             Require(a.Hosts, hosts, "Host");
             Require(a.HostGroups, groups, "Host group");
             Require(a.Volumes, memberNames, "Volume");
@@ -293,20 +292,20 @@ namespace PureStorage.Rest2
                     .Select(v => new ProtectionGroupsVolumes { Group = Ref(p.Name), Member = Ref(v.Name) }))));
 
         public void Post_ProtectionGroupsVolumes(List<string> groupIds = null, List<string> memberIds = null,
-            List<string> group_names = null, List<string> member_names = null, string xRequestId = null,
-            string continuationToken = null, List<string> groupNames = null, List<string> memberNames = null) => Change(a =>
+            List<string> groupNames = null, List<string> memberNames = null, string xRequestId = null,
+            string continuationToken = null) => Change(a =>
         {
-            List<VolumeRec> volumes = Pick(a.Volumes, member_names ?? memberNames, memberIds, null, "Volume");
-            foreach (PgroupRec p in Pick(a.ProtectionGroups, group_names ?? groupNames, groupIds, null, "Protection group"))
+            List<VolumeRec> volumes = Pick(a.Volumes, memberNames, memberIds, null, "Volume");
+            foreach (PgroupRec p in Pick(a.ProtectionGroups, groupNames, groupIds, null, "Protection group"))
                 p.Volumes.AddRange(volumes.Select(v => v.Name).Where(v => !p.Volumes.Contains(v)));
         });
 
         public void Delete_ProtectionGroupsVolumes(List<string> groupIds = null, List<string> memberIds = null,
-            List<string> group_names = null, List<string> member_names = null, string xRequestId = null,
-            string continuationToken = null, List<string> groupNames = null, List<string> memberNames = null) => Change(a =>
+            List<string> groupNames = null, List<string> memberNames = null, string xRequestId = null,
+            string continuationToken = null) => Change(a =>
         {
-            List<VolumeRec> volumes = Pick(a.Volumes, member_names ?? memberNames, memberIds, null, "Volume");
-            foreach (PgroupRec p in Pick(a.ProtectionGroups, group_names ?? groupNames, groupIds, null, "Protection group"))
+            List<VolumeRec> volumes = Pick(a.Volumes, memberNames, memberIds, null, "Volume");
+            foreach (PgroupRec p in Pick(a.ProtectionGroups, groupNames, groupIds, null, "Protection group"))
                 p.Volumes.RemoveAll(v => volumes.Any(x => x.Name == v));
         });
 
