@@ -403,7 +403,7 @@ namespace SelsaVio
         /// Returns the volume only when it exists, not counting destroyed ones given the false flag
         /// passed here, and carries the given tag key; the tag value is not checked.
         /// </summary>
-        private Volume GetVolumeTaggedWith(SRMCommand command, LogicalArray localArray,
+        private static Volume GetVolumeTaggedWith(SRMCommand command, LogicalArray localArray,
             string volumeName,
             string volumeTag)
         {
@@ -435,7 +435,7 @@ namespace SelsaVio
         /// When the names differ, the suffixed name is tried first and returned without any tag
         /// check. Otherwise the plain name must carry the tag.
         /// </summary>
-        private Volume GetVolumeWithSuffixOrVolumeWithTag(SRMCommand command, LogicalArray localArray,
+        internal static Volume GetVolumeWithSuffixOrVolumeWithTag(SRMCommand command, LogicalArray localArray,
             string volumeName,
             string volumeNameWithSuffix,
             string volumeTag)

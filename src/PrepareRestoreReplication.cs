@@ -7,7 +7,7 @@ using System.Xml;
 
 namespace SelsaVio
 {
-    // Here, we eradicate the helper volumes with -selsavio-failover suffix
+    // Here, we eradicate the helper volumes with -selsavio-failover suffix (or the failover tag)
     // that were created on this array during failover.
     [SRMCommandHandler("prepareRestoreReplication", "PrepareRestoreReplicationResults", "PrepareRestoreReplicationParameters", RequiredArrays.LocalAndPeer)]
     class PrepareRestoreReplication : SRMCommandHandlerBase
@@ -82,9 +82,10 @@ namespace SelsaVio
 
                     logger.Verbose("Found target volume {0} from input", targetDeviceId);
 
-                    // the helper volume carries the -selsavio-failover suffix appended during failover.
-                    string helperVolumeName = Utils.ExtractPeerVolumeName(targetDeviceId) + "-selsavio-failover";
-                    Volume helperVolume = Utils.VolumeExistsOnArray(logger, localArray, helperVolumeName);
+                    // the helper volume carries the -selsavio-failover suffix appended during failover,
+                    // or, where the array tags, the plain name and the failover tag.
+                    string volumeName = Utils.ExtractPeerVolumeName(targetDeviceId);
+                    Volume helperVolume = FailoverHelperImpl.GetVolumeWithSuffixOrVolumeWithTag(command, localArray, volumeName, volumeName + FailoverBase.NewVolumeSuffixFailover, FailoverBase.FailoverTag);
                     if (helperVolume != null)
                     {
                         try

@@ -112,9 +112,10 @@ namespace SelsaVio
                     // Device element in the response. Each path below sets result for it.
                     inputSourceVolumes.Add(volumeName);
 
-                    // Use Rest 1.x function
+                    // The demoted volume carries the -selsavio-demoted suffix, or, where the array
+                    // tags, the plain name and the demoted tag.
                     var demotedVolume = volumeName + "-selsavio-demoted";
-                    var volume = Utils.VolumeExistsOnArray(logger, localArray, demotedVolume);
+                    var volume = FailoverHelperImpl.GetVolumeWithSuffixOrVolumeWithTag(command, localArray, volumeName, demotedVolume, PrepareFailoverHandler.DemotedVolumeTag);
                     if (volume == null)
                     {
                         // However the volume never renamed? Check existence.
@@ -141,9 +142,12 @@ namespace SelsaVio
                         // This renames and thus re-admits the volume (for the first time) to the local site.
                         try
                         {
-                            // The demoted volume gets its original name back. Hosts are connected
-                            // later by that name.
-                            volume = localArray.RenameVolumeFromRest2(volume.Name, volumeName);
+                            // The demoted volume gets its original name back, or loses its demoted
+                            // tag. Hosts are connected later by that name.
+                            if (volume.Name.EndsWith("-selsavio-demoted"))
+                                volume = localArray.RenameVolumeFromRest2(volume.Name, volumeName);
+                            else
+                                localArray.UntagVolumes(PrepareFailoverHandler.DemotedVolumeTag, new List<string> { volume.Name });
                             result[volumeName] = Result.Success;
                         }
                         catch (PureRestException pex)
@@ -194,14 +198,14 @@ namespace SelsaVio
                         Utils.DisconnectVolume(command, localArray, srcName);
 
                         // 2. Connect the volume to host groups
-                        foreach (var hostGroup in volumeToHGroupMapping[srcName])
+                        foreach (var hostGroup in volumeToHGroupMapping.GetValueOrDefault(srcName, new List<string>()))
                         {
                             logger.Verbose("Connecting volume {0} to host group {1}", srcName, hostGroup);
                             Utils.ConnectVolumeToHGroup(command, localArray, srcName, hostGroup);
                         }
 
                         // 3. Connect the volume to hosts
-                        foreach (var host in volumeToHostMapping[srcName])
+                        foreach (var host in volumeToHostMapping.GetValueOrDefault(srcName, new List<string>()))
                         {
                             logger.Verbose("Connecting volume {0} to host {1}", srcName, host);
                             Utils.ConnectVolumeToHost(command, localArray, srcName, host);
@@ -234,7 +238,7 @@ namespace SelsaVio
                 foreach (var pgroup in localArray.GetProtectionGroupsFromRest2Client())
                 {
                     // Yes I know this is clunky but better than job failure because inability to delete the PGroup
-                    if (pgroup.Name.StartsWith("selsavio-"))
+                    if (localArray.GetLogicalName(pgroup.Name).StartsWith("selsavio-"))
                     {
                         logger.Verbose("Eradicating helper pgroup {0}", pgroup.Name);
                         // Destroy comes before eradicate because eradication applies to an already
