@@ -13,7 +13,7 @@ namespace SelsaVio.Tests
         XElement PrepareFailover(string arrayId, string peerArrayId, params object[] children) =>
             harness.Run("prepareFailover", new[] { Connection("localArray", "arraya") }, Parameters("PrepareFailoverParameters", arrayId, peerArrayId, children));
 
-        static XElement SourceDevices(params string[] ids) =>
+        internal static XElement SourceDevices(params string[] ids) =>
             Element("SourceDevices", ids.Select(id => Element("SourceDevice", id == null ? null : new XAttribute("id", id))));
 
         [Fact]
