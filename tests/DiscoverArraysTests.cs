@@ -9,9 +9,6 @@ namespace SelsaVio.Tests
         readonly Harness harness = new Harness();
         public void Dispose() => harness.Dispose();
 
-        const string ConnectionToB = "\"array_connections\":[{\"name\":\"B\",\"management_address\":\"arrayb\"}]";
-        const string ConnectionToA = "\"array_connections\":[{\"name\":\"A\",\"management_address\":\"arraya\"}]";
-
         XElement Discover(string localPassword = "secret", string localUser = "admin") =>
             harness.Run("discoverArrays", new[] { Connection("localArray", "arraya", localUser, localPassword), Connection("peerArray", "arrayb") });
 

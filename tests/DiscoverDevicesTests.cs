@@ -12,9 +12,6 @@ namespace SelsaVio.Tests
         readonly Harness harness = new Harness();
         public void Dispose() => harness.Dispose();
 
-        const string ConnectionToB = "\"array_connections\":[{\"name\":\"B\",\"management_address\":\"arrayb\"}]";
-        const string ConnectionToA = "\"array_connections\":[{\"name\":\"A\",\"management_address\":\"arraya\"}]";
-
         XElement Discover(string local, string peer, string arrayId, string peerArrayId) =>
             harness.Run("discoverDevices", new[] { Connection("localArray", local), Connection("peerArray", peer) },
                 Parameters("DiscoverDevicesParameters", arrayId, peerArrayId));

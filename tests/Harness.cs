@@ -12,6 +12,9 @@ namespace SelsaVio.Tests
     {
         public static readonly XNamespace Srm = "http://www.vmware.com/srm/sra/v2";
         public static readonly XNamespace Err = "http://www.northwindarrays.example/sra";
+        /// <summary>Array connections (JSON members) of arrays A at "arraya" and B at "arrayb" to each other.</summary>
+        public const string ConnectionToB = "\"array_connections\":[{\"name\":\"B\",\"management_address\":\"arrayb\"}]";
+        public const string ConnectionToA = "\"array_connections\":[{\"name\":\"A\",\"management_address\":\"arraya\"}]";
         public readonly string Folder = Directory.CreateTempSubdirectory("selsavio-").FullName;
 
         public void Dispose() => Directory.Delete(Folder, true);

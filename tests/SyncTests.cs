@@ -9,9 +9,6 @@ namespace SelsaVio.Tests
         readonly Harness harness = new Harness();
         public void Dispose() => harness.Dispose();
 
-        const string ConnectionToB = "\"array_connections\":[{\"name\":\"B\",\"management_address\":\"arrayb\"}]";
-        const string ConnectionToA = "\"array_connections\":[{\"name\":\"A\",\"management_address\":\"arraya\"}]";
-
         XElement Run(string name, string arrayId, string peerArrayId, params object[] children) =>
             harness.Run(name, new[] { Connection("localArray", "arraya"), Connection("peerArray", "arrayb") },
                 Parameters(name == "syncOnce" ? "SyncOnceParameters" : "QuerySyncStatusParameters", arrayId, peerArrayId, children));
