@@ -40,7 +40,6 @@ namespace SelsaVio
 			AsyncVolumeExceedsCharacterLimit,
 			SyncVolumeExceedsCharacterLimit,
 			FailedToDisconnectStretchedVolumeOnProtectedSite,
-			CannotFindArrayForPod,
 		}
 
 		/// <summary>
