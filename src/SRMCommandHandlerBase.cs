@@ -541,7 +541,7 @@ namespace SelsaVio
                             {
                                 RoleRequired = PureUserRole.StorageAdmin,
                                 HttpTimeoutInMilliseconds = timeout * 1000,
-                                IgnoreCertificateError = true,
+                                IgnoreCertificateError = false,
                                 ClientInfo = new ClientInfo()
                                 {
                                     ClientName = "SRA",
