@@ -19,6 +19,8 @@ namespace SelsaVio
         private SelsaVioLogger sessionLogger;
         public string logFile { get; private set; }
         private TraceSource pureRestTraceSource;
+        private TextWriterTraceListener logFileListener;
+        private ResponseFileTraceListener responseFileListener;
         public SelsaVioLoggerFactory(string commandName, LogLevel logLevel, string logPath = null, string responseFile = null)
         {
             this.logLevel = logLevel;
@@ -38,7 +40,8 @@ namespace SelsaVio
                 // Added after the system info is logged, so only later writes reach the response
                 // file. This listener acts only on the category overload of Write, which SetOutput
                 // uses.
-                Trace.Listeners.Add(new ResponseFileTraceListener(responseFile, sessionLogger));
+                responseFileListener = new ResponseFileTraceListener(responseFile, sessionLogger);
+                Trace.Listeners.Add(responseFileListener);
             }
         }
 
@@ -83,7 +86,8 @@ namespace SelsaVio
                 Directory.CreateDirectory(logPath);
                 logFile = Path.Combine(logPath, fileName);
                 TextWriter textWriter = new StreamWriter(logFile);
-                Trace.Listeners.Add(new TextWriterTraceListener(textWriter));
+                logFileListener = new TextWriterTraceListener(textWriter);
+                Trace.Listeners.Add(logFileListener);
 
                 pureRestTraceSource = new TraceSource("PureStorage.Rest");
                 RestLibraryTraceListener tl = new RestLibraryTraceListener();
@@ -117,6 +121,19 @@ namespace SelsaVio
             if(pureRestTraceSource != null)
             {
                 pureRestTraceSource.Close();
+            }
+
+            if (responseFileListener != null)
+            {
+                Trace.Listeners.Remove(responseFileListener);
+                responseFileListener = null;
+            }
+
+            if (logFileListener != null)
+            {
+                Trace.Listeners.Remove(logFileListener);
+                logFileListener.Dispose();
+                logFileListener = null;
             }
         }
 
