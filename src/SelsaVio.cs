@@ -666,8 +666,9 @@ namespace SelsaVio
                 writer.WriteStartElement("Name");
                 var productName = Utils.GetAssemblyAttribute<AssemblyProductAttribute>("Product");
                 // The uuid comes from a fixed string resource, so it stays the same across
-                // installs.
+                // installs. A debug build may override both from app settings.
                 var uuid = Strings.SRAUUID;
+                CheckSystemOverrides(ref productName, ref uuid);
                 writer.WriteString(productName);
                 writer.WriteEndElement();
 
