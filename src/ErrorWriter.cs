@@ -62,7 +62,7 @@ namespace SelsaVio
             // Each resource entry maps a name to a numeric code. A name starting with "Warning"
             // decides the kind. The description and hint are looked up as the properties
             // name+"Description" and name+"Hint" on Strings.
-            ResourceSet resourceSet = new ResourceSet(typeof(ErrorWriter).Assembly.GetManifestResourceStream("SelsaVio.Error.resources"));
+            using ResourceSet resourceSet = new ResourceSet(typeof(ErrorWriter).Assembly.GetManifestResourceStream("SelsaVio.Error.resources"));
 
             foreach (System.Collections.DictionaryEntry dataEntry in resourceSet)
             {
