@@ -56,8 +56,8 @@ namespace SelsaVio
         public DiscoverDevicesHelperBase helper = new DiscoverDevicesHelperImpl();
 
         /// <summary>
-        /// Replaces the listed collections with new empty ones, so device lists from a previous
-        /// command are not written again.
+        /// Replaces the listed collections with new empty ones and clears the test-failover
+        /// timestamp, so device lists from a previous command are not written again.
         /// </summary>
         internal override void ResetHandler()
         {
@@ -75,6 +75,8 @@ namespace SelsaVio
             activeDRSourceDevicesDemoted = new List<SourceDevice>();
             activeDRTargetDevicesReadyForFailover = new List<TargetDevice>();
             activeDRTargetDevicesFailedOver = new List<FailedOverTargetDevice>();
+            activeDRTargetDevicesTestFailedOver = new List<FailedOverTargetDevice>();
+            activeDRTargetDevicesTestFailedOverRpo = -1;
         }
 
         /// <summary>

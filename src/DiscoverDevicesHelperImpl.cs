@@ -73,7 +73,7 @@ namespace SelsaVio
 
                 var peerProtocolEndpointNames = peerArray.GetProtocolEndpoints();
                 // Targets for every cached peer pgroup are fetched in one call, so the loop below
-                // filters them instead of querying the array once per pgroup.
+                // filters them and queries the array only for a pgroup missing from the cache.
                 var peerTargets = peerArray.GetProtectionGroupTargetsFromRest2Client(cachedPeerPgroups.Select(p => p.Name).ToList());
 
                 // Update cached pgroups of peer array.
@@ -100,12 +100,13 @@ namespace SelsaVio
                             // First throws if the peer array returns no pgroup with this name,
                             // which aborts the whole discovery.
                             peerPgroup = peerArray.GetProtectionGroupsByPgroupNamesFromRest2Client(command, new List<string>() { pgroup.Name }).First();
+                            peerTargets.AddRange(peerArray.GetProtectionGroupTargetsFromRest2Client(new List<string>() { peerPgroup.Name }));
                         }
 
                         log.Verbose("Peer array contains pgroup {0}", peerPgroup.Name);
 
-                        // A pgroup found through the fallback query is not in this pre-fetched
-                        // target list, so localTargets may be empty for it.
+                        // The targets of a pgroup found through the fallback query were added
+                        // to the pre-fetched target list above.
                         var localTargets = peerTargets.Where(p => p.Group.Name == peerPgroup.Name).ToList();
                         // Volumes are taken only from peer pgroups that replicate to this local
                         // array.

@@ -67,17 +67,16 @@ namespace SelsaVio
                     continue;
                 }
 
-                // When Iqns or Wwns is null the sum is null, null == 0 is false, and the host is
-                // kept rather than skipped.
+                // A null list of IQNs, WWNs or NQNs counts as empty.
                 if (host.Nqns == null)
                 {
-                    if ((host.Iqns?.Count + host.Wwns?.Count) == 0)
+                    if (((host.Iqns?.Count ?? 0) + (host.Wwns?.Count ?? 0)) == 0)
                     {
                         logger.Warning("Host {0} has neither IQNs nor WWNs - ignored", host.Name);
                         continue;
                     }
                 }
-                else if ((host.Iqns?.Count + host.Wwns?.Count + host.Nqns?.Count) == 0)
+                else if (((host.Iqns?.Count ?? 0) + (host.Wwns?.Count ?? 0) + host.Nqns?.Count) == 0)
                 {
                     logger.Warning("Host {0} has no IQNs, WWNs or NQNs - ignored", host.Name);
                     continue;

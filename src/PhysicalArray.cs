@@ -49,13 +49,13 @@ namespace SelsaVio
             {
                 string peerName = conn.Name != null ? conn.Name : "<Array name unavailable>";
                 // Only connected or partially connected, non fleet-management connections become
-                // peers, and every one of them is marked syncrep.
+                // peers; those of type sync-replication are marked syncrep.
                 if (!conn.Status.Equals("connected") && !conn.Status.Equals("partially_connected"))
                     continue;
                 if (conn.Type.Equals("fleet-management"))
                     continue;
 
-                Peers.Add(new PeerInfo(peerName, conn.Id, true));
+                Peers.Add(new PeerInfo(peerName, conn.Id, conn.Type.Equals("sync-replication")));
             }
             PhysicalArrayNameOfCurrentRest2Client = Name;
         }
@@ -180,8 +180,6 @@ namespace SelsaVio
                     if (!protocolEndpoints.Contains(conn.Volume.Name))
                     {
                         logger.Verbose("Found volume {0} in host {1}", conn.Volume.Name, hostName);
-                        // Only the host path skips pod volumes; the host group method below
-                        // applies no such check and relies on the connection filter alone.
                         if (conn.Volume.Name.Contains("::"))  // volumes contained in pod have :: in their name; ignore.
                         {
                             logger.Verbose("Ignoring volume {0} because it is in a pod.", conn.Volume.Name);
@@ -207,6 +205,11 @@ namespace SelsaVio
                     if (!protocolEndpoints.Contains(conn.Volume.Name))
                     {
                         logger.Verbose("Found volume {0} in hgroup {1}", conn.Volume.Name, hgroupName);
+                        if (conn.Volume.Name.Contains("::"))  // volumes contained in pod have :: in their name; ignore.
+                        {
+                            logger.Verbose("Ignoring volume {0} because it is in a pod.", conn.Volume.Name);
+                            continue;
+                        }
                         volumesConnectedToHostGroup.Add(GetLogicalName(conn.Volume.Name));
                     }
                 }
@@ -224,6 +227,11 @@ namespace SelsaVio
                         if (!protocolEndpoints.Contains(conn.Volume.Name))
                         {
                             logger.Verbose("Found volume {0} in host {1} in hgroup {2}", conn.Volume.Name, hostName, hgroupName);
+                            if (conn.Volume.Name.Contains("::"))  // volumes contained in pod have :: in their name; ignore.
+                            {
+                                logger.Verbose("Ignoring volume {0} because it is in a pod.", conn.Volume.Name);
+                                continue;
+                            }
                             volumesConnectedToHostGroup.Add(GetLogicalName(conn.Volume.Name));
                         }
                     }

@@ -413,8 +413,11 @@ namespace SelsaVio
         }
         public override int GetHashCode()
         {
-            // The hash uses the exact id string, but FC equality ignores case. Two FC ports that
-            // are equal yet differ in case can therefore produce different hash codes.
+            // FC equality ignores case, so the hash of a ':'-separated FC id ignores case too.
+            if (type == PortType.FC && id.IndexOf(':') >= 0)
+            {
+                return type.GetHashCode() ^ StringComparer.InvariantCultureIgnoreCase.GetHashCode(id);
+            }
             return type.GetHashCode() ^ id.GetHashCode();
         }
     }

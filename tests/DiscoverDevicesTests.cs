@@ -52,6 +52,22 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
+        public void AProtectionGroupOfAHostGroupListsNoPodVolumeConnectedToAHostOfTheGroup()
+        {
+            harness.WriteArray("arraya", "A", "a-1", """
+                "volumes":[{"name":"vol1"},{"name":"podA::pv1"}],"pods":[{"name":"podA"}],
+                "hosts":[{"name":"esx1","wwns":["21000024FF000001"],"host_group":"cluster1"}],"host_groups":[{"name":"cluster1"}],
+                "connections":[{"volume":"vol1","host_group":"cluster1"},{"volume":"podA::pv1","host":"esx1"}],
+                "protection_groups":[{"name":"pg1","host_groups":["cluster1"],"targets":[{"name":"B"}]}],
+                """ + ConnectionToB);
+            harness.WriteArray("arrayb", "B", "b-2", ConnectionToA);
+
+            var fromA = Discover("arraya", "arrayb", "A(a-1)", "B(b-2)");
+
+            Assert.Equal(new[] { "vol1" }, fromA.Descendants(Srm + "SourceDevice").Select(d => (string)d.Element(Srm + "Name")));
+        }
+
+        [Fact]
         public void APodWhoseProtectionGroupReplicatesToAThirdArray()
         {
             harness.WriteArray("arraya", "A", "a-1", """
