@@ -211,9 +211,14 @@ namespace SelsaVio
                     else
                     {
                         PodReplicaLink? replicaLink = Utils.GetReplicaLinkBetweenPods(localPod, peerPod, logger);
-                        // A missing link, or one with no paused state, counts as running;
-                        // querySyncStatus then reports the missing link.
-                        if (replicaLink?.Paused.HasValue == true)
+                        if (replicaLink == null)
+                        {
+                            logger.Error("There is no replica link between the local and peer pod.");
+                            AppendErrorParam(peerArray.ArrayId);
+                            return CustomCode.ErrorBadArrayPair;
+                        }
+                        // A link with no paused state counts as running.
+                        if (replicaLink.Paused.HasValue)
                         {
                             if (replicaLink.Paused.Value)
                             {
@@ -497,11 +502,14 @@ namespace SelsaVio
         }
 
         /// <summary>
-        /// Only per-run results are cleared; the source and stretched lists and the
-        /// consistency-group fields persist across runs.
+        /// Clears everything ProcessCommand fills, so each run starts from the request alone.
         /// </summary>
         internal override void ResetHandler()
         {
+            sourceVolumeNames = new HashSet<string>();
+            stretchedVolumes = new List<string>();
+            inputConsistencyGroup = null;
+            timestampFromPod = 0;
             orphanedVolumes = new List<string>();
             missingVolumes = new List<string>();
             replicationCandidiates = new List<ProtectionGroup>();
