@@ -332,9 +332,10 @@ namespace SelsaVio
 
         internal override void ResetHandler()
         {
-            // Only the retrieved statuses are recreated here. The other fields keep what an
-            // earlier run stored in them.
+            // Only the retrieved statuses are cleared here. The queries, stretched volumes and
+            // consistency group are parsed once by PrepareHandler and must outlive each run.
             syncStatus = new Dictionary<string, ProtectionGroupSnapshotTransfer>();
+            activeDRSyncStatus = null;
         }
     }
 }
