@@ -792,9 +792,9 @@ namespace SelsaVio
         {
             if (rest2Client != null)
             {
-                // Queried by ArrayId, which is the pod id only for active DR pods and otherwise
-                // the pod name.
-                ApiResponse<PodPerformanceGetResponse> response = rest2Client.API.Get_PodsPerformance(ids: new List<string>() { ArrayId });
+                // Queried by the pod id, which ArrayId holds only for active DR pods; otherwise
+                // ArrayId is the pod name.
+                ApiResponse<PodPerformanceGetResponse> response = rest2Client.API.Get_PodsPerformance(ids: new List<string>() { GetPodId() });
                 if (response.Data.Items.Count == 1)
                 {
                     DateTime? time = response.Data.Items[0].Time;
