@@ -523,9 +523,9 @@ namespace SelsaVio
                     else
                     {
                         logger.Warning("Failed to get replica link RPO.");
-                        // Without a replica link recovery point, the current local time is
+                        // Without a replica link recovery point, the current UTC time is
                         // reported with the same Z suffix.
-                        this.activeDrRecoveryPointTime = DateTime.Now.ToString("yyyy-MM-ddTHH':'mm':'ssZ");
+                        this.activeDrRecoveryPointTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH':'mm':'ssZ");
                     }
 
                     bool isTagSuccessful = false;
@@ -840,7 +840,7 @@ namespace SelsaVio
                             else
                             {
                                 writer.WriteElementString("Name", volumeName);
-                                writer.WriteElementString("Time", DateTime.Now.ToString("yyyy-MM-ddTHH':'mm':'ssZ"));
+                                writer.WriteElementString("Time", DateTime.UtcNow.ToString("yyyy-MM-ddTHH':'mm':'ssZ"));
                             }
 
                             writer.WriteEndElement();
@@ -865,8 +865,8 @@ namespace SelsaVio
                             else if (result == FailoverHelperBase.FailoverResult.SuccessWithoutAppendingFailoverSuffix)
                             {
                                 command.errorWriter.StartWarningsTag(writer);
-                                // This warning always names the real-failover suffix, even in a
-                                // test failover.
+                                // Only a real failover keeps the plain name (a test failover of a
+                                // too-long name fails instead), so the real-failover suffix is named.
                                 command.errorWriter.AppendSingleWarning(writer, CustomCode.WarningVolumeNameIsTooLongUnableToAppendSuffix, device, NewVolumeSuffixFailover, Utils.GetMaxAllowedVolumeNameLength().ToString());
                                 command.errorWriter.EndWarningsTag(writer);
                             }

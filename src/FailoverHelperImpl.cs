@@ -1091,8 +1091,8 @@ namespace SelsaVio
             }
         }
         /// <summary>
-        /// Reads only the first pod replica link. With no recovery point, the ticks stay at -1, the
-        /// DateTime constructor throws, and the method returns null.
+        /// Reads only the first pod replica link. With no link or no recovery point, the ticks stay
+        /// at -1, the DateTime constructor throws, and the method returns null.
         /// </summary>
         public override DateTime? GetRecoveryPoint(SRMCommand command, PodLogicalArray podLocalArray)
         {
@@ -1100,8 +1100,7 @@ namespace SelsaVio
             {
                 var timeStamp = (long)-1;
 
-                // Indexing [0] throws on an empty, non-null list; only a null list is guarded.
-                if (podLocalArray.AllPodReplicaLinks != null && podLocalArray.AllPodReplicaLinks[0] != null)
+                if (podLocalArray.AllPodReplicaLinks != null && podLocalArray.AllPodReplicaLinks.Count > 0 && podLocalArray.AllPodReplicaLinks[0] != null)
                 {
                     if (podLocalArray.AllPodReplicaLinks[0].RecoveryPoint != null)
                         if (podLocalArray.AllPodReplicaLinks[0].RecoveryPoint != null)
