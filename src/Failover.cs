@@ -79,6 +79,7 @@ namespace SelsaVio
             targetVolumeToVolumeSnapshot = new Dictionary<string, VolumeSnapshot>();
             failoverResult = new Dictionary<string, FailoverHelperBase.FailoverResult>();
             deviceToIGroupMap = new Dictionary<string, List<InitiatorGroup>>();
+            stretchedVolumesNotDisconnected = new HashSet<string>();
             errorsDuringFailover = false;
         }
 

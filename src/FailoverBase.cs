@@ -43,6 +43,11 @@ namespace SelsaVio
         /// are disconnected on the protected site.
         /// </summary>
         internal HashSet<string> stretchedVolumesIsolationIsRequired = new HashSet<string>();
+        /// <summary>
+        /// Those of stretchedVolumesIsolationIsRequired that could not be disconnected on the
+        /// protected site; they get no disconnected warning.
+        /// </summary>
+        internal HashSet<string> stretchedVolumesNotDisconnected = new HashSet<string>();
         internal Dictionary<string, List<StoragePort>> accessGroups = new Dictionary<string, List<StoragePort>>();
         internal Dictionary<string, List<Host>> accessGroupToHostMap = new Dictionary<string, List<Host>>();
         internal Dictionary<string, HashSet<string>> deviceToAccessGroupMap = new Dictionary<string, HashSet<string>>();
@@ -355,8 +360,8 @@ namespace SelsaVio
 
         /// <summary>
         /// For each isolation-required stretched volume, tags it and disconnects it on the peer
-        /// array at the protected site. Failures here are only logged and never change
-        /// failoverResult or errorsDuringFailover.
+        /// array at the protected site. Failures here never change failoverResult or
+        /// errorsDuringFailover; they only keep the volume out of the disconnected warning.
         /// </summary>
         internal void DisconnectStretchedVolumesAtProtectedSite(SRMCommand command)
         {
@@ -373,11 +378,13 @@ namespace SelsaVio
                         if (result != FailoverHelperBase.FailoverResult.Success)
                         {
                             logger.Warning("Failed to disconnect volume on peer array");
+                            this.stretchedVolumesNotDisconnected.Add(volume);
                         }
                     }
                     else
                     {
                         logger.Warning("Peer array of stretched volume {0} not found", volume);
+                        this.stretchedVolumesNotDisconnected.Add(volume);
                     }
                 }
             }
@@ -870,7 +877,7 @@ namespace SelsaVio
                                 command.errorWriter.AppendSingleWarning(writer, CustomCode.WarningVolumeNameIsTooLongUnableToAppendSuffix, device, NewVolumeSuffixFailover, Utils.GetMaxAllowedVolumeNameLength().ToString());
                                 command.errorWriter.EndWarningsTag(writer);
                             }
-                            else if (this.stretchedVolumesIsolationIsRequired.Contains(volumeName))
+                            else if (this.stretchedVolumesIsolationIsRequired.Contains(volumeName) && !this.stretchedVolumesNotDisconnected.Contains(volumeName))
                             {
                                 command.errorWriter.StartWarningsTag(writer);
                                 command.errorWriter.AppendSingleWarning(writer, CustomCode.WarningStretchedVolumeDisconnectedOnProtectedSite, new string[] { device });

@@ -68,6 +68,26 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
+        public void StretchedVolumeNeedingIsolationGets1058OnlyWhenItIsDisconnectedOnTheProtectedSite()
+        {
+            var devices = TargetDevices("podS::sv1");
+            devices.Element(Srm + "TargetDevice").SetAttributeValue("isolationRequired", "true");
+            WriteStretchedPair(harness);
+
+            // Without the protected array nothing is disconnected there.
+            Assert.Empty(WarningCodes(RunOnB(harness, "failover", "B(b-2)", devices)));
+            Assert.Equal(new[] { "esx1" }, Hosts(harness.ReadArray("arraya"), "podS::sv1"));
+
+            WriteStretchedPair(harness);
+            var response = harness.Run("failover", new[] { Connection("localArray", "arrayb"), Connection("peerArray", "arraya") },
+                Parameters("FailoverParameters", "B(b-2)", null, Element("AccessGroups", Element("AccessGroup", new XAttribute("id", "ag1"),
+                    Element("Initiator", new XAttribute("id", "iqn.b"), new XAttribute("type", "iSCSI")))), devices));
+
+            Assert.Equal(new[] { "1058" }, WarningCodes(response));
+            Assert.Empty(Hosts(harness.ReadArray("arraya"), "podS::sv1"));
+        }
+
+        [Fact]
         public void ActiveDRPrepareFailoverDemotesTheSourcePodAndFailoverPromotesTheTargetPod()
         {
             WriteActiveDRPair(harness);
