@@ -113,15 +113,15 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
-        public void FailoverDeviceWithoutReplicatedSnapshotGets1011AndPrepareFailoverDeviceWithoutId1027()
+        public void FailoverDeviceWithoutReplicatedSnapshotOrWithAnInvalidKeyGets1011AndPrepareFailoverDeviceWithoutId1027()
         {
             WriteReplicatedPair(harness);
 
-            var response = RunOnB(harness, "failover", "B(b-2)", TargetDevices("a-1:vol1", "a-1:vol3"));
+            var response = RunOnB(harness, "failover", "B(b-2)", TargetDevices("a-1:vol1", "a-1:vol3", "vol4"));
 
-            var vol3 = response.Descendants(Srm + "TargetDevice").Single(d => (string)d.Attribute("key") == "a-1:vol3");
-            Assert.Equal(new[] { "1011" }, ErrorCodes(vol3));
-            Assert.Equal(new[] { "1011" }, ErrorCodes(response));
+            foreach (var key in new[] { "a-1:vol3", "vol4" })
+                Assert.Equal(new[] { "1011" }, ErrorCodes(response.Descendants(Srm + "TargetDevice").Single(d => (string)d.Attribute("key") == key)));
+            Assert.Equal(new[] { "1011", "1011" }, ErrorCodes(response));
             Assert.Equal(new[] { "1027" }, ErrorCodes(PrepareFailover("A(a-1)", "B(b-2)", SourceDevices("vol1", null))));
         }
     }
