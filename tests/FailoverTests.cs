@@ -68,6 +68,26 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
+        public void StretchedVolumeNeedingIsolationGets1058OnlyWhenItIsDisconnectedOnTheProtectedSite()
+        {
+            var devices = TargetDevices("podS::sv1");
+            devices.Element(Srm + "TargetDevice").SetAttributeValue("isolationRequired", "true");
+            WriteStretchedPair(harness);
+
+            // Without the protected array nothing is disconnected there.
+            Assert.Empty(WarningCodes(RunOnB(harness, "failover", "B(b-2)", devices)));
+            Assert.Equal(new[] { "esx1" }, Hosts(harness.ReadArray("arraya"), "podS::sv1"));
+
+            WriteStretchedPair(harness);
+            var response = harness.Run("failover", new[] { Connection("localArray", "arrayb"), Connection("peerArray", "arraya") },
+                Parameters("FailoverParameters", "B(b-2)", null, Element("AccessGroups", Element("AccessGroup", new XAttribute("id", "ag1"),
+                    Element("Initiator", new XAttribute("id", "iqn.b"), new XAttribute("type", "iSCSI")))), devices));
+
+            Assert.Equal(new[] { "1058" }, WarningCodes(response));
+            Assert.Empty(Hosts(harness.ReadArray("arraya"), "podS::sv1"));
+        }
+
+        [Fact]
         public void ActiveDRPrepareFailoverDemotesTheSourcePodAndFailoverPromotesTheTargetPod()
         {
             WriteActiveDRPair(harness);
@@ -93,15 +113,15 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
-        public void FailoverDeviceWithoutReplicatedSnapshotGets1011AndPrepareFailoverDeviceWithoutId1027()
+        public void FailoverDeviceWithoutReplicatedSnapshotOrWithAnInvalidKeyGets1011AndPrepareFailoverDeviceWithoutId1027()
         {
             WriteReplicatedPair(harness);
 
-            var response = RunOnB(harness, "failover", "B(b-2)", TargetDevices("a-1:vol1", "a-1:vol3"));
+            var response = RunOnB(harness, "failover", "B(b-2)", TargetDevices("a-1:vol1", "a-1:vol3", "vol4"));
 
-            var vol3 = response.Descendants(Srm + "TargetDevice").Single(d => (string)d.Attribute("key") == "a-1:vol3");
-            Assert.Equal(new[] { "1011" }, ErrorCodes(vol3));
-            Assert.Equal(new[] { "1011" }, ErrorCodes(response));
+            foreach (var key in new[] { "a-1:vol3", "vol4" })
+                Assert.Equal(new[] { "1011" }, ErrorCodes(response.Descendants(Srm + "TargetDevice").Single(d => (string)d.Attribute("key") == key)));
+            Assert.Equal(new[] { "1011", "1011" }, ErrorCodes(response));
             Assert.Equal(new[] { "1027" }, ErrorCodes(PrepareFailover("A(a-1)", "B(b-2)", SourceDevices("vol1", null))));
         }
     }
