@@ -44,11 +44,16 @@ namespace SelsaVio
             var volumeWithoutVgroup = RemoveVolumeFromVGroup(command, volume, client);
             
             logger.Verbose("Disconnect Volume {0} from Host {1}", volumeWithoutVgroup, host);
-            client.API.Delete_Connections(hostNames: new List<string> { host },
-                volumeNames: new List<string> { volumeWithoutVgroup });
-
-            // add volume back to vgroup
-            AddVolumeToVGroup(command, volume, client);
+            try
+            {
+                client.API.Delete_Connections(hostNames: new List<string> { host },
+                    volumeNames: new List<string> { volumeWithoutVgroup });
+            }
+            finally
+            {
+                // add volume back to vgroup, also when the delete failed
+                AddVolumeToVGroup(command, volume, client);
+            }
         }
         
         /// <summary>
@@ -76,11 +81,16 @@ namespace SelsaVio
             var volumeWithoutVgroup = RemoveVolumeFromVGroup(command, volume, client);
             
             logger.Verbose("Disconnect Volume {0} from HGroup {1}", volumeWithoutVgroup, hgroup);
-            client.API.Delete_Connections(hostGroupNames: new List<string> { hgroup },
-                volumeNames: new List<string> { volumeWithoutVgroup });
-
-            // add volume back to vgroup
-            AddVolumeToVGroup(command, volume, client);
+            try
+            {
+                client.API.Delete_Connections(hostGroupNames: new List<string> { hgroup },
+                    volumeNames: new List<string> { volumeWithoutVgroup });
+            }
+            finally
+            {
+                // add volume back to vgroup, also when the delete failed
+                AddVolumeToVGroup(command, volume, client);
+            }
         }
 
         /// <summary>
@@ -115,15 +125,20 @@ namespace SelsaVio
             var volumeWithoutVgroup = RemoveVolumeFromVGroup(command, volume, client);
             logger.Verbose("Connect Volume {0} to HGroup {1}", volumeWithoutVgroup, hgroup);
             // Only the first connection the array returns is kept; an empty result makes First
-            // throw before the volume is put back in its group.
-            var response = client.API
-                .Post_Connections(hostGroupNames: new List<string> { hgroup }, volumeNames: new List<string> { volumeWithoutVgroup }).Data
-                .Items.First();
+            // throw, and the volume is still put back in its group.
+            try
+            {
+                var response = client.API
+                    .Post_Connections(hostGroupNames: new List<string> { hgroup }, volumeNames: new List<string> { volumeWithoutVgroup }).Data
+                    .Items.First();
 
-            // add volume back to vgroup
-            AddVolumeToVGroup(command, volume, client);
-            
-            return response;
+                return response;
+            }
+            finally
+            {
+                // add volume back to vgroup, also when the post failed
+                AddVolumeToVGroup(command, volume, client);
+            }
         }
 
         public override Connection ConnectVolumeToHost(ILoggerMaker command, string volume, string host,
@@ -133,16 +148,21 @@ namespace SelsaVio
             
             var volumeWithoutVgroup = RemoveVolumeFromVGroup(command, volume, client);
             logger.Verbose("Connect Volume {0} to Host {1}", volumeWithoutVgroup, host);
-            // As with the host group case, an empty result throws before the volume is moved back
-            // into its volume group.
-            var response = client.API
-                .Post_Connections(hostNames: new List<string> { host }, volumeNames: new List<string> { volumeWithoutVgroup }).Data.Items
-                .First();
-            
-            // add volume back to vgroup
-            AddVolumeToVGroup(command, volume, client);
+            // As with the host group case, an empty result throws, and the volume is still moved
+            // back into its volume group.
+            try
+            {
+                var response = client.API
+                    .Post_Connections(hostNames: new List<string> { host }, volumeNames: new List<string> { volumeWithoutVgroup }).Data.Items
+                    .First();
 
-            return response;
+                return response;
+            }
+            finally
+            {
+                // add volume back to vgroup, also when the post failed
+                AddVolumeToVGroup(command, volume, client);
+            }
         }
 
     }

@@ -113,6 +113,22 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
+        public void AGroupedVolumeThatCannotBeReconnectedIsPutBackInItsVolumeGroup()
+        {
+            harness.WriteArray("arraya", "A", "a-1", """
+                "volume_groups":[{"name":"vg1"}],"volumes":[{"name":"vg1/vol1-selsavio-demoted"}],"hosts":[{"name":"esx1","iqns":["iqn.a"]}],
+                "array_connections":[{"name":"B","management_address":"arrayb"}]
+                """);
+            harness.WriteArray("arrayb", "B", "b-2", ConnectionToA);
+            // esx9 is no longer on the array, so connecting to it fails.
+            var vol1 = Device("vg1/vol1", Element("ReplicationSettings", new XElement(Purestorage + "Host", "esx9")));
+
+            Assert.Equal(new[] { "1014" }, ErrorCodes(Run("restoreReplication", "a", Devices(vol1))));
+
+            Assert.Equal(new[] { "vg1/vol1" }, harness.ReadArray("arraya")["volumes"].AsArray().Select(v => (string)v["name"]));
+        }
+
+        [Fact]
         public void ADeviceWithoutIdGets1027()
         {
             WriteReplicatedPair(harness);
