@@ -23,8 +23,8 @@ namespace SelsaVio
         /// </summary>
         HashSet<String> successfulEradications = new HashSet<string>();
         /// <summary>
-        /// Holds target names whose cleanup threw a REST error; they are still reported as Success
-        /// in the response.
+        /// Holds target names whose cleanup threw a REST error; they are reported with
+        /// ErrorCannotDeleteVolume in the response.
         /// </summary>
         HashSet<String> failedToEradicateVolumes = new HashSet<string>();
 
@@ -342,7 +342,7 @@ namespace SelsaVio
                     else if (failedToEradicateVolumes.Any(volumeName => inputVolumeName.EndsWith(":" + volumeName)) ||
                              failedToEradicateVolumes.Any(volumeName => inputVolumeName.Equals(volumeName)))
                     {
-                        writer.WriteElementString("Success", "");
+                        command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotDeleteVolume, inputVolumeName, cachedLocalArrayName);
                     }
                     else
                     {
@@ -357,11 +357,14 @@ namespace SelsaVio
         }
 
         /// <summary>
-        /// Only the success set is reset here.
+        /// The result sets are reset here; the parsed input is kept.
         /// </summary>
         internal override void ResetHandler()
         {
             successfulEradications = new HashSet<string>();
+            failedToEradicateVolumes = new HashSet<string>();
+            errorsOfActiveDRTestFailoverCleanup = new HashSet<CustomCode>();
+            warningsOfActiveDRTestFailoverCleanup = new HashSet<CustomCode>();
         }
 
     }
