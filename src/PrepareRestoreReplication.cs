@@ -67,7 +67,7 @@ namespace SelsaVio
                         logger.Warning("Device {0} is stretched; not attempting replication.", targetDeviceId);
                         // One stretched device fails the whole command, unlike prepareFailover,
                         // which skips such devices.
-                        return CustomCode.ErrorUnknownCommand;
+                        return CustomCode.ErrorPodIsStretched;
                     }
                     // The device is recorded before validation, so every device that is listed
                     // gets an entry in result and a lookup in the writer never fails.

@@ -104,7 +104,7 @@ namespace SelsaVio
                     if (Utils.VolumeIsStretched(localArray, volumeName))
                     {
                         logger.Warning("Device {0} is stretched; not attempting replication.", volumeName);
-                        return CustomCode.ErrorUnknownCommand;
+                        return CustomCode.ErrorPodIsStretched;
                     }
 
                     logger.Verbose("Parsed out volume name {0}", volumeName);
