@@ -97,9 +97,12 @@ namespace SelsaVio
                         {
                             // Peer pgroup not found in cache. Possibly new pgroup was added, so query array again.
                             log.Error("Pgroup {0} not found in cache. Querying the peer array about pgroup.", cachedPeerName);
-                            // First throws if the peer array returns no pgroup with this name,
-                            // which aborts the whole discovery.
-                            peerPgroup = peerArray.GetProtectionGroupsByPgroupNamesFromRest2Client(command, new List<string>() { pgroup.Name }).First();
+                            // A pgroup the peer array no longer has (e.g. destroyed there) is skipped.
+                            peerPgroup = peerArray.GetProtectionGroupsByPgroupNamesFromRest2Client(command, new List<string>() { pgroup.Name }).FirstOrDefault();
+                            if (peerPgroup == null)
+                            {
+                                continue;
+                            }
                             peerTargets.AddRange(peerArray.GetProtectionGroupTargetsFromRest2Client(new List<string>() { peerPgroup.Name }));
                         }
 

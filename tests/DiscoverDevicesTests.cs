@@ -34,7 +34,8 @@ namespace SelsaVio.Tests
                 "host_groups":[{"name":"cluster1"}],"connections":[{"volume":"vol1","host_group":"cluster1"}],
                 "protection_groups":[{"name":"pg1","volumes":["vol1"],"targets":[{"name":"B"}]}],
                 """ + ConnectionToB);
-            harness.WriteArray("arrayb", "B", "b-2", "\"protection_groups\":[{\"name\":\"A:pg1\",\"source\":\"A\"}]," + ConnectionToA);
+            // A:pg0 is left on B from a pgroup A no longer has: skipped.
+            harness.WriteArray("arrayb", "B", "b-2", "\"protection_groups\":[{\"name\":\"A:pg0\",\"source\":\"A\"},{\"name\":\"A:pg1\",\"source\":\"A\"}]," + ConnectionToA);
 
             var fromA = Discover("arraya", "arrayb", "A(a-1)", "B(b-2)");
             var source = Device(fromA, "SourceDevice", "vol1");

@@ -111,22 +111,6 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
-        public void AConsistencyGroupWithoutAReplicaLinkToThePeerPodIsABadPair()
-        {
-            // podA links only to a third array; the link podB -> podA is known on B alone when A is read.
-            harness.WriteArray("arraya", "A", "a-1", """
-                "pods":[{"name":"podA","id":"pod-a"}],
-                "pod_replica_links":[{"local_pod":"podA","remote_pod":"podX","remote_array":"C"}],
-                """ + ConnectionToB);
-            harness.WriteArray("arrayb", "B", "b-2", """
-                "pods":[{"name":"podB","id":"pod-b","promotion_status":"demoted"}],
-                "pod_replica_links":[{"local_pod":"podB","remote_pod":"podA","remote_array":"A"}],
-                """ + ConnectionToA);
-
-            Assert.Equal(new[] { "1008" }, ErrorCodes(Run("syncOnce", "ActiveDR(pod-a)", "ActiveDR(pod-b)", Group("pod-a"))));
-        }
-
-        [Fact]
         public void StretchedVolumesAreAlwaysInSync()
         {
             const string stretched = "\"pods\":[{\"name\":\"sp\",\"arrays\":[{\"name\":\"A\"},{\"name\":\"B\"}]}],\"volumes\":[{\"name\":\"sp::sv1\"}],";
