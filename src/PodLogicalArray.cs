@@ -178,7 +178,7 @@ namespace SelsaVio
                     if (hasALivePgroup && !alreadyLiveInPeerList && connected && replication && !isSource && ac.Name != null)
                     {
                         logger.Verbose("Adding array {0} as peer of pod {1}.", ac.Name, Name);
-                        Peers.Add(new PeerInfo(ac.Name, ac.Id, true, false));
+                        Peers.Add(new PeerInfo(ac.Name, ac.Id, ac.Type.Equals("sync-replication"), false));
                         PeerNames.Add(ac.Name);
                     }
                     else

@@ -31,9 +31,9 @@ namespace SelsaVio.Tests
             Assert.Equal(new[] { "A", "podA" }, response.Descendants(Srm + "Array").Select(a => (string)a.Element(Srm + "Name")));
             Assert.Equal("A(a-1)", (string)response.Descendants(Srm + "Array").First().Attribute("id"));
             Assert.Equal(new[] { "B(b-2)" }, Peers(response, "A"));
-            // The connection to B is async-replication, so B is no stretched-storage peer of A.
-            Assert.Null(response.Descendants(Srm + "Array").First().Descendants(Srm + "PeerArray").Single().Attribute("stretchedStorage"));
             Assert.Equal(new[] { "B(b-2)" }, Peers(response, "podA"));
+            // The connection to B is async-replication, so B is no stretched-storage peer of A or podA.
+            Assert.All(response.Descendants(Srm + "PeerArray"), p => Assert.Null(p.Attribute("stretchedStorage")));
         }
 
         [Fact]
