@@ -226,7 +226,7 @@ namespace SelsaVio
                 logger.Verbose("Target pod status is: {0}.", targetPodStatus);
                 // Quiesce is skipped only when the target pod is already promoted and in failover
                 // state.
-                bool useSkipQuiesce = true;
+                bool useQuiesce = true;
                 if (targetPodStatus == PrepareFailoverHelperBase.PrepareFailoverResult.TargetPodAlreadyPromotedButNotInFailoverState)
                 {
                     // A promoted target pod outside failover state stops pod demotion. The pod
@@ -239,12 +239,12 @@ namespace SelsaVio
                 else if (targetPodStatus == PrepareFailoverHelperBase.PrepareFailoverResult.TargetPodAlreadyPromoted)
                 {
                     WarningsOfActiveDRPrepareFailover.Add(targetPodStatus);
-                    useSkipQuiesce = false;
+                    useQuiesce = false;
                 }
 
                 List<string> volumeNamesFromSourcePod = helper.GetSourcePodVolumeNames(localPod);
 
-                (PrepareFailoverHelperBase.PrepareFailoverResult sourceDemotionResult, string errorMessage) = helper.DemoteSourcePod(command, localPod, useSkipQuiesce);
+                (PrepareFailoverHelperBase.PrepareFailoverResult sourceDemotionResult, string errorMessage) = helper.DemoteSourcePod(command, localPod, useQuiesce);
                 if (sourceDemotionResult == PrepareFailoverHelperBase.PrepareFailoverResult.FailedToDemoteSourcePod)
                 {
                     ErrorsOfActiveDRPrepareFailover.Add(sourceDemotionResult);

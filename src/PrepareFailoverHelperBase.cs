@@ -64,7 +64,7 @@ namespace SelsaVio
         /// <summary>
         /// The string holds the exception message, and only on failure.
         /// </summary>
-        public abstract Tuple<PrepareFailoverResult, string> DemoteSourcePod(SRMCommand command, PodLogicalArray localPod, bool useSkipQuiesce);
+        public abstract Tuple<PrepareFailoverResult, string> DemoteSourcePod(SRMCommand command, PodLogicalArray localPod, bool useQuiesce);
 
         public abstract List<string> GetSourcePodVolumeNames(PodLogicalArray localPod);
 
