@@ -123,7 +123,7 @@ namespace SelsaVio
                         bool matchesInputId = Utils.ExtractPeerTarget(inputConsistencyGroup) == peerPod.ArrayId;
                         bool podsAreActiveDR = localPod.IsActiveDRPod && peerPod.IsActiveDRPod;
                         var replicaLinkPod = Utils.GetReplicaLinkBetweenPods(localPod, peerPod, logger);
-                        bool sameDirectionAsTest = (replicaLinkPod.LocalPod.Id.Equals(localPod.ArrayId) &&
+                        bool sameDirectionAsTest = replicaLinkPod != null && (replicaLinkPod.LocalPod.Id.Equals(localPod.ArrayId) &&
                                                     replicaLinkPod.RemotePod.Id.Equals(peerPod.ArrayId));
                         if (podsAreActiveDR && matchesInputId && sameDirectionAsTest)
                         {

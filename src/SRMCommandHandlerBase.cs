@@ -198,6 +198,7 @@ namespace SelsaVio
                         try
                         {
                             ResetHandler();
+                            errorParams.Clear();
 
                             customCode = ProcessCommand(command);
 
