@@ -573,7 +573,11 @@ namespace SelsaVio
                                 arrayIdToPhysicalArrayMap[array.ArrayId] = array;
                                 if (connectionId.Equals(LocalArrayKey))
                                 {
-                                    detectedLocalArrays.Add(array);
+                                    // An array reached on several addresses is listed once, as the
+                                    // maps above keep it: with its latest connection.
+                                    int known = detectedLocalArrays.FindIndex(a => a.ArrayId == array.ArrayId);
+                                    if (known >= 0) detectedLocalArrays[known] = array;
+                                    else detectedLocalArrays.Add(array);
                                 }                               
                             }
 

@@ -37,6 +37,18 @@ namespace SelsaVio.Tests
         }
 
         [Fact]
+        public void ListsAnArrayGivenWithTwoAddressesOnce()
+        {
+            harness.WriteArray("arraya", "A", "a-1", ConnectionToB);
+            harness.WriteArray("arraya2", "A", "a-1", ConnectionToB);
+            harness.WriteArray("arrayb", "B", "b-2", ConnectionToA);
+
+            var response = harness.Run("discoverArrays", new[] { Connection("localArray", "arraya,arraya2"), Connection("peerArray", "arrayb") });
+
+            Assert.Equal(new[] { "A(a-1)" }, response.Descendants(Srm + "Array").Select(a => (string)a.Attribute("id")));
+        }
+
+        [Fact]
         public void ListsAnActiveDRPodWithThePodItIsLinkedTo()
         {
             harness.WriteArray("arraya", "A", "a-1", """
