@@ -117,8 +117,7 @@ namespace SelsaVio.Tests
         {
             harness.WriteArray("arraya", "A", "a-1", """
                 "volume_groups":[{"name":"vg1"}],"volumes":[{"name":"vg1/vol1-selsavio-demoted"}],"hosts":[{"name":"esx1","iqns":["iqn.a"]}],
-                "array_connections":[{"name":"B","management_address":"arrayb"}]
-                """);
+                """ + ConnectionToB);
             harness.WriteArray("arrayb", "B", "b-2", ConnectionToA);
             // esx9 is no longer on the array, so connecting to it fails.
             var vol1 = Device("vg1/vol1", Element("ReplicationSettings", new XElement(Purestorage + "Host", "esx9")));
