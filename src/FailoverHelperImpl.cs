@@ -489,7 +489,7 @@ namespace SelsaVio
                 if (localArray.SupportsTagging())
                 {
                     logger.Verbose("Tagging volume {0} with failover tag.", existingDemotedVolume.Name);
-                    localArray.TagVolumes("selsavio-failover",
+                    localArray.TagVolumes(FailoverBase.FailoverTag,
                       new List<string> { existingDemotedVolume.Name }, null);
 
                     // rename back to the original name if not done so already
@@ -554,7 +554,7 @@ namespace SelsaVio
                 var existingVolume = GetVolumeWithSuffixOrVolumeWithTag(command, localArray,
                   oldVolumeName,
                   newVolumeName,
-                  "selsavio-failover");
+                  FailoverBase.FailoverTag);
 
                 // A repeat run finds the volume made the first time and reports it, without
                 // creating it again.
@@ -608,11 +608,11 @@ namespace SelsaVio
 
                     if (localArray.SupportsTagging())
                     {
-                        localArray.TagVolumes("selsavio-failover",
+                        localArray.TagVolumes(FailoverBase.FailoverTag,
                           new List<string> { newVolume.Name }, null);
 
                         logger.Verbose("Tagged volume {0} with {1}.",
-                          newVolume.Name, "selsavio-failover");
+                          newVolume.Name, FailoverBase.FailoverTag);
                     }
 
                     return new Tuple<FailoverResult, Volume>(FailoverResult.Success,
@@ -690,7 +690,7 @@ namespace SelsaVio
                       snapshotForSourceVolume.Name, overwrite);
                   if (localArray.SupportsTagging())
                   {
-                      localArray.TagVolumes("selsavio-testFailover",
+                      localArray.TagVolumes(FailoverBase.TestFailoverTag,
                       new List<string> { newTestFailoverVolume.Name }, null);
                   }
 
@@ -1003,7 +1003,7 @@ namespace SelsaVio
                                                         overwriteVolume);
                         if (localArray.SupportsTagging())
                         {
-                          localArray.TagVolumes("selsavio-testFailover",
+                          localArray.TagVolumes(FailoverBase.TestFailoverTag,
                         new List<string> { failedOverVolume.Name }, null);
                         }
                         logger.Verbose("Created Test failing over volume {0}", testFailoverStretchVolumeName);
@@ -1067,11 +1067,11 @@ namespace SelsaVio
                 if (isTestFailover)
                 {
                     long timestamp = activeDRPod.GetTimeStampFromRest2Client();
-                    volumeTagKey = "selsavio-testFailover" + "_" + timestamp.ToString();
+                    volumeTagKey = FailoverBase.TestFailoverTag + "_" + timestamp.ToString();
                 }
                 else
                 {
-                    volumeTagKey = "selsavio-failover";
+                    volumeTagKey = FailoverBase.FailoverTag;
                 }
                 logger.Verbose("Tagging volumes with key {0} and value {1}.", volumeTagKey, activeDRPod.ArrayId);
                 try

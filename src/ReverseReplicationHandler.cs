@@ -135,7 +135,7 @@ namespace SelsaVio
                             logger.Verbose("Removing all tags of failed over volumes");
                             // Untags every volume in the local pod, not just the requested
                             // devices.
-                            localPod.UntagVolumes("selsavio-failover", volumeIdentifiers);
+                            localPod.UntagVolumes(FailoverBase.FailoverTag, volumeIdentifiers);
                         }
                         else
                         {
@@ -254,7 +254,7 @@ namespace SelsaVio
                     // A volume named "<base>-selsavio-failover" is the normal case. If only
                     // "<base>" exists, an earlier run already renamed it, and the else branch
                     // finishes the cleanup, which keeps reruns idempotent.
-                    var volume = Utils.VolumeExistsOnArray(logger, localArray, originalVolumeName + "-selsavio-failover", null);
+                    var volume = Utils.VolumeExistsOnArray(logger, localArray, originalVolumeName + FailoverBase.NewVolumeSuffixFailover, null);
                     if (volume != null)
                     {
                         var newVolumeName = originalVolumeName;
@@ -266,7 +266,7 @@ namespace SelsaVio
                             // base name.
                             localArray.UntagVolumes(failedToRemoveTagKey, new List<string> { volume.Name });
                             localArray.UntagVolumes("selsavio-demoted", new List<string> { volume.Name });
-                            localArray.UntagVolumes("selsavio-testFailover", new List<string> { volume.Name });
+                            localArray.UntagVolumes(FailoverBase.TestFailoverTag, new List<string> { volume.Name });
                             reverseResults[targetVolumeName] = ReverseResult.Success;
                             originalVolumeNames.Add(originalVolumeName);
                         }
@@ -285,10 +285,10 @@ namespace SelsaVio
                         {
                             logger.Verbose("Already renamed failed over volume to {0}", originalVolumeName);
                             // If the rest call had multiple parts to it, we wouldn't need to redo these specific parts.
-                            localArray.UntagVolumes("selsavio-failover", new List<string> { originalVolumeName });
+                            localArray.UntagVolumes(FailoverBase.FailoverTag, new List<string> { originalVolumeName });
                             localArray.UntagVolumes(failedToRemoveTagKey, new List<string> { originalVolume.Name});
                             localArray.UntagVolumes("selsavio-demoted", new List<string> { originalVolume.Name});
-                            localArray.UntagVolumes("selsavio-testFailover", new List<string> { originalVolume.Name });
+                            localArray.UntagVolumes(FailoverBase.TestFailoverTag, new List<string> { originalVolume.Name });
                             reverseResults[targetVolumeName] = ReverseResult.Success;
                             originalVolumeNames.Add(originalVolumeName);
                         }
@@ -296,7 +296,7 @@ namespace SelsaVio
                         {
                             // With neither name present, the volume is marked not found and is
                             // skipped by every later step.
-                            logger.Error("Could not find failed over volume {0}{1} on {2} for rename.",originalVolumeName,"-selsavio-failover" , cachedLocalArrayId);
+                            logger.Error("Could not find failed over volume {0}{1} on {2} for rename.",originalVolumeName,FailoverBase.NewVolumeSuffixFailover , cachedLocalArrayId);
                             reverseResults[targetVolumeName] = ReverseResult.FailedVolumeNotFound;
                         }
                     }

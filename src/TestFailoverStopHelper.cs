@@ -113,7 +113,7 @@ namespace SelsaVio
             var tagsOfVolumes = localPod.GetTagsOfVolumes(allPodVolumeNames);
 
             // True only when every pod volume carries the test failover tag.
-            var toStop = Utils.AllVolumesInActiveDRPodAreTaggedWith(command, "selsavio-testFailover", localPod, tagsOfVolumes, allPodVolumeNames);
+            var toStop = Utils.AllVolumesInActiveDRPodAreTaggedWith(command, FailoverBase.TestFailoverTag, localPod, tagsOfVolumes, allPodVolumeNames);
 
             var localPodIsPromoted = localPod.GetPromotionStatus() == "promoted";
             if (localPodIsPromoted && toStop)

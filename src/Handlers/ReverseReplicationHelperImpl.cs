@@ -59,7 +59,7 @@ namespace SelsaVio.Handlers
                     logger.Verbose("Found demoted volume {0} on peer {1}", name, peerArray.GetPhysicalArrayNameOfCurrentRestClient());
                     // The test failover tag is removed from every demoted volume found, even one
                     // that is in no matching protection group.
-                    peerArray.UntagVolumes("selsavio-testFailover", new List<string>{name});
+                    peerArray.UntagVolumes(FailoverBase.TestFailoverTag, new List<string>{name});
                     var pgroupsWithDemotedVolume = pgroupsVolumes.Where(pg => pg.Member.Name == demotedVolume.Name)
                         .ToList().Select(p => p.Group.Name).ToHashSet();
                     // Only protection groups that replicate to the local array are considered.
