@@ -257,7 +257,7 @@ namespace SelsaVio
                         string volumeName = String.Format("{0}{1}", volumeSourceSearchPattern, targetVolume);
                         // Also matches snapshots whose source volume was renamed with the demoted
                         // suffix on the remote array, e.g. "A:v1-selsavio-demoted".
-                        string demotedVolumeName = String.Format("{0}{1}{2}", volumeSourceSearchPattern, targetVolume, "-selsavio-demoted");
+                        string demotedVolumeName = String.Format("{0}{1}{2}", volumeSourceSearchPattern, targetVolume, PrepareFailoverHandler.DemotedVolumeSuffix);
                         logger.Verbose("searching for snapshot with source {0} or {1}", volumeName, demotedVolumeName);
 
                         var snapshotsOfNamedVolume =
@@ -493,14 +493,14 @@ namespace SelsaVio
                       new List<string> { existingDemotedVolume.Name }, null);
 
                     // rename back to the original name if not done so already
-                    if (existingDemotedVolume.Name.EndsWith("-selsavio-demoted"))
+                    if (existingDemotedVolume.Name.EndsWith(PrepareFailoverHandler.DemotedVolumeSuffix))
                     {
                         logger.Verbose("Removing demoted suffix from volume name.");
                         existingDemotedVolume = localArray.RenameVolumeFromRest2(existingDemotedVolume.Name, baseVolumeName);
                     }
 
                     logger.Verbose("Removing demoted tag from volume.");
-                    localArray.UntagVolumes("selsavio-demoted",
+                    localArray.UntagVolumes(PrepareFailoverHandler.DemotedVolumeTag,
                       new List<string> { existingDemotedVolume.Name });
                 }
                 else if (!baseVolumeName.Equals(newVolumeName))
@@ -572,8 +572,8 @@ namespace SelsaVio
                 logger.Verbose("The snapshot for target volume {0} is {1}", oldVolumeName, snapshotForSourceVolume.Name);
                 var existingDemotedVolume = GetVolumeWithSuffixOrVolumeWithTag(command, localArray,
                   oldVolumeName,
-                  oldVolumeName + "-selsavio-demoted",
-                  "selsavio-demoted");
+                  oldVolumeName + PrepareFailoverHandler.DemotedVolumeSuffix,
+                  PrepareFailoverHandler.DemotedVolumeTag);
 
                 if (existingDemotedVolume != null)
                 {
@@ -634,8 +634,8 @@ namespace SelsaVio
           string localArrayId)
         {
           return tagsOfVolumes.ContainsKey(logicalNameOfVolume) &&
-            tagsOfVolumes[logicalNameOfVolume].ContainsKey("selsavio-demoted") &&
-            tagsOfVolumes[logicalNameOfVolume]["selsavio-demoted"].Equals(localArrayId);
+            tagsOfVolumes[logicalNameOfVolume].ContainsKey(PrepareFailoverHandler.DemotedVolumeTag) &&
+            tagsOfVolumes[logicalNameOfVolume][PrepareFailoverHandler.DemotedVolumeTag].Equals(localArrayId);
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace SelsaVio
 
                     // The demoted volume carries the -selsavio-demoted suffix, or, where the array
                     // tags, the plain name and the demoted tag.
-                    var demotedVolume = volumeName + "-selsavio-demoted";
+                    var demotedVolume = volumeName + PrepareFailoverHandler.DemotedVolumeSuffix;
                     var volume = FailoverHelperImpl.GetVolumeWithSuffixOrVolumeWithTag(command, localArray, volumeName, demotedVolume, PrepareFailoverHandler.DemotedVolumeTag);
                     if (volume == null)
                     {
@@ -144,7 +144,7 @@ namespace SelsaVio
                         {
                             // The demoted volume gets its original name back, or loses its demoted
                             // tag. Hosts are connected later by that name.
-                            if (volume.Name.EndsWith("-selsavio-demoted"))
+                            if (volume.Name.EndsWith(PrepareFailoverHandler.DemotedVolumeSuffix))
                                 volume = localArray.RenameVolumeFromRest2(volume.Name, volumeName);
                             else
                                 localArray.UntagVolumes(PrepareFailoverHandler.DemotedVolumeTag, new List<string> { volume.Name });
@@ -285,7 +285,7 @@ namespace SelsaVio
                             command.errorWriter.AppendSingleError(
                                                 writer,
                                                 CustomCode.ErrorCannotRenameVolume,
-                                                volumeName + "-selsavio-demoted", volumeName, cachedLocalArrayName);
+                                                volumeName + PrepareFailoverHandler.DemotedVolumeSuffix, volumeName, cachedLocalArrayName);
                         }
                         else
                         {

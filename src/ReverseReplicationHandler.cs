@@ -265,7 +265,7 @@ namespace SelsaVio
                             // Untagging uses the name returned by the rename, which is the new
                             // base name.
                             localArray.UntagVolumes(failedToRemoveTagKey, new List<string> { volume.Name });
-                            localArray.UntagVolumes("selsavio-demoted", new List<string> { volume.Name });
+                            localArray.UntagVolumes(PrepareFailoverHandler.DemotedVolumeTag, new List<string> { volume.Name });
                             localArray.UntagVolumes(FailoverBase.TestFailoverTag, new List<string> { volume.Name });
                             reverseResults[targetVolumeName] = ReverseResult.Success;
                             originalVolumeNames.Add(originalVolumeName);
@@ -287,7 +287,7 @@ namespace SelsaVio
                             // If the rest call had multiple parts to it, we wouldn't need to redo these specific parts.
                             localArray.UntagVolumes(FailoverBase.FailoverTag, new List<string> { originalVolumeName });
                             localArray.UntagVolumes(failedToRemoveTagKey, new List<string> { originalVolume.Name});
-                            localArray.UntagVolumes("selsavio-demoted", new List<string> { originalVolume.Name});
+                            localArray.UntagVolumes(PrepareFailoverHandler.DemotedVolumeTag, new List<string> { originalVolume.Name});
                             localArray.UntagVolumes(FailoverBase.TestFailoverTag, new List<string> { originalVolume.Name });
                             reverseResults[targetVolumeName] = ReverseResult.Success;
                             originalVolumeNames.Add(originalVolumeName);
@@ -312,7 +312,7 @@ namespace SelsaVio
                 // A demoted volume is looked for first under "<base>-selsavio-demoted". Failing
                 // that, it is looked for under its original name, accepted only if it carries the
                 // "selsavio-demoted" tag.
-                var demotedVolumeName = originalVolumeName + "-selsavio-demoted";
+                var demotedVolumeName = originalVolumeName + PrepareFailoverHandler.DemotedVolumeSuffix;
                 var demotedVolume = Utils.VolumeExistsOnArray(logger, peerArray, demotedVolumeName, null);
                 if (demotedVolume != null)
                 {
@@ -330,7 +330,7 @@ namespace SelsaVio
                     else 
                     {
                         var tagsOfVolume = peerArray.GetTagsOfVolumes(new HashSet<string>() {originalVolumeName});
-                        if (tagsOfVolume.ContainsKey(originalVolumeName) && tagsOfVolume[originalVolumeName].ContainsKey("selsavio-demoted"))
+                        if (tagsOfVolume.ContainsKey(originalVolumeName) && tagsOfVolume[originalVolumeName].ContainsKey(PrepareFailoverHandler.DemotedVolumeTag))
                         {
                             logger.Verbose("Found existing demoted volume that has the demoted tag");
                             return originalVolume;

@@ -16,7 +16,7 @@ namespace SelsaVio.Handlers
         private Volume getDemotedVolume(LogicalArray peerArray, string volume, ISRALogger logger) 
         {
             var volumeNameWithoutSpecialPrefix = Utils.ExtractPeerVolumeName(volume);
-            string demotedVolumeName = volumeNameWithoutSpecialPrefix + "-selsavio-demoted";
+            string demotedVolumeName = volumeNameWithoutSpecialPrefix + PrepareFailoverHandler.DemotedVolumeSuffix;
             logger.Verbose("Looking for demoted volume {0} on peer {1}", demotedVolumeName,
                 peerArray.GetPhysicalArrayNameOfCurrentRestClient());
 
@@ -31,7 +31,7 @@ namespace SelsaVio.Handlers
             if (originalVolume != default)
             {
                 var tags = peerArray.GetTagsOfVolumes(new HashSet<string>{volumeNameWithoutSpecialPrefix});
-                if (!tags.ContainsKey(volumeNameWithoutSpecialPrefix) || !tags[volumeNameWithoutSpecialPrefix].ContainsKey("selsavio-demoted")) {
+                if (!tags.ContainsKey(volumeNameWithoutSpecialPrefix) || !tags[volumeNameWithoutSpecialPrefix].ContainsKey(PrepareFailoverHandler.DemotedVolumeTag)) {
                     logger.Verbose("Demoted tag not found on volume {0}.", volumeNameWithoutSpecialPrefix);
                     return default;
                 }
