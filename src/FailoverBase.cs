@@ -494,7 +494,7 @@ namespace SelsaVio
                     // is accepted as already done, while a pod that is promoted but not in
                     // failover state is rejected.
                     bool isActiveDRPodInFailoverState = Utils.ActiveDRPodIsInFailoverState(command, targetPod);
-                    bool isActiveDRPodAlreadyPromoted = targetPod.GetPromotionStatus() == "promoted";
+                    bool isActiveDRPodAlreadyPromoted = targetPod.GetPromotionStatus() == PodLogicalArray.Promoted;
                     if (isActiveDRPodInFailoverState)
                     {
                         logger.Warning("Pod {0} is already in failover state.", targetPod.Name);

@@ -184,7 +184,7 @@ namespace SelsaVio
             }
             PodLogicalArray targetPod = podNameToPodMap[targetPodName];
             // The exact string "promoted" is compared, so any other state counts as not promoted.
-            var targetPodIsPromoted = targetPod.GetPromotionStatus() == "promoted";
+            var targetPodIsPromoted = targetPod.GetPromotionStatus() == PodLogicalArray.Promoted;
             var targetPodIsInFailoverState = Utils.ActiveDRPodIsInFailoverState(command, targetPod);
             if (targetPodIsPromoted)
             {

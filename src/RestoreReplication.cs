@@ -238,7 +238,7 @@ namespace SelsaVio
                 foreach (var pgroup in localArray.GetProtectionGroupsFromRest2Client())
                 {
                     // Yes I know this is clunky but better than job failure because inability to delete the PGroup
-                    if (localArray.GetLogicalName(pgroup.Name).StartsWith("selsavio-"))
+                    if (localArray.GetLogicalName(pgroup.Name).StartsWith(PrepareFailoverHandler.FailoverHelperPGroupPrefix))
                     {
                         logger.Verbose("Eradicating helper pgroup {0}", pgroup.Name);
                         // Destroy comes before eradicate because eradication applies to an already

@@ -357,7 +357,7 @@ namespace SelsaVio
                         // Takes only the newest snapshot whose name contains "PrepareReverse".
                         // Older ones are left as they are.
                         var lastSnap = peerArray.GetVolumeSnapshots(demotedVolume.Name)
-                            .Where(snap => snap.Name.Contains("PrepareReverse"))
+                            .Where(snap => snap.Name.Contains(PrepareReverseReplicationHandler.PreparedForReverse))
                             .OrderByDescending(snap => snap.Created).ToList()
                             .FirstOrDefault();
                         if (lastSnap != null)
@@ -514,7 +514,7 @@ namespace SelsaVio
                                         // Drops the "selsavio-" helper prefix so the local pgroup
                                         // gets the user's original name. For example,
                                         // "selsavio-daily" is mirrored to a local "daily".
-                                        pGroupName = Utils.RemovePrefix(pGroupName, "selsavio-");
+                                        pGroupName = Utils.RemovePrefix(pGroupName, PrepareFailoverHandler.FailoverHelperPGroupPrefix);
                                         var targetPGroupName = peerArray.GetLogicalName(pGroupName);
                                         var pGroupNameIsPreferred =
                                             originalNameToPreferredSourcePgroup.ContainsKey(volumeBaseName) &&
@@ -654,7 +654,7 @@ namespace SelsaVio
                 {
                     // Only helper pgroups are destroyed and eradicated on the peer. Mirrored user
                     // pgroups are left alone.
-                    if (pGroup.StartsWith("selsavio-"))
+                    if (pGroup.StartsWith(PrepareFailoverHandler.FailoverHelperPGroupPrefix))
                     {
                         logger.Verbose("Eradicating helper pgroup {0}", pGroup);
                         // Destroy is not wrapped in a try, so a failure here stops cleanup of the

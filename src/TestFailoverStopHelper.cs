@@ -115,7 +115,7 @@ namespace SelsaVio
             // True only when every pod volume carries the test failover tag.
             var toStop = Utils.AllVolumesInActiveDRPodAreTaggedWith(command, FailoverBase.TestFailoverTag, localPod, tagsOfVolumes, allPodVolumeNames);
 
-            var localPodIsPromoted = localPod.GetPromotionStatus() == "promoted";
+            var localPodIsPromoted = localPod.GetPromotionStatus() == PodLogicalArray.Promoted;
             if (localPodIsPromoted && toStop)
             {
                 return ActiveDRTargetPodStatus.TargetPodInTestFailoverState;
