@@ -159,15 +159,15 @@ namespace SelsaVio
 
                 if (consistencyGroups.Length == 1)
                 {
-                    string concistencyGroupId = consistencyGroups[0].Id;
-                    if (string.IsNullOrEmpty(concistencyGroupId))
+                    string consistencyGroupId = consistencyGroups[0].Id;
+                    if (string.IsNullOrEmpty(consistencyGroupId))
                     {
                         logger.Error("The <ConsistencyGroup> node does not have an id attribute.");
                         return CustomCode.ErrorEmptyOrMissingDeviceID;
                     }
-                    logger.Verbose("Found ConsistencyGroup with id: {0} ", concistencyGroupId);
+                    logger.Verbose("Found ConsistencyGroup with id: {0} ", consistencyGroupId);
 
-                    inputConsistencyGroup = concistencyGroupId;
+                    inputConsistencyGroup = consistencyGroupId;
                 }
                 else if (consistencyGroups.Length > 1)
                 {

@@ -47,9 +47,9 @@ namespace SelsaVio
         /// returns whether the local array is part of the active DR pod specified.
         /// </summary>
         /// <param name="localArray">LocalArray.</param>
-        /// <param name="concistencyGroupId">consistencyGroupId.</param>
+        /// <param name="consistencyGroupId">consistencyGroupId.</param>
         /// <param name="podNameToPodMap">map of all pods to corresponding logical arrays</param>
-        public abstract bool ConsistencyGroupIsValid(LogicalArray localArray, string concistencyGroupId, Dictionary<string, PodLogicalArray> podNameToPodMap);
+        public abstract bool ConsistencyGroupIsValid(LogicalArray localArray, string consistencyGroupId, Dictionary<string, PodLogicalArray> podNameToPodMap);
 
         /// <summary>
         /// Returns null unless the pod has exactly one replica link.

@@ -157,14 +157,14 @@ namespace SelsaVio
             return Utils.VolumeIsStretched(localArray, sourceId);
         }
 
-        public override bool ConsistencyGroupIsValid(LogicalArray localArray, string concistencyGroupId, Dictionary<string, PodLogicalArray> podNameToPodMap)
+        public override bool ConsistencyGroupIsValid(LogicalArray localArray, string consistencyGroupId, Dictionary<string, PodLogicalArray> podNameToPodMap)
         {
             if (podNameToPodMap.ContainsKey(localArray.Name))
             {
                 var localPod = podNameToPodMap[localArray.Name];
                 // The consistency group id is matched against the array id of the local active DR
                 // pod.
-                if (localPod.IsActiveDRPod && localPod.ArrayId == concistencyGroupId)
+                if (localPod.IsActiveDRPod && localPod.ArrayId == consistencyGroupId)
                 {
                     return true;
                 }
