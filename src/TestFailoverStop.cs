@@ -65,10 +65,10 @@ namespace SelsaVio
 
                 // Only the demote step can make the command fail, and it returns a non-success
                 // code only when the local array is not an ActiveDR pod.
-                CustomCode active_dr_cleanup_status = DemoteActiveDRPod(command);
-                if (active_dr_cleanup_status != CustomCode.Success)
+                CustomCode activeDRCleanupStatus = DemoteActiveDRPod(command);
+                if (activeDRCleanupStatus != CustomCode.Success)
                 {
-                    return active_dr_cleanup_status;
+                    return activeDRCleanupStatus;
                 }
 
                 return CustomCode.Success;
