@@ -634,8 +634,8 @@ namespace SelsaVio
                     }
                     else if (this.ErrorsOfActiveDRFailover.Contains(FailoverHelperBase.FailoverResult.FoundNonTargetDeviceVolumesInTargetPod))
                     {
-                        var arrayName_volLimit3 = this.helper.GetVolumeNamesAsList(this.nonTargetDeviceVolumes, 3);
-                        var customWriterParameters = new string[] { this.localArray.Name, arrayName_volLimit3 };
+                        var nonTargetVolumeNamesList = this.helper.GetVolumeNamesAsList(this.nonTargetDeviceVolumes, 3);
+                        var customWriterParameters = new string[] { this.localArray.Name, nonTargetVolumeNamesList };
                         command.errorWriter.AppendSingleError(writer, CustomCode.ErrorTargetPodContainsNonTargetDeviceVolumes, customWriterParameters);
                     }
                     else if (this.ErrorsOfActiveDRFailover.Contains(FailoverHelperBase.FailoverResult.FailedToPromoteTargetPod))
@@ -722,8 +722,8 @@ namespace SelsaVio
                         }
                         if (this.WarningsOfActiveDRFailover.Contains(FailoverHelperBase.FailoverResult.FoundNonTargetDeviceVolumesInTargetPod))
                         {
-                            var arrayName_volLimit3 = this.helper.GetVolumeNamesAsList(this.nonTargetDeviceVolumes, 3);
-                            var customWriterParameters = new string[] { this.localArray.Name, arrayName_volLimit3 };
+                            var nonTargetVolumeNamesList = this.helper.GetVolumeNamesAsList(this.nonTargetDeviceVolumes, 3);
+                            var customWriterParameters = new string[] { this.localArray.Name, nonTargetVolumeNamesList };
                             command.errorWriter.AppendSingleWarning(writer, CustomCode.WarningTargetPodContainsNonTargetDeviceVolumes, customWriterParameters);
                         }
                         if (this.WarningsOfActiveDRFailover.Contains(FailoverHelperBase.FailoverResult.SuccessWithFailedTagging))
