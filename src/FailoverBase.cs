@@ -419,7 +419,7 @@ namespace SelsaVio
         /// result. A volume missing from the pod is an error; a failed connection is only a
         /// warning. The group key parameter is not used in the body.
         /// </summary>
-        private void DisconnectAndReconnectActiveDRTargetDevices(SRMCommand command, string activeDRTargetGroupKey)
+        private void ConnectActiveDRTargetDevices(SRMCommand command, string activeDRTargetGroupKey)
         {
             using (var logger = command.MakeLogger())
             {
@@ -551,7 +551,7 @@ namespace SelsaVio
                         this.WarningsOfActiveDRFailover.Add(FailoverHelperBase.FailoverResult.SuccessWithFailedTagging);
                     }
 
-                    this.DisconnectAndReconnectActiveDRTargetDevices(command, this.activeDRTargetGroupKey);
+                    this.ConnectActiveDRTargetDevices(command, this.activeDRTargetGroupKey);
                 }
             }
         }
