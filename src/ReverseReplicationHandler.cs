@@ -122,9 +122,9 @@ namespace SelsaVio
                         // the whole array pair.
                         bool matchesInputId = Utils.ExtractPeerTarget(inputConsistencyGroup) == peerPod.ArrayId;
                         bool podsAreActiveDR = localPod.IsActiveDRPod && peerPod.IsActiveDRPod;
-                        var replicaLinkPod = Utils.GetReplicaLinkBetweenPods(localPod, peerPod, logger);
-                        bool sameDirectionAsTest = replicaLinkPod != null && (replicaLinkPod.LocalPod.Id.Equals(localPod.ArrayId) &&
-                                                    replicaLinkPod.RemotePod.Id.Equals(peerPod.ArrayId));
+                        var replicaLink = Utils.GetReplicaLinkBetweenPods(localPod, peerPod, logger);
+                        bool sameDirectionAsTest = replicaLink != null && (replicaLink.LocalPod.Id.Equals(localPod.ArrayId) &&
+                                                    replicaLink.RemotePod.Id.Equals(peerPod.ArrayId));
                         if (podsAreActiveDR && matchesInputId && sameDirectionAsTest)
                         {
                             var localVolumesUnderPod = localPod.GetVolumes();
