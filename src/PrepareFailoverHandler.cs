@@ -40,7 +40,7 @@ namespace SelsaVio
         private HashSet<string> demotedVolumes = new HashSet<string>();
         private HashSet<string> disconnectedVolumes = new HashSet<string>();
         private HashSet<string> successfulVolumes = new HashSet<string>();
-        private HashSet<string> warningPrepares = new HashSet<string>();
+        private HashSet<string> alreadyPreparedVolumes = new HashSet<string>();
         /// <summary>
         /// Source volumes whose demoted name would be too long. They are never renamed, but they
         /// are still disconnected and reported as errors.
@@ -276,7 +276,7 @@ namespace SelsaVio
                         if (!helper.DisconnectVolume(command, localArray, volumeName))
                         {
                             logger.Warning("Already performed prepareFailover for volume {0}", volumeName);
-                            warningPrepares.Add(volumeName);
+                            alreadyPreparedVolumes.Add(volumeName);
                         }
 
                         logger.Verbose("Successfully disconnected volume {0}", volumeName);
@@ -387,7 +387,7 @@ namespace SelsaVio
                         else
                         {
                             writer.WriteElementString("Success", "");
-                            if (warningPrepares.Contains(expectedDemotedVolumeName))
+                            if (alreadyPreparedVolumes.Contains(expectedDemotedVolumeName))
                             {
                                 command.errorWriter.StartWarningsTag(writer);
                                 command.errorWriter.AppendSingleWarning(writer, CustomCode.WarningPrepareFailoverInProgress, outputSourceVolume);
@@ -417,7 +417,7 @@ namespace SelsaVio
             demotedVolumes = new HashSet<string>();
             disconnectedVolumes = new HashSet<string>();
             successfulVolumes = new HashSet<string>();
-            warningPrepares = new HashSet<string>();
+            alreadyPreparedVolumes = new HashSet<string>();
         }
     }
 }
