@@ -708,20 +708,20 @@ namespace SelsaVio
                             ? reverseResults[volumeId]
                             : ReverseResult.FailedVolumeNotFound;
 
-                        var arrayId = cachedLocalArrayName;
+                        var arrayName = cachedLocalArrayName;
 
                         if (result == ReverseResult.FailedVolumeNotFound)
                         {
-                            command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotFindVolume, volumeId, arrayId);
+                            command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotFindVolume, volumeId, arrayName);
                         }
                         else if (result == ReverseResult.FailedRename)
                         {
                             var originalVolumeName = Utils.ExtractPeerVolumeName(volumeId);
-                            command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotRenameVolume, originalVolumeName, volumeId, arrayId);
+                            command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotRenameVolume, originalVolumeName, volumeId, arrayName);
                         }
                         else if (result == ReverseResult.FailedProtectionGroup)
                         {
-                            command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotCreatePgroup, volumeId, arrayId);
+                            command.errorWriter.AppendSingleError(writer, CustomCode.ErrorCannotCreatePgroup, volumeId, arrayName);
                         }
                         else
                         {
