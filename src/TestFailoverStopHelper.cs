@@ -113,14 +113,14 @@ namespace SelsaVio
             var tagsOfVolumes = localPod.GetTagsOfVolumes(allPodVolumeNames);
 
             // True only when every pod volume carries the test failover tag.
-            var toStop = Utils.AllVolumesInActiveDRPodAreTaggedWith(command, FailoverBase.TestFailoverTag, localPod, tagsOfVolumes, allPodVolumeNames);
+            var allVolumesTaggedForTestFailover = Utils.AllVolumesInActiveDRPodAreTaggedWith(command, FailoverBase.TestFailoverTag, localPod, tagsOfVolumes, allPodVolumeNames);
 
             var localPodIsPromoted = localPod.GetPromotionStatus() == PodLogicalArray.Promoted;
-            if (localPodIsPromoted && toStop)
+            if (localPodIsPromoted && allVolumesTaggedForTestFailover)
             {
                 return ActiveDRTargetPodStatus.TargetPodInTestFailoverState;
             }
-            else if (localPodIsPromoted && !toStop)
+            else if (localPodIsPromoted && !allVolumesTaggedForTestFailover)
             {
                 return ActiveDRTargetPodStatus.TargetPodPromotedButNotInFailoverState;
             }
