@@ -629,7 +629,7 @@ namespace SelsaVio
         /// True only when the demoted tag value equals this array's id, so volumes demoted by
         /// another array are not treated as demoted here.
         /// </summary>
-        private bool existingVolumeIsDemotedVolume(Dictionary<string, Dictionary<string, string>> tagsOfVolumes,
+        private bool ExistingVolumeIsDemotedVolume(Dictionary<string, Dictionary<string, string>> tagsOfVolumes,
           string logicalNameOfVolume,
           string localArrayId)
         {
@@ -669,7 +669,7 @@ namespace SelsaVio
                   // Tags are keyed by logical name, so the physical name is translated before the
                   // lookup.
                   string logicalNameOfVolume = localArray.GetLogicalName(existingVolumeInTestFailover.Name);
-                  if (!existingVolumeIsDemotedVolume(tagsOfVolumes, logicalNameOfVolume, localArray.ArrayId))
+                  if (!ExistingVolumeIsDemotedVolume(tagsOfVolumes, logicalNameOfVolume, localArray.ArrayId))
                   {
                     logger.Error("Volume {0} already exists on {1}. Failing the testFailover of this volume.", testFailoverVolumeName, localArray.Name);
                     return new Tuple<FailoverResult, Volume>(FailoverResult.TestFailoverVolumeExists, null);

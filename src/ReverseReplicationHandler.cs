@@ -78,16 +78,16 @@ namespace SelsaVio
 
                 // Stretched volumes skip renaming and pgroup mirroring and are always reported as
                 // Success.
-                processStretchedVolumes(command);
+                ProcessStretchedVolumes(command);
                 // Tag removal for pods runs last. An ErrorBadArrayPair returned here happens after
                 // every volume step has already been applied.
-                var removeTagResult = removeTagsFromActiveDRVolumes(command);
+                var removeTagResult = RemoveTagsFromActiveDRVolumes(command);
                 if (removeTagResult != CustomCode.Success) { return removeTagResult; }
                 return CustomCode.Success;
             }
         }
 
-        private void processStretchedVolumes(SRMCommand command) 
+        private void ProcessStretchedVolumes(SRMCommand command) 
         {
             using (var logger = command.MakeLogger())
             {
@@ -103,7 +103,7 @@ namespace SelsaVio
 
         }
 
-        private CustomCode removeTagsFromActiveDRVolumes(SRMCommand command)
+        private CustomCode RemoveTagsFromActiveDRVolumes(SRMCommand command)
         {
             using (var logger = command.MakeLogger())
             {

@@ -42,7 +42,7 @@ namespace SelsaVio
             using var logger = command.MakeLogger();
             
             var vGroupName = getVGroupName(volume);
-            var volumeWithoutVgroup = removeVgroupPrefixIfapplicable(volume);
+            var volumeWithoutVgroup = RemoveVgroupPrefixIfApplicable(volume);
             if (vGroupName != string.Empty) {
                 logger.Verbose("Move volume {0} out of vgroup {1}", volume, vGroupName);
                 var volumePatch = new VolumePatch(destroyed: null, name: null, originReference: null,
@@ -62,7 +62,7 @@ namespace SelsaVio
             return volume.Substring(0, Math.Max(volume.IndexOf('/'), 0));
         }
 
-        protected string removeVgroupPrefixIfapplicable(string volume)
+        protected string RemoveVgroupPrefixIfApplicable(string volume)
         {
             // For "vg1/vol1" this gives "vol1". With no '/', -1 + 1 = 0, so the whole name comes
             // back unchanged.
@@ -73,7 +73,7 @@ namespace SelsaVio
         {
             using var logger = command.MakeLogger();
             var vGroupName = getVGroupName(volume);
-            var volumeWithoutVgroup = removeVgroupPrefixIfapplicable(volume);
+            var volumeWithoutVgroup = RemoveVgroupPrefixIfApplicable(volume);
             if (vGroupName != string.Empty) {
                 logger.Verbose("Move volume {0} back in vgroup {1}", volumeWithoutVgroup, vGroupName);
                 var volumePatch = new VolumePatch(destroyed: null, name: null, originReference: null,

@@ -13,7 +13,7 @@ namespace SelsaVio.Handlers
         /// with the original name, but only when it has the "selsavio-demoted" tag. Otherwise it
         /// returns default.
         /// </summary>
-        private Volume getDemotedVolume(LogicalArray peerArray, string volume, ISRALogger logger) 
+        private Volume GetDemotedVolume(LogicalArray peerArray, string volume, ISRALogger logger) 
         {
             var volumeNameWithoutSpecialPrefix = Utils.ExtractPeerVolumeName(volume);
             string demotedVolumeName = volumeNameWithoutSpecialPrefix + PrepareFailoverHandler.DemotedVolumeSuffix;
@@ -52,7 +52,7 @@ namespace SelsaVio.Handlers
             var targetPgroups = peerArray.GetProtectionGroupTargetsFromRest2Client(pgroups.Select(p => p.Name).ToList());
             foreach (var targetVolume in targetVolumes)
             {
-                var demotedVolume = getDemotedVolume(peerArray, targetVolume, logger);
+                var demotedVolume = GetDemotedVolume(peerArray, targetVolume, logger);
                 if (demotedVolume != default)
                 {
                     var name = demotedVolume.Name;
