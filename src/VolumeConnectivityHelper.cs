@@ -128,11 +128,9 @@ namespace SelsaVio
             // throw, and the volume is still put back in its group.
             try
             {
-                var response = client.API
+                return client.API
                     .Post_Connections(hostGroupNames: new List<string> { hgroup }, volumeNames: new List<string> { volumeWithoutVgroup }).Data
                     .Items.First();
-
-                return response;
             }
             finally
             {
@@ -152,11 +150,9 @@ namespace SelsaVio
             // back into its volume group.
             try
             {
-                var response = client.API
+                return client.API
                     .Post_Connections(hostNames: new List<string> { host }, volumeNames: new List<string> { volumeWithoutVgroup }).Data.Items
                     .First();
-
-                return response;
             }
             finally
             {
