@@ -1078,9 +1078,7 @@ namespace SelsaVio
                 {
                     activeDRPod.TagVolumes(volumeTagKey,
                       volumeNames, null);
-                    {
-                        return true;
-                    }
+                    return true;
                 }
                 catch (Exception e)
                 {
@@ -1103,9 +1101,7 @@ namespace SelsaVio
                 if (podLocalArray.AllPodReplicaLinks != null && podLocalArray.AllPodReplicaLinks.Count > 0 && podLocalArray.AllPodReplicaLinks[0] != null)
                 {
                     if (podLocalArray.AllPodReplicaLinks[0].RecoveryPoint != null)
-                        if (podLocalArray.AllPodReplicaLinks[0].RecoveryPoint != null)
-                            if (podLocalArray.AllPodReplicaLinks[0].RecoveryPoint != null)
-                                timeStamp = ((DateTime)podLocalArray.AllPodReplicaLinks[0].RecoveryPoint).Ticks;
+                        timeStamp = ((DateTime)podLocalArray.AllPodReplicaLinks[0].RecoveryPoint).Ticks;
                 }
 
                 logger.Verbose("Recovery Timestamp is {0}.", timeStamp);
