@@ -1096,7 +1096,7 @@ namespace SelsaVio
         {
             using (var logger = command.MakeLogger())
             {
-                var timeStamp = (long)-1;
+                long timeStamp = -1;
 
                 if (podLocalArray.AllPodReplicaLinks != null && podLocalArray.AllPodReplicaLinks.Count > 0 && podLocalArray.AllPodReplicaLinks[0] != null)
                 {
