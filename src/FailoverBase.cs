@@ -234,42 +234,42 @@ namespace SelsaVio
         {
             using (var logger = command.MakeLogger())
             {
-                var SRMaccessGroups = command.Parameters.AccessGroups ?? new SRMCommand.AccessGroup[] { };
-                logger.Verbose("There are {0} <AccessGroup> node(s)", SRMaccessGroups.Length);
+                var srmAccessGroups = command.Parameters.AccessGroups ?? new SRMCommand.AccessGroup[] { };
+                logger.Verbose("There are {0} <AccessGroup> node(s)", srmAccessGroups.Length);
 
-                foreach (SRMCommand.AccessGroup srmaccessGroup in SRMaccessGroups)
+                foreach (SRMCommand.AccessGroup srmAccessGroup in srmAccessGroups)
                 {
-                    var accessGroupId = srmaccessGroup.Id;
+                    var accessGroupId = srmAccessGroup.Id;
                     if (string.IsNullOrEmpty(accessGroupId))
                     {
                         logger.Warning("id attribute not present - ignored.");
                         continue;
                     }
 
-                    var SRMinitiators = srmaccessGroup.Initiators ?? new SRMCommand.Initiator[] { };
-                    logger.Verbose("Access Group {0} has {1} <Initiator> node(s)", accessGroupId, SRMinitiators.Length);
+                    var srmInitiators = srmAccessGroup.Initiators ?? new SRMCommand.Initiator[] { };
+                    logger.Verbose("Access Group {0} has {1} <Initiator> node(s)", accessGroupId, srmInitiators.Length);
 
-                    List<StoragePort> storageportlist = null;
+                    List<StoragePort> storagePortList = null;
                     if (this.accessGroups.ContainsKey(accessGroupId))
                     {
-                        storageportlist = this.accessGroups[accessGroupId];
+                        storagePortList = this.accessGroups[accessGroupId];
                     }
                     else
                     {
-                        storageportlist = new List<StoragePort>();
+                        storagePortList = new List<StoragePort>();
                     }
-                    foreach (SRMCommand.Initiator SRMinitiator in SRMinitiators)
+                    foreach (SRMCommand.Initiator srmInitiator in srmInitiators)
                     {
-                        if (string.IsNullOrEmpty(SRMinitiator.Id) || string.IsNullOrEmpty(SRMinitiator.Type))
+                        if (string.IsNullOrEmpty(srmInitiator.Id) || string.IsNullOrEmpty(srmInitiator.Type))
                         {
                             logger.Warning("id or type attribute not present - ignored");
                             continue;
                         }
-                        StoragePort storagePort = new StoragePort(SRMinitiator.Type, SRMinitiator.Id);
-                        storageportlist.Add(storagePort);
+                        StoragePort storagePort = new StoragePort(srmInitiator.Type, srmInitiator.Id);
+                        storagePortList.Add(storagePort);
                         logger.Verbose("Found initiator {0}({1}) for Access Group {2}", storagePort.id, storagePort.type.ToString(), accessGroupId);
                     }
-                    this.accessGroups[accessGroupId] = storageportlist;
+                    this.accessGroups[accessGroupId] = storagePortList;
                 }
             }
         }
