@@ -114,12 +114,12 @@ namespace SelsaVio
 
                     // The demoted volume carries the -selsavio-demoted suffix, or, where the array
                     // tags, the plain name and the demoted tag.
-                    var demotedVolume = volumeName + PrepareFailoverHandler.DemotedVolumeSuffix;
-                    var volume = FailoverHelperImpl.GetVolumeWithSuffixOrVolumeWithTag(command, localArray, volumeName, demotedVolume, PrepareFailoverHandler.DemotedVolumeTag);
+                    var demotedVolumeName = volumeName + PrepareFailoverHandler.DemotedVolumeSuffix;
+                    var volume = FailoverHelperImpl.GetVolumeWithSuffixOrVolumeWithTag(command, localArray, volumeName, demotedVolumeName, PrepareFailoverHandler.DemotedVolumeTag);
                     if (volume == null)
                     {
                         // However the volume never renamed? Check existence.
-                        logger.Verbose("Demoted volume {0} does not exist", demotedVolume);
+                        logger.Verbose("Demoted volume {0} does not exist", demotedVolumeName);
 
                         // No demoted copy but the plain name exists means a previous run already
                         // renamed it. This is reported as success with a warning, so the command
@@ -152,7 +152,7 @@ namespace SelsaVio
                         }
                         catch (PureRestException pex)
                         {
-                            logger.Error("Cannot rename volume {0} to {1}.", demotedVolume, volumeName);
+                            logger.Error("Cannot rename volume {0} to {1}.", demotedVolumeName, volumeName);
                             logger.Exception(pex);
 
                             result[volumeName] = Result.CannotRename;
