@@ -67,8 +67,8 @@ namespace SelsaVio
                 this.DeleteSnapshotsFromPrepareReverseReplication(command);
                 // Returns only the base names that now exist locally under their original name.
                 // Volumes that failed here are left out of the pgroup mapping below.
-                var originalVolumeNamesWithPrimaryLocalPgroups = this.RenameVolumes(command);
-                var originalNameToPreferredSourcePgroup = this.MapFailedOverVolumeToPreferredSourcePgroup(command, originalVolumeNamesWithPrimaryLocalPgroups);
+                var renamedOriginalVolumeNames = this.RenameVolumes(command);
+                var originalNameToPreferredSourcePgroup = this.MapFailedOverVolumeToPreferredSourcePgroup(command, renamedOriginalVolumeNames);
                 var mirroredPGroups = this.MirrorPGroups(command, originalNameToPreferredSourcePgroup);
                 // Must follow MirrorPGroups. Only helper pgroups whose volume was successfully
                 // placed locally are removed, so a failed mirror keeps its source pgroup on the
