@@ -61,7 +61,7 @@ namespace SelsaVio
                             // The error result carries the mapped code, the full exception text
                             // and the log file path. The log path falls back to a placeholder text
                             // when no file is being written.
-                            logger.SetOutput(command.errorWriter.MakeError(program.ExeceptionToErrorCode(exception), exception.ToString(), command.LogFile));
+                            logger.SetOutput(command.errorWriter.MakeError(program.ExceptionToErrorCode(exception), exception.ToString(), command.LogFile));
                         }
                     }
                     return;
@@ -84,7 +84,7 @@ namespace SelsaVio
 
         public void Dispose() { }
 
-        private CustomCode ExeceptionToErrorCode(Exception exception)
+        private CustomCode ExceptionToErrorCode(Exception exception)
         {
             // Every branch overwrites this initial value, so this method never returns Success.
             CustomCode configError = CustomCode.Success;
