@@ -87,24 +87,24 @@ namespace SelsaVio
         private CustomCode ExceptionToErrorCode(Exception exception)
         {
             // Every branch overwrites this initial value, so this method never returns Success.
-            CustomCode configError = CustomCode.Success;
+            CustomCode errorCode = CustomCode.Success;
 
             if (exception is PureRestException)
             {
                 // A REST exception whose code is not listed below falls back to this generic code.
-                configError = CustomCode.ErrorPureException;
+                errorCode = CustomCode.ErrorPureException;
 
                 var restException = exception as PureRestException;
                 switch(restException.ErrorCode)
                 {
                     case PureRestErrorCode.WebExceptionRaised:
-                        configError = CustomCode.ErrorArrayUnreachable;
+                        errorCode = CustomCode.ErrorArrayUnreachable;
                         break;
                     case PureRestErrorCode.ApiTokenBodyParamNotExists:
-                        configError = CustomCode.ErrorArrayUnauthorized;
+                        errorCode = CustomCode.ErrorArrayUnauthorized;
                         break;
                     case PureRestErrorCode.AclToken403Retry:
-                        configError = CustomCode.ErrorArrayInsufficientPermissions;
+                        errorCode = CustomCode.ErrorArrayInsufficientPermissions;
                         break;
                     default:
                         break;
@@ -112,10 +112,10 @@ namespace SelsaVio
             }
             else
             {
-                configError = CustomCode.ErrorUnhandledException;
+                errorCode = CustomCode.ErrorUnhandledException;
             }
 
-            return configError;
+            return errorCode;
         }
 
         // This function replaces namespace prefixed custom elements with simple tags.
