@@ -138,7 +138,7 @@ namespace SelsaVio
                     string parameterName = GetCommandAttribute(type).parameterName;
                     if (parameterName != null)
                     {
-                        ReplaceTag(input, parameterName, "SelsaVio-SRMParameters");
+                        ReplaceTag(input, parameterName, SRMCommand.SelsaVioParameters);
                     }
                 }
             }
