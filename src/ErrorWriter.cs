@@ -130,7 +130,7 @@ namespace SelsaVio
                 xmlWriter.Formatting = Formatting.Indented;
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteStartElement("Response");
-                xmlWriter.WriteAttributeString("xmlns", "http://www.vmware.com/srm/sra/v2");
+                xmlWriter.WriteAttributeString("xmlns", SRMCommand.SRMNamespace);
                 xmlWriter.WriteAttributeString("xmlns:northwindarrays", "http://www.northwindarrays.example/sra");
 
                 AppendSingleError(xmlWriter, errorCode, parameters);

@@ -259,7 +259,7 @@ namespace SelsaVio
                         // these 3 are common to all commands
                         writer.WriteStartDocument();
                         writer.WriteStartElement("Response");
-                        writer.WriteAttributeString("xmlns", "http://www.vmware.com/srm/sra/v2");
+                        writer.WriteAttributeString("xmlns", SRMCommand.SRMNamespace);
                         writer.WriteAttributeString("xmlns:purestorage", "http://www.storagevendor.example/sra");
                         writer.WriteAttributeString("xmlns:northwindarrays", "http://www.northwindarrays.example/sra");
 
