@@ -105,7 +105,7 @@ namespace SelsaVio
                     }
 
                     //if the demoted version of the volume doesn't exist, we fall back to the volume itself
-                    var baseVolume = Utils.VolumeExistsOnArray(log, this.localArray, volumeKey + "-selsavio-demoted", null);
+                    var baseVolume = Utils.VolumeExistsOnArray(log, this.localArray, volumeKey + PrepareFailoverHandler.DemotedVolumeSuffix, null);
 
                     if (baseVolume == null)
                     {
@@ -123,7 +123,7 @@ namespace SelsaVio
 
                         // A volume with no tags at all is not present in the returned map, so it
                         // is treated the same as a volume whose tags lack "selsavio-demoted".
-                        if (!demotedTagState.ContainsKey(volumeKey) || (demotedTagState.ContainsKey(volumeKey) && !demotedTagState[volumeKey].ContainsKey("selsavio-demoted")))
+                        if (!demotedTagState.ContainsKey(volumeKey) || (demotedTagState.ContainsKey(volumeKey) && !demotedTagState[volumeKey].ContainsKey(PrepareFailoverHandler.DemotedVolumeTag)))
                         {
                             log.Error("Volume {0} doesn't have demoted tag. Invalid state for reverse replication", volumeKey);
                             this.prepareResult[volumeKey] = PrepareReverseResult.Error;
