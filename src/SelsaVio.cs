@@ -811,13 +811,13 @@ namespace SelsaVio
                     // The same connection data feeds both the host-group pass and the host pass,
                     // so the array is queried once per volume.
                     var arrayConnectionTuple = this.localArray.GetAllConnections(device.Name, new VolumeConnectivityHelper());
-                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays = this.localArray.GetHostGroupConnections(arrayConnectionTuple);
+                    IList<Tuple<string, Connection>> hostGroupConnectionsFromBothArrays = this.localArray.GetHostGroupConnections(arrayConnectionTuple);
                     HashSet<string> hgroupSet = new HashSet<string>();
 
                     // The results cover both arrays, so the same host group can show up more than
                     // once. The set removes duplicates, and only the first sighting of each is
                     // logged.
-                    foreach (var arrayNameConnectionTuple in hostConnectionsFromBothArrays)
+                    foreach (var arrayNameConnectionTuple in hostGroupConnectionsFromBothArrays)
                     {
                         string arrayName = null;
                         Connection connection = null;
@@ -834,10 +834,10 @@ namespace SelsaVio
                     // Both lists are keyed by the logical name, the id the response looks them up by.
                     this.volumeToHGroupMapping[this.localArray.GetLogicalName(device.Name)] = new List<string>(hgroupSet);
 
-                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays2 = this.localArray.GetHostConnections(arrayConnectionTuple);
+                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays = this.localArray.GetHostConnections(arrayConnectionTuple);
                     HashSet<string> hostSet = new HashSet<string>();
 
-                    foreach (var tuple in hostConnectionsFromBothArrays2)
+                    foreach (var tuple in hostConnectionsFromBothArrays)
                     {
                         string arrayName = null;
                         Connection connection = null;
