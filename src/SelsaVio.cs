@@ -810,8 +810,8 @@ namespace SelsaVio
                 {
                     // The same connection data feeds both the host-group pass and the host pass,
                     // so the array is queried once per volume.
-                    var arrayConnectionTuple = this.localArray.GetAllConnections(device.Name, new VolumeConnectivityHelper());
-                    IList<Tuple<string, Connection>> hostGroupConnectionsFromBothArrays = this.localArray.GetHostGroupConnections(arrayConnectionTuple);
+                    var allConnections = this.localArray.GetAllConnections(device.Name, new VolumeConnectivityHelper());
+                    IList<Tuple<string, Connection>> hostGroupConnectionsFromBothArrays = this.localArray.GetHostGroupConnections(allConnections);
                     HashSet<string> hgroupSet = new HashSet<string>();
 
                     // The results cover both arrays, so the same host group can show up more than
@@ -834,7 +834,7 @@ namespace SelsaVio
                     // Both lists are keyed by the logical name, the id the response looks them up by.
                     this.volumeToHGroupMapping[this.localArray.GetLogicalName(device.Name)] = new List<string>(hgroupSet);
 
-                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays = this.localArray.GetHostConnections(arrayConnectionTuple);
+                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays = this.localArray.GetHostConnections(allConnections);
                     HashSet<string> hostSet = new HashSet<string>();
 
                     foreach (var tuple in hostConnectionsFromBothArrays)
