@@ -183,12 +183,12 @@ namespace SelsaVio
                 {
                     for (int peerIndex = 0; peerIndex < peerClients.Count; peerIndex++)
                     {
-                        PureClient localCLient = localClients[localIndex];
+                        PureClient localClient = localClients[localIndex];
                         PureClient peerClient = peerClients[peerIndex];
-                        if (localCLient != null)
+                        if (localClient != null)
                         {
-                            logger.Verbose("Setting rest client of local array: {0}", localCLient.ArrayName);
-                            localArray.SetRest2Client(localCLient);
+                            logger.Verbose("Setting rest client of local array: {0}", localClient.ArrayName);
+                            localArray.SetRest2Client(localClient);
                         }
                         if (peerClient != null)
                         {
