@@ -397,9 +397,9 @@ namespace SelsaVio
             {
                 command.errorWriter.StartWarningsTag(writer);
 
-                foreach (var params_tuple in warningParams)
+                foreach (var warning in warningParams)
                 {
-                    command.errorWriter.AppendSingleWarning(writer, params_tuple.Item1, params_tuple.Item2.ToArray());
+                    command.errorWriter.AppendSingleWarning(writer, warning.Item1, warning.Item2.ToArray());
                 }
 
                 command.errorWriter.EndWarningsTag(writer);
