@@ -275,7 +275,7 @@ namespace SelsaVio
         private readonly string sessionName;
         private readonly LogLevel minLogLevel;
         private readonly string exitMessage;
-        internal SelsaVioLogger(string sessionName, LogLevel minLogLevel, string entraceMessage = "Entering", string exitMessage = "Exiting")
+        internal SelsaVioLogger(string sessionName, LogLevel minLogLevel, string entryMessage = "Entering", string exitMessage = "Exiting")
         {
             this.sessionName = sessionName;
             this.minLogLevel = minLogLevel;
@@ -283,7 +283,7 @@ namespace SelsaVio
 
             // Messages pass through the level filter, so with the default Verbose entry level they
             // are dropped when the minimum level is above Verbose.
-            VerboseVerbatim(entraceMessage);
+            VerboseVerbatim(entryMessage);
         }
 
         public void Dispose()
