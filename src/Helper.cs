@@ -85,13 +85,11 @@ namespace SelsaVio
             {
                 Directory.CreateDirectory(logPath);
                 logFile = Path.Combine(logPath, fileName);
-                TextWriter textWriter = new StreamWriter(logFile);
-                logFileListener = new TextWriterTraceListener(textWriter);
+                logFileListener = new TextWriterTraceListener(new StreamWriter(logFile));
                 Trace.Listeners.Add(logFileListener);
 
                 pureRestTraceSource = new TraceSource("PureStorage.Rest");
-                RestLibraryTraceListener tl = new RestLibraryTraceListener();
-                pureRestTraceSource.Listeners.Add(tl);
+                pureRestTraceSource.Listeners.Add(new RestLibraryTraceListener());
             }
             catch (Exception exception)
             {
