@@ -140,9 +140,7 @@ namespace SelsaVio
 
                 // The stream is rewound so the reader returns the whole flushed document.
                 ms.Position = 0;
-                var s = new StreamReader(ms);
-
-                return s.ReadToEnd();
+                return new StreamReader(ms).ReadToEnd();
             }
         }
 
