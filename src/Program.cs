@@ -128,10 +128,7 @@ namespace SelsaVio
 
             // Each valid handler may declare its own parameter element name. Any such element is
             // renamed to the single element name that SRMCommand.Parameters deserializes from.
-            var sraAssembly = Assembly.GetExecutingAssembly();
-            var sraTypes = sraAssembly.GetTypes();
-
-            foreach (var type in sraTypes)
+            foreach (var type in Assembly.GetExecutingAssembly().GetTypes())
             {
                 if (IsValidHandler(type))
                 {
@@ -186,12 +183,9 @@ namespace SelsaVio
 
         private void HandleCommand(SRMCommand command)
         {
-            var sraAssembly = Assembly.GetExecutingAssembly();
-            var sraTypes = sraAssembly.GetTypes();
-
             // The first handler whose command name matches wins, in whatever order reflection
             // returns the types. Command names are compared case-sensitively.
-            foreach (var type in sraTypes)
+            foreach (var type in Assembly.GetExecutingAssembly().GetTypes())
             {
                 if (IsValidHandler(type))
                 {
