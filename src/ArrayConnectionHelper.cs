@@ -68,14 +68,14 @@ namespace SelsaVio
                 };
                 foreach (string[] setting in apiVersionSettings)
                 {
-                    string key = Utils.GetSetting<string>(setting[0], setting[1]);
+                    string version = Utils.GetSetting<string>(setting[0], setting[1]);
                     // A configured version the array does not list is skipped, not treated as an
                     // error.
-                    if (supportedApis.IndexOf(key) != -1)
+                    if (supportedApis.IndexOf(version) != -1)
                     {
                         try
                         {
-                            rest2Client = GetRest2Client(endPointBuilder.Host, connection, restClientOptions, key, logger);
+                            rest2Client = GetRest2Client(endPointBuilder.Host, connection, restClientOptions, version, logger);
                         }
                         catch (Exception e)
                         {
