@@ -93,8 +93,7 @@ namespace SelsaVio
 
                     // The array's own Peers list is passed in, not a copy, so the pruning below
                     // changes that list too.
-                    var responseItem = new ResponseItem(arrayInfo, array.Peers);
-                    responseItems.Add(responseItem);
+                    responseItems.Add(new ResponseItem(arrayInfo, array.Peers));
                 }
 
                 // Remove local arrays from peer lists.
