@@ -26,13 +26,12 @@ namespace PureStorage.Rest2
         public ApiResponse<ListResponse<Connection>> Get_Connections(string filter = null, List<string> hostNames = null,
             List<string> hostGroupNames = null, List<string> memberNames = null) => Read(a =>
         {
-            List<string> hosts = hostNames, groups = hostGroupNames;
-            Require(a.Hosts, hosts, "Host");
-            Require(a.HostGroups, groups, "Host group");
+            Require(a.Hosts, hostNames, "Host");
+            Require(a.HostGroups, hostGroupNames, "Host group");
             Require(a.Volumes, memberNames, "Volume");
             return Reply(Filter.Apply(filter, Connections(a).Where(c =>
-                (hosts == null || hosts.Contains(c.Host?.Name)) &&
-                (groups == null || groups.Contains(c.HostGroup.Name)) &&
+                (hostNames == null || hostNames.Contains(c.Host?.Name)) &&
+                (hostGroupNames == null || hostGroupNames.Contains(c.HostGroup.Name)) &&
                 (memberNames == null || memberNames.Contains(c.Volume.Name)))));
         });
 
