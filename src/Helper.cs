@@ -85,13 +85,11 @@ namespace SelsaVio
             {
                 Directory.CreateDirectory(logPath);
                 logFile = Path.Combine(logPath, fileName);
-                TextWriter textWriter = new StreamWriter(logFile);
-                logFileListener = new TextWriterTraceListener(textWriter);
+                logFileListener = new TextWriterTraceListener(new StreamWriter(logFile));
                 Trace.Listeners.Add(logFileListener);
 
                 pureRestTraceSource = new TraceSource("PureStorage.Rest");
-                RestLibraryTraceListener tl = new RestLibraryTraceListener();
-                pureRestTraceSource.Listeners.Add(tl);
+                pureRestTraceSource.Listeners.Add(new RestLibraryTraceListener());
             }
             catch (Exception exception)
             {
@@ -275,7 +273,7 @@ namespace SelsaVio
         private readonly string sessionName;
         private readonly LogLevel minLogLevel;
         private readonly string exitMessage;
-        internal SelsaVioLogger(string sessionName, LogLevel minLogLevel, string entraceMessage = "Entering", string exitMessage = "Exiting")
+        internal SelsaVioLogger(string sessionName, LogLevel minLogLevel, string entryMessage = "Entering", string exitMessage = "Exiting")
         {
             this.sessionName = sessionName;
             this.minLogLevel = minLogLevel;
@@ -283,7 +281,7 @@ namespace SelsaVio
 
             // Messages pass through the level filter, so with the default Verbose entry level they
             // are dropped when the minimum level is above Verbose.
-            VerboseVerbatim(entraceMessage);
+            VerboseVerbatim(entryMessage);
         }
 
         public void Dispose()

@@ -61,7 +61,7 @@ namespace SelsaVio
                             // The error result carries the mapped code, the full exception text
                             // and the log file path. The log path falls back to a placeholder text
                             // when no file is being written.
-                            logger.SetOutput(command.errorWriter.MakeError(program.ExeceptionToErrorCode(exception), exception.ToString(), command.LogFile));
+                            logger.SetOutput(command.errorWriter.MakeError(program.ExceptionToErrorCode(exception), exception.ToString(), command.LogFile));
                         }
                     }
                     return;
@@ -84,27 +84,27 @@ namespace SelsaVio
 
         public void Dispose() { }
 
-        private CustomCode ExeceptionToErrorCode(Exception exception)
+        private CustomCode ExceptionToErrorCode(Exception exception)
         {
             // Every branch overwrites this initial value, so this method never returns Success.
-            CustomCode configError = CustomCode.Success;
+            CustomCode errorCode = CustomCode.Success;
 
             if (exception is PureRestException)
             {
                 // A REST exception whose code is not listed below falls back to this generic code.
-                configError = CustomCode.ErrorPureException;
+                errorCode = CustomCode.ErrorPureException;
 
                 var restException = exception as PureRestException;
                 switch(restException.ErrorCode)
                 {
                     case PureRestErrorCode.WebExceptionRaised:
-                        configError = CustomCode.ErrorArrayUnreachable;
+                        errorCode = CustomCode.ErrorArrayUnreachable;
                         break;
                     case PureRestErrorCode.ApiTokenBodyParamNotExists:
-                        configError = CustomCode.ErrorArrayUnauthorized;
+                        errorCode = CustomCode.ErrorArrayUnauthorized;
                         break;
                     case PureRestErrorCode.AclToken403Retry:
-                        configError = CustomCode.ErrorArrayInsufficientPermissions;
+                        errorCode = CustomCode.ErrorArrayInsufficientPermissions;
                         break;
                     default:
                         break;
@@ -112,10 +112,10 @@ namespace SelsaVio
             }
             else
             {
-                configError = CustomCode.ErrorUnhandledException;
+                errorCode = CustomCode.ErrorUnhandledException;
             }
 
-            return configError;
+            return errorCode;
         }
 
         // This function replaces namespace prefixed custom elements with simple tags.
@@ -128,17 +128,14 @@ namespace SelsaVio
 
             // Each valid handler may declare its own parameter element name. Any such element is
             // renamed to the single element name that SRMCommand.Parameters deserializes from.
-            var sraAssembly = Assembly.GetExecutingAssembly();
-            var sraTypes = sraAssembly.GetTypes();
-
-            foreach (var type in sraTypes)
+            foreach (var type in Assembly.GetExecutingAssembly().GetTypes())
             {
                 if (IsValidHandler(type))
                 {
                     string parameterName = GetCommandAttribute(type).parameterName;
                     if (parameterName != null)
                     {
-                        ReplaceTag(input, parameterName, "SelsaVio-SRMParameters");
+                        ReplaceTag(input, parameterName, SRMCommand.SelsaVioParameters);
                     }
                 }
             }
@@ -186,12 +183,9 @@ namespace SelsaVio
 
         private void HandleCommand(SRMCommand command)
         {
-            var sraAssembly = Assembly.GetExecutingAssembly();
-            var sraTypes = sraAssembly.GetTypes();
-
             // The first handler whose command name matches wins, in whatever order reflection
             // returns the types. Command names are compared case-sensitively.
-            foreach (var type in sraTypes)
+            foreach (var type in Assembly.GetExecutingAssembly().GetTypes())
             {
                 if (IsValidHandler(type))
                 {

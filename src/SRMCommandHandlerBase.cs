@@ -183,12 +183,12 @@ namespace SelsaVio
                 {
                     for (int peerIndex = 0; peerIndex < peerClients.Count; peerIndex++)
                     {
-                        PureClient localCLient = localClients[localIndex];
+                        PureClient localClient = localClients[localIndex];
                         PureClient peerClient = peerClients[peerIndex];
-                        if (localCLient != null)
+                        if (localClient != null)
                         {
-                            logger.Verbose("Setting rest client of local array: {0}", localCLient.ArrayName);
-                            localArray.SetRest2Client(localCLient);
+                            logger.Verbose("Setting rest client of local array: {0}", localClient.ArrayName);
+                            localArray.SetRest2Client(localClient);
                         }
                         if (peerClient != null)
                         {
@@ -259,7 +259,7 @@ namespace SelsaVio
                         // these 3 are common to all commands
                         writer.WriteStartDocument();
                         writer.WriteStartElement("Response");
-                        writer.WriteAttributeString("xmlns", "http://www.vmware.com/srm/sra/v2");
+                        writer.WriteAttributeString("xmlns", SRMCommand.SRMNamespace);
                         writer.WriteAttributeString("xmlns:purestorage", "http://www.storagevendor.example/sra");
                         writer.WriteAttributeString("xmlns:northwindarrays", "http://www.northwindarrays.example/sra");
 
@@ -397,9 +397,9 @@ namespace SelsaVio
             {
                 command.errorWriter.StartWarningsTag(writer);
 
-                foreach (var params_tuple in warningParams)
+                foreach (var warning in warningParams)
                 {
-                    command.errorWriter.AppendSingleWarning(writer, params_tuple.Item1, params_tuple.Item2.ToArray());
+                    command.errorWriter.AppendSingleWarning(writer, warning.Item1, warning.Item2.ToArray());
                 }
 
                 command.errorWriter.EndWarningsTag(writer);

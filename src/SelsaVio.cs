@@ -105,7 +105,7 @@ namespace SelsaVio
                     }
 
                     //if the demoted version of the volume doesn't exist, we fall back to the volume itself
-                    var baseVolume = Utils.VolumeExistsOnArray(log, this.localArray, volumeKey + "-selsavio-demoted", null);
+                    var baseVolume = Utils.VolumeExistsOnArray(log, this.localArray, volumeKey + PrepareFailoverHandler.DemotedVolumeSuffix, null);
 
                     if (baseVolume == null)
                     {
@@ -123,7 +123,7 @@ namespace SelsaVio
 
                         // A volume with no tags at all is not present in the returned map, so it
                         // is treated the same as a volume whose tags lack "selsavio-demoted".
-                        if (!demotedTagState.ContainsKey(volumeKey) || (demotedTagState.ContainsKey(volumeKey) && !demotedTagState[volumeKey].ContainsKey("selsavio-demoted")))
+                        if (!demotedTagState.ContainsKey(volumeKey) || (demotedTagState.ContainsKey(volumeKey) && !demotedTagState[volumeKey].ContainsKey(PrepareFailoverHandler.DemotedVolumeTag)))
                         {
                             log.Error("Volume {0} doesn't have demoted tag. Invalid state for reverse replication", volumeKey);
                             this.prepareResult[volumeKey] = PrepareReverseResult.Error;
@@ -810,14 +810,14 @@ namespace SelsaVio
                 {
                     // The same connection data feeds both the host-group pass and the host pass,
                     // so the array is queried once per volume.
-                    var arrayConnectionTuple = this.localArray.GetAllConnections(device.Name, new VolumeConnectivityHelper());
-                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays = this.localArray.GetHostGroupConnections(arrayConnectionTuple);
+                    var allConnections = this.localArray.GetAllConnections(device.Name, new VolumeConnectivityHelper());
+                    IList<Tuple<string, Connection>> hostGroupConnectionsFromBothArrays = this.localArray.GetHostGroupConnections(allConnections);
                     HashSet<string> hgroupSet = new HashSet<string>();
 
                     // The results cover both arrays, so the same host group can show up more than
                     // once. The set removes duplicates, and only the first sighting of each is
                     // logged.
-                    foreach (var arrayNameConnectionTuple in hostConnectionsFromBothArrays)
+                    foreach (var arrayNameConnectionTuple in hostGroupConnectionsFromBothArrays)
                     {
                         string arrayName = null;
                         Connection connection = null;
@@ -834,10 +834,10 @@ namespace SelsaVio
                     // Both lists are keyed by the logical name, the id the response looks them up by.
                     this.volumeToHGroupMapping[this.localArray.GetLogicalName(device.Name)] = new List<string>(hgroupSet);
 
-                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays2 = this.localArray.GetHostConnections(arrayConnectionTuple);
+                    IList<Tuple<string, Connection>> hostConnectionsFromBothArrays = this.localArray.GetHostConnections(allConnections);
                     HashSet<string> hostSet = new HashSet<string>();
 
-                    foreach (var tuple in hostConnectionsFromBothArrays2)
+                    foreach (var tuple in hostConnectionsFromBothArrays)
                     {
                         string arrayName = null;
                         Connection connection = null;
