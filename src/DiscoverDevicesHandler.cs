@@ -485,14 +485,14 @@ namespace SelsaVio
                         // The link direction decides whether fully untagged volumes count as
                         // targets (inbound) or sources (outbound). Any other direction leaves both
                         // dictionaries empty.
-                        if (replicaLinkForPodPair.Direction == "inbound")
+                        if (replicaLinkForPodPair.Direction == PodLogicalArray.Inbound)
                         {
                             activeDRTargetVolumesReadyForJoin = 
                                 localVolumesUntaggedOnLocalPod
                                     .Where(x => localVolumesUntaggedOnPeerPod.ContainsKey(x.Key))
                                     .ToDictionary(x => x.Key, x => x.Value);
                         }
-                        if (replicaLinkForPodPair.Direction == "outbound")
+                        if (replicaLinkForPodPair.Direction == PodLogicalArray.Outbound)
                         {
                             activeDRSourceVolumesReadyForFailover = 
                                 localVolumesUntaggedOnLocalPod

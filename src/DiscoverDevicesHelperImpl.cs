@@ -575,7 +575,7 @@ namespace SelsaVio
             var tagsOfVolumes = new Dictionary<string, Dictionary<string, string>>();
             // An inbound pod that is not promoted reads its tags from the peer pod. Entries for
             // names missing from the local pod are then dropped.
-            if (podLocal.GetPromotionStatus() != "promoted" && rl.Direction == "inbound")
+            if (podLocal.GetPromotionStatus() != PodLogicalArray.Promoted && rl.Direction == PodLogicalArray.Inbound)
             {
                 tagsOfVolumes = podPeer.GetTagsOfVolumes(peerVolumeNames);
 

@@ -202,7 +202,7 @@ namespace SelsaVio
                     PodLogicalArray localPod = podNameToPodMap[localArray.Name];
                     // Syncing into a promoted target pod is refused; only "demoted" passes, and
                     // any other status fails.
-                    if (peerPod.GetPromotionStatus() != "demoted")
+                    if (peerPod.GetPromotionStatus() != PodLogicalArray.Demoted)
                     {
                         logger.Error("A consistency group is given as input and the target pod of the operation is already promoted.");
                         AppendErrorParam(peerArray.Name);
