@@ -418,22 +418,22 @@ namespace SelsaVio
 
                         Dictionary<string, Volume>
                             volumesTaggedWithFailoverOnLocalPod = helper.GetVolumesTaggedWith(
-                                "selsavio-failover",
+                                FailoverBase.FailoverTag,
                                 localPod.ArrayId,
                                 volumeTags,
                                 localVolumes
                             );
                         Dictionary<string, Volume>
                             volumesTaggedWithTestFailoverOnLocalPod = helper.GetVolumesTaggedWith(
-                                "selsavio-testFailover", localPod.ArrayId, volumeTags, localVolumes);
+                                FailoverBase.TestFailoverTag, localPod.ArrayId, volumeTags, localVolumes);
 
                         Dictionary<string, Volume>
                             localVolumesTaggedWithFailoverOnPeerPod = helper.GetVolumesTaggedWith(
-                                "selsavio-failover", remotePod.ArrayId, volumeTags, localVolumes
+                                FailoverBase.FailoverTag, remotePod.ArrayId, volumeTags, localVolumes
                             );
                         Dictionary<string, Volume>
                             localVolumesTaggedWithTestFailoverOnPeerPod = helper.GetVolumesTaggedWith(
-                                "selsavio-testFailover", remotePod.ArrayId, volumeTags, localVolumes);
+                                FailoverBase.TestFailoverTag, remotePod.ArrayId, volumeTags, localVolumes);
 
                         // Untagged on the local pod means carrying neither a failover tag nor a
                         // test-failover tag scoped to the local pod's ArrayId.
@@ -459,7 +459,7 @@ namespace SelsaVio
                             // to the current UTC time.
                             activeDRTargetDevicesTestFailedOverRpo =
                                 helper.ExtractTestFailoverTimestamp(
-                                    "selsavio-testFailover",
+                                    FailoverBase.TestFailoverTag,
                                     localPod.ArrayId,
                                     volumeTags,
                                     localVolumes);

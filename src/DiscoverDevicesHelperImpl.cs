@@ -18,7 +18,7 @@ namespace SelsaVio
             // A volume counts as ignored if it carries either the failed-to-remove tag or the
             // failover tag; only the tag key is checked, never its value.
             return volumeTags[volume].ContainsKey(ReverseReplicationHandler.failedToRemoveTagKey) ||
-            volumeTags[volume].ContainsKey("selsavio-failover");
+            volumeTags[volume].ContainsKey(FailoverBase.FailoverTag);
         }
         public override HashSet<string> GetSourceVolumes(SRMCommand command, LogicalArray localArray, LogicalArray peerArray)
         {
