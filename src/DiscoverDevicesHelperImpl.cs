@@ -389,11 +389,11 @@ namespace SelsaVio
                 {
                     // The suffix match is exact, so a numbered name like
                     // "x-selsavio-testFailover-1" does not count.
-                    if (volumeName.EndsWith("-selsavio-testFailover") ||
+                    if (volumeName.EndsWith(FailoverBase.NewVolumeSuffixTestFailover) ||
                         (tagsOfVolumes.ContainsKey(volumeName) && tagsOfVolumes[volumeName].ContainsKey(FailoverBase.TestFailoverTag)))
                     {
                         log.Verbose("Volume {0} is a test failed over volume.", volumeName);
-                        var testFailedOverVolume = Utils.RemoveSuffix(volumeName, "-selsavio-testFailover");
+                        var testFailedOverVolume = Utils.RemoveSuffix(volumeName, FailoverBase.NewVolumeSuffixTestFailover);
                         // The key is the base name, for example "vol-selsavio-testFailover" becomes
                         // "vol". Add throws if two volumes reduce to the same base.
                         testFailedOverVolumes.Add(testFailedOverVolume, volumesWithPeerAsSource[volumeName]);
@@ -423,7 +423,7 @@ namespace SelsaVio
                         // The suffix removed here is "-selsavio-failover" only, so a numbered name
                         // such as "vol-selsavio-failover-1" keeps its number unless RemoveSuffix
                         // handles that case.
-                        string failedOverVolume = Utils.RemoveSuffix(volumeName, "-selsavio-failover");
+                        string failedOverVolume = Utils.RemoveSuffix(volumeName, FailoverBase.NewVolumeSuffixFailover);
                         failedOverVolumes.Add(failedOverVolume, volumesWithPeerAsSource[volumeName]);
                     }
                 }
@@ -449,10 +449,10 @@ namespace SelsaVio
 
                     var sourceName = (volume.Source != null) ? volume.Source.Name : null;
                     // VAS-794 Note that user may rename volume post failover.
-                    var volumeNameWithoutSuffix = Utils.RemoveSuffix(originalOrDemotedSourceVolumeName, "-selsavio-testFailover");
+                    var volumeNameWithoutSuffix = Utils.RemoveSuffix(originalOrDemotedSourceVolumeName, FailoverBase.NewVolumeSuffixTestFailover);
                     // Both suffixes are removed one after the other, so a name carrying either one
                     // is reduced to the base subscriber name.
-                    volumeNameWithoutSuffix = Utils.RemoveSuffix(volumeNameWithoutSuffix, "-selsavio-failover");
+                    volumeNameWithoutSuffix = Utils.RemoveSuffix(volumeNameWithoutSuffix, FailoverBase.NewVolumeSuffixFailover);
                     // When the volume has no source, a source name is built as cachedPeerArrayName
                     // plus ":" plus the base name.
                     sourceName = (sourceName != null) ? sourceName : cachedPeerArrayName + ":" + volumeNameWithoutSuffix;
@@ -652,12 +652,12 @@ namespace SelsaVio
                 foreach (var volume in volumes)
                 {
                     // If volume is a failed over target volume, skip.
-                    if (volume.EndsWith("-selsavio-failover"))
+                    if (volume.EndsWith(FailoverBase.NewVolumeSuffixFailover))
                     {
                         log.Verbose("Volume {0} is a failed over volume - ignored.", volume);
                         continue;
                     }
-                    string filteredVolume = Utils.RemoveSuffix(volume, "-selsavio-demoted");
+                    string filteredVolume = Utils.RemoveSuffix(volume, PrepareFailoverHandler.DemotedVolumeSuffix);
                     log.Verbose("Volume {0} filtered as {1}.", volume, filteredVolume);
                     // Because this is a HashSet, "v" and "v-selsavio-demoted" collapse into one
                     // entry.

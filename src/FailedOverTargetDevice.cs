@@ -24,7 +24,7 @@ namespace SelsaVio
         /// </summary>
         public FailedOverTargetDevice(LogicalArray peerArray, Volume targetVolume, string sourceName, string subscriberName, string identifier, bool masked, Utils.IdentifierType identifierType)
         {
-            name = "Replica of " + Utils.RemoveSuffix(sourceName, "-selsavio-demoted");
+            name = "Replica of " + Utils.RemoveSuffix(sourceName, PrepareFailoverHandler.DemotedVolumeSuffix);
             key = Utils.GetTargetDeviceId(peerArray, subscriberName);
             id = key;
             this.naaId = identifier;

@@ -26,7 +26,7 @@ namespace SelsaVio
             Utils.IdentifierType identifierType)
         {
             // The suffix is removed so the device id and target key match the volume's plain name.
-            this.id = Utils.RemoveSuffix(volumeName, "-selsavio-demoted");
+            this.id = Utils.RemoveSuffix(volumeName, PrepareFailoverHandler.DemotedVolumeSuffix);
             this.name = this.id;
             // A stretched volume keeps its own id as the target key. Other volumes are mapped
             // through the array.

@@ -78,7 +78,7 @@ namespace SelsaVio
                             logger.Verbose("Inspecting volume {0}", volume);
                             // Strips the "-selsavio-demoted" suffix so a volume carrying it matches
                             // its source id.
-                            var fixedVolumeName = Utils.RemoveSuffix(volume, "-selsavio-demoted");
+                            var fixedVolumeName = Utils.RemoveSuffix(volume, PrepareFailoverHandler.DemotedVolumeSuffix);
                             if (sourceVolumeIds.Contains(fixedVolumeName))
                             {
                                 logger.Verbose("PGroup {0} contains volume {1}", localPGroup.Name, volume);

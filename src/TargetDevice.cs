@@ -22,7 +22,7 @@ namespace SelsaVio
             // however when test fail over & fail over is done after clean-up has gone wrong
             // the suffix might still be there.
 
-            volumeName = Utils.RemoveSuffix(volumeName, "-selsavio-demoted"); 
+            volumeName = Utils.RemoveSuffix(volumeName, PrepareFailoverHandler.DemotedVolumeSuffix); 
 
             name = "Replica of " + Utils.GetRemoteObjectName(sourceArray, volumeName); // avoid calls to GetRemoteVolume, which might call the array again.
             // The key is built from the volume name after the suffix is removed, so a leftover
