@@ -40,7 +40,7 @@ namespace SelsaVio
         /// <summary>
         /// Holds each protection group at most once, in the order its first volume was met.
         /// </summary>
-        private List<ProtectionGroup> replicationCandidiates = new List<ProtectionGroup>();
+        private List<ProtectionGroup> replicationCandidates = new List<ProtectionGroup>();
         private Dictionary<String, String> pgroupToSnapshotMapping = new Dictionary<string, string>();
         private Dictionary<String, ProtectionGroupSnapshotTransfer> pgroupToSyncStatusMapping = new Dictionary<String, ProtectionGroupSnapshotTransfer>();
         private Dictionary<String, ProtectionGroup> volumeToPGroupMapping = new Dictionary<string, ProtectionGroup>();
@@ -339,7 +339,7 @@ namespace SelsaVio
                     {
                         logger.Verbose("Adding pgroup {0} as a replication candidate.", candidatePGroupName);
                         pgroupNames.Add(candidatePGroupName);
-                        replicationCandidiates.Add(pgroup);
+                        replicationCandidates.Add(pgroup);
                     }
                 }
             }
@@ -349,8 +349,8 @@ namespace SelsaVio
         {
             using (ISRALogger logger = command.MakeLogger())
             {
-                logger.Verbose("There are {0} replication candidate(s).", replicationCandidiates.Count);
-                foreach (ProtectionGroup pgroup in replicationCandidiates)
+                logger.Verbose("There are {0} replication candidate(s).", replicationCandidates.Count);
+                foreach (ProtectionGroup pgroup in replicationCandidates)
                 {
                     logger.Verbose("Kicking off replication for {0}", pgroup.Name);
 
@@ -512,7 +512,7 @@ namespace SelsaVio
             timestampFromPod = 0;
             orphanedVolumes = new List<string>();
             missingVolumes = new List<string>();
-            replicationCandidiates = new List<ProtectionGroup>();
+            replicationCandidates = new List<ProtectionGroup>();
             pgroupToSnapshotMapping = new Dictionary<string, string>();
             pgroupToSyncStatusMapping = new Dictionary<string, ProtectionGroupSnapshotTransfer>();
             volumeToPGroupMapping = new Dictionary<string, ProtectionGroup>();
