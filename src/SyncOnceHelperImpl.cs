@@ -94,7 +94,7 @@ namespace SelsaVio
                         }
                     }
 
-                    Dictionary<string, string> sourceSourceToPreferredPGroup = MapSourceToPreferredPgroup(
+                    Dictionary<string, string> sourceToPreferredPGroup = MapSourceToPreferredPgroup(
                         command,
                         localArray,
                         peerArray,
@@ -109,11 +109,11 @@ namespace SelsaVio
                         String source = pair.Key;
                         // A preference counts only if it names one of the pgroups that actually
                         // contain the volume.
-                        if (sourceSourceToPreferredPGroup.ContainsKey(source))
+                        if (sourceToPreferredPGroup.ContainsKey(source))
                         {
                             foreach (ProtectionGroup localPgroup in localPgroups)
                             {
-                                if (localPgroup.Name.Equals(sourceSourceToPreferredPGroup[source]))
+                                if (localPgroup.Name.Equals(sourceToPreferredPGroup[source]))
                                 {
                                     selectedPGroup = localPgroup;
                                     logger.Verbose("Volume {0} has a valid preferred pgroup configuration. Its preferred pgroup is {1}", source, localPgroup.Name);
