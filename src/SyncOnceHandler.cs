@@ -165,11 +165,11 @@ namespace SelsaVio
                 // The pod map is keyed by array name, so this looks up the pod on the local array.
                 if (inputConsistencyGroup != null && podNameToPodMap.ContainsKey(localArray.Name))
                 {
-                    PodLogicalArray promotionGroup = podNameToPodMap[localArray.Name];
-                    if (promotionGroup.IsActiveDRPod)
+                    PodLogicalArray localPod = podNameToPodMap[localArray.Name];
+                    if (localPod.IsActiveDRPod)
                     {
                         // -1 means the pod could not be read.
-                        Int64 timestamp = promotionGroup.GetTimeStampFromRest2Client();
+                        Int64 timestamp = localPod.GetTimeStampFromRest2Client();
                         if (timestamp == -1)
                         {
                             return CustomCode.ErrorArrayUnreachable;
