@@ -22,7 +22,7 @@ namespace SelsaVio
         private const int BatchMaxCharacterLength = 20000;
         private const int MaxVolumesPerBatch = 1000;
         private const string AlternateSourceNameTagKey = "alternate-source-name";
-        private const string PreferredPgroupSuffix = "preferred-pgroup-";
+        private const string PreferredPgroupTagKeyPrefix = "preferred-pgroup-";
 
         // Fields
 
@@ -703,7 +703,7 @@ namespace SelsaVio
         {
             // The key is "preferred-pgroup-" plus the peer array id, so each peer has its own tag.
             // The value is the target pgroup id. Copyable is set to true.
-            TagVolumes(PreferredPgroupSuffix + peerArrayId, volumeNames, tagValue: targetPgroupId, copyable: true);
+            TagVolumes(PreferredPgroupTagKeyPrefix + peerArrayId, volumeNames, tagValue: targetPgroupId, copyable: true);
         }
 
         /// <summary>
@@ -804,7 +804,7 @@ namespace SelsaVio
             // versions yield an empty map rather than an error.
             if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
-                return GetVolumeTagsMappingWithTagKey(volumes, PreferredPgroupSuffix + peerArrayId);
+                return GetVolumeTagsMappingWithTagKey(volumes, PreferredPgroupTagKeyPrefix + peerArrayId);
             }
             return new Dictionary<string, string>();
         }
@@ -903,7 +903,7 @@ namespace SelsaVio
         {
             if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
-                return GetVolumesnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupSuffix + targetArrayId);
+                return GetVolumesnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupTagKeyPrefix + targetArrayId);
             }
             return new Dictionary<string, string>();
         }
