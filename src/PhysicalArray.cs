@@ -34,11 +34,11 @@ namespace SelsaVio
                 models.Add(controller.Name + "=" + controller.Model);
             }
             Model = String.Join(",", models.ToArray());
-            Arrays Array = GetArrayAttributesFromRest2Client();
-            Name = Array.Name;
-            Version = Array.Version;
-            ArrayId = Array.Id;
-            SrmId = Utils.GetPeerInfoNameForPhysicalArrayOrNonActiveDRPod(Array.Name, Array.Id);
+            Arrays arrayAttributes = GetArrayAttributesFromRest2Client();
+            Name = arrayAttributes.Name;
+            Version = arrayAttributes.Version;
+            ArrayId = arrayAttributes.Id;
+            SrmId = Utils.GetPeerInfoNameForPhysicalArrayOrNonActiveDRPod(arrayAttributes.Name, arrayAttributes.Id);
 
             ArrayNameToArrayIdMap = new Dictionary<string, string>();
             ArrayNameToArrayIdMap.Add(Name, ArrayId); // physical arrays only have their own array ID in the map; others will be added if enumerating pgroups that reference volumes local to pods
