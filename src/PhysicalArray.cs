@@ -244,15 +244,15 @@ namespace SelsaVio
         public virtual List<PodLogicalArray> GetPodLogicalArraysOfPhysicalArray()
         {
             List<Pod> pods = GetArrayPurePods();
-            List<PodLogicalArray> pla = new List<PodLogicalArray>();
+            List<PodLogicalArray> podLogicalArrays = new List<PodLogicalArray>();
 
             foreach (Pod pod in pods)
             {
                 PodLogicalArray logicalArray = new PodLogicalArray(this, pod);
-                pla.Add(logicalArray);
+                podLogicalArrays.Add(logicalArray);
             }
 
-            return pla;
+            return podLogicalArrays;
         }
 
         public override List<Pod> GetArrayPurePods()
