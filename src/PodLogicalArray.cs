@@ -162,9 +162,9 @@ namespace SelsaVio
                     bool replication = ac.Type.Equals("async-replication") || ac.Type.Equals("sync-replication");
                     bool isSource = false;
                     // 1. Check array connection type
-                    foreach (PodArrayStatus paus in PodFromRest2Client.Arrays)
+                    foreach (PodArrayStatus podArrayStatus in PodFromRest2Client.Arrays)
                     {
-                        if (paus.Id == ac.Id)
+                        if (podArrayStatus.Id == ac.Id)
                         {
                             isSource = true;
                             break;
