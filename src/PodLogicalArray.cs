@@ -508,10 +508,10 @@ namespace SelsaVio
 
                 // 2. volumes in hosts connected to the hostgroup
                 IList<MemberNoIdAll> memberNoIdAlls = GetHostGroupsOfCurrentRest2Client(new List<string>() { hgroupName });
-                foreach (MemberNoIdAll hgroup in memberNoIdAlls)
+                foreach (MemberNoIdAll host in memberNoIdAlls)
                 {
                     // Find all the volumes in the hostgroup
-                    string currHostname = hgroup.Member.Name;
+                    string currHostname = host.Member.Name;
                     logger.Verbose("Checking volumes in host {0} contained in hostgroup {1}", currHostname, hgroupName);
                     IList<Connection> connsForHostsInHgroup = rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))",
                                                                                               hostNames: new List<string>() { currHostname }).Data.Items;
