@@ -507,8 +507,8 @@ namespace SelsaVio
                 logger.Verbose("Enumerated {0} volumes connected directly to {1}", conns.Count, hgroupName);
 
                 // 2. volumes in hosts connected to the hostgroup
-                IList<MemberNoIdAll> memberNoIdAlls = GetHostGroupsOfCurrentRest2Client(new List<string>() { hgroupName });
-                foreach (MemberNoIdAll host in memberNoIdAlls)
+                IList<MemberNoIdAll> hosts = GetHostGroupsOfCurrentRest2Client(new List<string>() { hgroupName });
+                foreach (MemberNoIdAll host in hosts)
                 {
                     // Find all the volumes in the hostgroup
                     string currHostname = host.Member.Name;
@@ -532,7 +532,7 @@ namespace SelsaVio
                         }
                     }
                 }
-                logger.Verbose("Enumerated {0} hosts connected to hostgroup {1}", memberNoIdAlls.Count, hgroupName);
+                logger.Verbose("Enumerated {0} hosts connected to hostgroup {1}", hosts.Count, hgroupName);
 
                 return volumes;
             }
