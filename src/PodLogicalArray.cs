@@ -282,10 +282,10 @@ namespace SelsaVio
             using (ISRALogger logger = command.MakeLogger())
             {
                 logger.Verbose("Checking if pod {0} is a peer of array {1}", Name, array.Name);
-                Dictionary<string, IList<ArrayConnection>> array_cns = array.GetAllArrayConnections();
-                foreach (string sourceArrayName in array_cns.Keys)
+                Dictionary<string, IList<ArrayConnection>> arrayConnections = array.GetAllArrayConnections();
+                foreach (string sourceArrayName in arrayConnections.Keys)
                 {
-                    foreach (ArrayConnection ac in array_cns[sourceArrayName])
+                    foreach (ArrayConnection ac in arrayConnections[sourceArrayName])
                     {
                         bool replication = ac.Type.Equals("async-replication") || ac.Type.Equals("sync-replication");
                         bool connected = ac.Status.Equals("connected");
