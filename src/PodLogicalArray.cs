@@ -818,8 +818,8 @@ namespace SelsaVio
             {
                     if (PodFromRest2Client.PromotionStatus != Demoted) { 
                     //demote the array
-                    PodPatch vPatch = new PodPatch(id: ArrayId, arrays: null, requestedPromotionState: null, source: null, name: null, promotionStatus: Demoted, quiesce: null, mediatorTimeout: null);
-                    rest2Client.API.Patch_Pods(vPatch, ids: new List<string>() { ArrayId }, quiesce: quiesce, skipQuiesce: skipQuiesce);
+                    PodPatch podPatch = new PodPatch(id: ArrayId, arrays: null, requestedPromotionState: null, source: null, name: null, promotionStatus: Demoted, quiesce: null, mediatorTimeout: null);
+                    rest2Client.API.Patch_Pods(podPatch, ids: new List<string>() { ArrayId }, quiesce: quiesce, skipQuiesce: skipQuiesce);
                     return 1;
                     }
                     else
@@ -845,8 +845,8 @@ namespace SelsaVio
             if (rest2Client != null)
             {
                 //promote the array
-                PodPatch vPatch = new PodPatch(promotionStatus: Promoted);
-                rest2Client.API.Patch_Pods(vPatch, names: new List<string>() { Name });
+                PodPatch podPatch = new PodPatch(promotionStatus: Promoted);
+                rest2Client.API.Patch_Pods(podPatch, names: new List<string>() { Name });
                 // Demotion is not polled, but promotion is. Success is reported only after a
                 // re-read shows the pod as promoted.
                 string promotionStatus = Utils.InvokeWithRetry(command,() =>
