@@ -297,8 +297,7 @@ namespace SelsaVio
         {
             using (command.MakeLogger())
             {
-                var localArrayVolumesThatHavePeerAsSource = new Dictionary<string, Volume>();
-                localArrayVolumesThatHavePeerAsSource =
+                var localArrayVolumesThatHavePeerAsSource =
                     helper.GetLocalArrayVolumesThatHavePeerAsSource(
                         command,
                         localArray,
