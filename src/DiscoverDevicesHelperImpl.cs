@@ -226,11 +226,11 @@ namespace SelsaVio
                     }
                     else
                     {
-                        var nativeIdentifer = Utils.GetVolumeNAAIdentifer(volume);
+                        var nativeIdentifier = Utils.GetVolumeNAAIdentifer(volume);
                         sourceDevices.Add(new SourceDevice(
                             localArray: localArray,
                             volumeName: volumeName,
-                            identifier: nativeIdentifer,
+                            identifier: nativeIdentifier,
                             masked: (connections.Count > 0),
                             syncTarget: false,
                             identifierType: Utils.IdentifierType.Wwn));
@@ -303,13 +303,13 @@ namespace SelsaVio
                         }
                         else
                         {
-                            var nativeIdentifer = Utils.GetVolumeNAAIdentifer(volume);
+                            var nativeIdentifier = Utils.GetVolumeNAAIdentifer(volume);
                             // Masked is always true at this point, because volumes with no
                             // connections were skipped above.
                             sourceDevices.Add(new SourceDevice(
                                 localArray: localArray,
                                 volumeName: volumeName,
-                                identifier: nativeIdentifer,
+                                identifier: nativeIdentifier,
                                 masked: (connections.Count > 0),
                                 syncTarget: true,
                                 identifierType: Utils.IdentifierType.Wwn));
@@ -474,13 +474,13 @@ namespace SelsaVio
                     }
                     else
                     {
-                        var nativeIdentifer = Utils.GetVolumeNAAIdentifer(volume);
+                        var nativeIdentifier = Utils.GetVolumeNAAIdentifer(volume);
                         details.Add(new FailedOverTargetDevice(
                             peerArray: peerArray,
                             targetVolume: volume,
                             sourceName: sourceName, // test failed over also shows failed over
                             subscriberName: volumeNameWithoutSuffix,
-                            identifier: nativeIdentifer,
+                            identifier: nativeIdentifier,
                             masked: isDR,
                             identifierType: Utils.IdentifierType.Wwn));
                     }
