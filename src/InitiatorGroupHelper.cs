@@ -82,9 +82,9 @@ namespace SelsaVio
                     continue;
                 }
 
-                string hostGroupId = GetHostInitiatorGroupId(host, arrayId);
+                string initiatorGroupId = GetHostInitiatorGroupId(host, arrayId);
                 // A connection without a LUN is given LUN 0.
-                initiatorGroups.Add(CreateInitiatorGroup(hostGroupId, host, connection.Lun.GetValueOrDefault()));
+                initiatorGroups.Add(CreateInitiatorGroup(initiatorGroupId, host, connection.Lun.GetValueOrDefault()));
             }
             return initiatorGroups;
         }
