@@ -291,7 +291,7 @@ namespace SelsaVio
                         bool connected = ac.Status.Equals("connected");
                         // True only when the checked array is not one of the pod's own source
                         // arrays.
-                        bool arrayIsANotSourceOfPod = !ArrayNameToArrayIdMap.ContainsKey(array.Name);
+                        bool arrayIsNotASourceOfPod = !ArrayNameToArrayIdMap.ContainsKey(array.Name);
                         bool isSource = false;
                         // 1. Check array connection type
                         foreach (string podSourceArrayName in ArrayNameToArrayIdMap.Keys)
@@ -306,7 +306,7 @@ namespace SelsaVio
 
                         // 2. Check active remote pgroup participation from cache
                         bool hasALiveRemotePgroup = IsSourceOfRemotePgroupOfPhysicalArray(command,array);
-                        if (hasALiveRemotePgroup &&replication && connected && arrayIsANotSourceOfPod && isSource && ac.Name != null)
+                        if (hasALiveRemotePgroup &&replication && connected && arrayIsNotASourceOfPod && isSource && ac.Name != null)
                         {
                             logger.Verbose("Array {0} has pod {1} as peer.", array.Name, Name);
                             return true;
