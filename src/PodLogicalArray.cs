@@ -75,9 +75,9 @@ namespace SelsaVio
             }
         }
 
-        public PodLogicalArray(Dictionary<string, string> ArrayNameToArrayIdMap)
+        public PodLogicalArray(Dictionary<string, string> arrayNameToArrayIdMap)
         {
-            this.ArrayNameToArrayIdMap = ArrayNameToArrayIdMap;
+            this.ArrayNameToArrayIdMap = arrayNameToArrayIdMap;
         }
 
         public PodLogicalArray()
