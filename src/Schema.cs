@@ -397,18 +397,18 @@ namespace SelsaVio
             {
                 return false;
             }
-            StoragePort other1 = other as StoragePort;
+            StoragePort otherPort = other as StoragePort;
             // id is always colon-separated for FC, either as given or after formatting, so FC
             // ports compare case-insensitively.
             if (type == PortType.FC && id.IndexOf(':') >= 0)
             {
                 //FC ports expressed as ':'-separated WWNs are compared
                 //case-insensitively with the other port object
-                return other1.type == type && other1.id.Equals(id, StringComparison.InvariantCultureIgnoreCase);
+                return otherPort.type == type && otherPort.id.Equals(id, StringComparison.InvariantCultureIgnoreCase);
             }
             else
             {
-                return other1.type == type && other1.id == id;
+                return otherPort.type == type && otherPort.id == id;
             }
         }
         public override int GetHashCode()
