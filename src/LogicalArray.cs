@@ -647,9 +647,7 @@ namespace SelsaVio
             // When no cache is supplied, every call queries hosts on all arrays.
             Dictionary<String, HashSet<Host>> hostsOfRestClients = ((cachedHosts != null) ? cachedHosts : GetAllHosts());
 
-            List<InitiatorGroup> initiatorGroups = initiatorGroupHelper.GetInitiatorGroupsFromHostConnections(logger, conns, hostsOfRestClients);
-
-            return initiatorGroups;
+            return initiatorGroupHelper.GetInitiatorGroupsFromHostConnections(logger, conns, hostsOfRestClients);
 
         }
 

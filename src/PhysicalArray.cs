@@ -248,8 +248,7 @@ namespace SelsaVio
 
             foreach (Pod pod in pods)
             {
-                PodLogicalArray logicalArray = new PodLogicalArray(this, pod);
-                podLogicalArrays.Add(logicalArray);
+                podLogicalArrays.Add(new PodLogicalArray(this, pod));
             }
 
             return podLogicalArrays;
