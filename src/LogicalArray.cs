@@ -868,7 +868,7 @@ namespace SelsaVio
             return result;
         }
 
-        private Dictionary<string, string> GetVolumesnapshotsTagsMappingWithTagKey(List<string> volumeSnapshots, string tagKey)
+        private Dictionary<string, string> GetVolumeSnapshotsTagsMappingWithTagKey(List<string> volumeSnapshots, string tagKey)
         {
             Dictionary<string, string> result = new Dictionary<string, string>();
             if (tagKey != null)
@@ -894,14 +894,14 @@ namespace SelsaVio
 
         public virtual Dictionary<string, string> GetVolumeSnapshotToAlternateSourceMapping(List<String> volumeSnapshots)
         {
-            return GetVolumesnapshotsTagsMappingWithTagKey(volumeSnapshots, AlternateSourceNameTagKey);
+            return GetVolumeSnapshotsTagsMappingWithTagKey(volumeSnapshots, AlternateSourceNameTagKey);
         }
 
         public virtual Dictionary<string, string> GetVolumeSnapshotToPreferredPGroupMapping(List<String> volumeSnapshots, String targetArrayId)
         {
             if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
-                return GetVolumesnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupTagKeyPrefix + targetArrayId);
+                return GetVolumeSnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupTagKeyPrefix + targetArrayId);
             }
             return new Dictionary<string, string>();
         }
