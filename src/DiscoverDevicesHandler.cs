@@ -297,8 +297,7 @@ namespace SelsaVio
         {
             using (command.MakeLogger())
             {
-                var localArrayVolumesThatHavePeerAsSource = new Dictionary<string, Volume>();
-                localArrayVolumesThatHavePeerAsSource =
+                var localArrayVolumesThatHavePeerAsSource =
                     helper.GetLocalArrayVolumesThatHavePeerAsSource(
                         command,
                         localArray,
@@ -418,22 +417,22 @@ namespace SelsaVio
 
                         Dictionary<string, Volume>
                             volumesTaggedWithFailoverOnLocalPod = helper.GetVolumesTaggedWith(
-                                "selsavio-failover",
+                                FailoverBase.FailoverTag,
                                 localPod.ArrayId,
                                 volumeTags,
                                 localVolumes
                             );
                         Dictionary<string, Volume>
                             volumesTaggedWithTestFailoverOnLocalPod = helper.GetVolumesTaggedWith(
-                                "selsavio-testFailover", localPod.ArrayId, volumeTags, localVolumes);
+                                FailoverBase.TestFailoverTag, localPod.ArrayId, volumeTags, localVolumes);
 
                         Dictionary<string, Volume>
                             localVolumesTaggedWithFailoverOnPeerPod = helper.GetVolumesTaggedWith(
-                                "selsavio-failover", remotePod.ArrayId, volumeTags, localVolumes
+                                FailoverBase.FailoverTag, remotePod.ArrayId, volumeTags, localVolumes
                             );
                         Dictionary<string, Volume>
                             localVolumesTaggedWithTestFailoverOnPeerPod = helper.GetVolumesTaggedWith(
-                                "selsavio-testFailover", remotePod.ArrayId, volumeTags, localVolumes);
+                                FailoverBase.TestFailoverTag, remotePod.ArrayId, volumeTags, localVolumes);
 
                         // Untagged on the local pod means carrying neither a failover tag nor a
                         // test-failover tag scoped to the local pod's ArrayId.
@@ -459,7 +458,7 @@ namespace SelsaVio
                             // to the current UTC time.
                             activeDRTargetDevicesTestFailedOverRpo =
                                 helper.ExtractTestFailoverTimestamp(
-                                    "selsavio-testFailover",
+                                    FailoverBase.TestFailoverTag,
                                     localPod.ArrayId,
                                     volumeTags,
                                     localVolumes);
@@ -485,14 +484,14 @@ namespace SelsaVio
                         // The link direction decides whether fully untagged volumes count as
                         // targets (inbound) or sources (outbound). Any other direction leaves both
                         // dictionaries empty.
-                        if (replicaLinkForPodPair.Direction == "inbound")
+                        if (replicaLinkForPodPair.Direction == PodLogicalArray.Inbound)
                         {
                             activeDRTargetVolumesReadyForJoin = 
                                 localVolumesUntaggedOnLocalPod
                                     .Where(x => localVolumesUntaggedOnPeerPod.ContainsKey(x.Key))
                                     .ToDictionary(x => x.Key, x => x.Value);
                         }
-                        if (replicaLinkForPodPair.Direction == "outbound")
+                        if (replicaLinkForPodPair.Direction == PodLogicalArray.Outbound)
                         {
                             activeDRSourceVolumesReadyForFailover = 
                                 localVolumesUntaggedOnLocalPod

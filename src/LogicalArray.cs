@@ -22,7 +22,7 @@ namespace SelsaVio
         private const int BatchMaxCharacterLength = 20000;
         private const int MaxVolumesPerBatch = 1000;
         private const string AlternateSourceNameTagKey = "alternate-source-name";
-        private const string PreferredPgroupSuffix = "preferred-pgroup-";
+        private const string PreferredPgroupTagKeyPrefix = "preferred-pgroup-";
 
         // Fields
 
@@ -647,9 +647,7 @@ namespace SelsaVio
             // When no cache is supplied, every call queries hosts on all arrays.
             Dictionary<String, HashSet<Host>> hostsOfRestClients = ((cachedHosts != null) ? cachedHosts : GetAllHosts());
 
-            List<InitiatorGroup> initiatorGroups = initiatorGroupHelper.GetInitiatorGroupsFromHostConnections(logger, conns, hostsOfRestClients);
-
-            return initiatorGroups;
+            return initiatorGroupHelper.GetInitiatorGroupsFromHostConnections(logger, conns, hostsOfRestClients);
 
         }
 
@@ -703,7 +701,7 @@ namespace SelsaVio
         {
             // The key is "preferred-pgroup-" plus the peer array id, so each peer has its own tag.
             // The value is the target pgroup id. Copyable is set to true.
-            TagVolumes(PreferredPgroupSuffix + peerArrayId, volumeNames, tagValue: targetPgroupId, copyable: true);
+            TagVolumes(PreferredPgroupTagKeyPrefix + peerArrayId, volumeNames, tagValue: targetPgroupId, copyable: true);
         }
 
         /// <summary>
@@ -804,7 +802,7 @@ namespace SelsaVio
             // versions yield an empty map rather than an error.
             if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
-                return GetVolumeTagsMappingWithTagKey(volumes, PreferredPgroupSuffix + peerArrayId);
+                return GetVolumeTagsMappingWithTagKey(volumes, PreferredPgroupTagKeyPrefix + peerArrayId);
             }
             return new Dictionary<string, string>();
         }
@@ -870,7 +868,7 @@ namespace SelsaVio
             return result;
         }
 
-        private Dictionary<string, string> GetVolumesnapshotsTagsMappingWithTagKey(List<string> volumeSnapshots, string tagKey)
+        private Dictionary<string, string> GetVolumeSnapshotsTagsMappingWithTagKey(List<string> volumeSnapshots, string tagKey)
         {
             Dictionary<string, string> result = new Dictionary<string, string>();
             if (tagKey != null)
@@ -896,14 +894,14 @@ namespace SelsaVio
 
         public virtual Dictionary<string, string> GetVolumeSnapshotToAlternateSourceMapping(List<String> volumeSnapshots)
         {
-            return GetVolumesnapshotsTagsMappingWithTagKey(volumeSnapshots, AlternateSourceNameTagKey);
+            return GetVolumeSnapshotsTagsMappingWithTagKey(volumeSnapshots, AlternateSourceNameTagKey);
         }
 
         public virtual Dictionary<string, string> GetVolumeSnapshotToPreferredPGroupMapping(List<String> volumeSnapshots, String targetArrayId)
         {
             if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
-                return GetVolumesnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupSuffix + targetArrayId);
+                return GetVolumeSnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupTagKeyPrefix + targetArrayId);
             }
             return new Dictionary<string, string>();
         }

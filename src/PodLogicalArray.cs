@@ -75,9 +75,9 @@ namespace SelsaVio
             }
         }
 
-        public PodLogicalArray(Dictionary<string, string> ArrayNameToArrayIdMap)
+        public PodLogicalArray(Dictionary<string, string> arrayNameToArrayIdMap)
         {
-            this.ArrayNameToArrayIdMap = ArrayNameToArrayIdMap;
+            this.ArrayNameToArrayIdMap = arrayNameToArrayIdMap;
         }
 
         public PodLogicalArray()
@@ -162,9 +162,9 @@ namespace SelsaVio
                     bool replication = ac.Type.Equals("async-replication") || ac.Type.Equals("sync-replication");
                     bool isSource = false;
                     // 1. Check array connection type
-                    foreach (PodArrayStatus paus in PodFromRest2Client.Arrays)
+                    foreach (PodArrayStatus podArrayStatus in PodFromRest2Client.Arrays)
                     {
-                        if (paus.Id == ac.Id)
+                        if (podArrayStatus.Id == ac.Id)
                         {
                             isSource = true;
                             break;
@@ -282,16 +282,16 @@ namespace SelsaVio
             using (ISRALogger logger = command.MakeLogger())
             {
                 logger.Verbose("Checking if pod {0} is a peer of array {1}", Name, array.Name);
-                Dictionary<string, IList<ArrayConnection>> array_cns = array.GetAllArrayConnections();
-                foreach (string sourceArrayName in array_cns.Keys)
+                Dictionary<string, IList<ArrayConnection>> arrayConnections = array.GetAllArrayConnections();
+                foreach (string sourceArrayName in arrayConnections.Keys)
                 {
-                    foreach (ArrayConnection ac in array_cns[sourceArrayName])
+                    foreach (ArrayConnection ac in arrayConnections[sourceArrayName])
                     {
                         bool replication = ac.Type.Equals("async-replication") || ac.Type.Equals("sync-replication");
                         bool connected = ac.Status.Equals("connected");
                         // True only when the checked array is not one of the pod's own source
                         // arrays.
-                        bool arrayIsANotSourceOfPod = !ArrayNameToArrayIdMap.ContainsKey(array.Name);
+                        bool arrayIsNotASourceOfPod = !ArrayNameToArrayIdMap.ContainsKey(array.Name);
                         bool isSource = false;
                         // 1. Check array connection type
                         foreach (string podSourceArrayName in ArrayNameToArrayIdMap.Keys)
@@ -306,7 +306,7 @@ namespace SelsaVio
 
                         // 2. Check active remote pgroup participation from cache
                         bool hasALiveRemotePgroup = IsSourceOfRemotePgroupOfPhysicalArray(command,array);
-                        if (hasALiveRemotePgroup &&replication && connected && arrayIsANotSourceOfPod && isSource && ac.Name != null)
+                        if (hasALiveRemotePgroup &&replication && connected && arrayIsNotASourceOfPod && isSource && ac.Name != null)
                         {
                             logger.Verbose("Array {0} has pod {1} as peer.", array.Name, Name);
                             return true;
@@ -507,11 +507,11 @@ namespace SelsaVio
                 logger.Verbose("Enumerated {0} volumes connected directly to {1}", conns.Count, hgroupName);
 
                 // 2. volumes in hosts connected to the hostgroup
-                IList<MemberNoIdAll> memberNoIdAlls = GetHostGroupsOfCurrentRest2Client(new List<string>() { hgroupName });
-                foreach (MemberNoIdAll hgroup in memberNoIdAlls)
+                IList<MemberNoIdAll> hosts = GetHostGroupsOfCurrentRest2Client(new List<string>() { hgroupName });
+                foreach (MemberNoIdAll host in hosts)
                 {
                     // Find all the volumes in the hostgroup
-                    string currHostname = hgroup.Member.Name;
+                    string currHostname = host.Member.Name;
                     logger.Verbose("Checking volumes in host {0} contained in hostgroup {1}", currHostname, hgroupName);
                     IList<Connection> connsForHostsInHgroup = rest2Client.API.Get_Connections(filter: "not(contains(host.name, ':')) and not(contains(host_group.name, ':'))",
                                                                                               hostNames: new List<string>() { currHostname }).Data.Items;
@@ -532,7 +532,7 @@ namespace SelsaVio
                         }
                     }
                 }
-                logger.Verbose("Enumerated {0} hosts connected to hostgroup {1}", memberNoIdAlls.Count, hgroupName);
+                logger.Verbose("Enumerated {0} hosts connected to hostgroup {1}", hosts.Count, hgroupName);
 
                 return volumes;
             }
@@ -818,8 +818,8 @@ namespace SelsaVio
             {
                     if (PodFromRest2Client.PromotionStatus != Demoted) { 
                     //demote the array
-                    PodPatch vPatch = new PodPatch(id: ArrayId, arrays: null, requestedPromotionState: null, source: null, name: null, promotionStatus: Demoted, quiesce: null, mediatorTimeout: null);
-                    rest2Client.API.Patch_Pods(vPatch, ids: new List<string>() { ArrayId }, quiesce: quiesce, skipQuiesce: skipQuiesce);
+                    PodPatch podPatch = new PodPatch(id: ArrayId, arrays: null, requestedPromotionState: null, source: null, name: null, promotionStatus: Demoted, quiesce: null, mediatorTimeout: null);
+                    rest2Client.API.Patch_Pods(podPatch, ids: new List<string>() { ArrayId }, quiesce: quiesce, skipQuiesce: skipQuiesce);
                     return 1;
                     }
                     else
@@ -845,8 +845,8 @@ namespace SelsaVio
             if (rest2Client != null)
             {
                 //promote the array
-                PodPatch vPatch = new PodPatch(promotionStatus: Promoted);
-                rest2Client.API.Patch_Pods(vPatch, names: new List<string>() { Name });
+                PodPatch podPatch = new PodPatch(promotionStatus: Promoted);
+                rest2Client.API.Patch_Pods(podPatch, names: new List<string>() { Name });
                 // Demotion is not polled, but promotion is. Success is reported only after a
                 // re-read shows the pod as promoted.
                 string promotionStatus = Utils.InvokeWithRetry(command,() =>

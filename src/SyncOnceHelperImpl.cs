@@ -78,7 +78,7 @@ namespace SelsaVio
                             logger.Verbose("Inspecting volume {0}", volume);
                             // Strips the "-selsavio-demoted" suffix so a volume carrying it matches
                             // its source id.
-                            var fixedVolumeName = Utils.RemoveSuffix(volume, "-selsavio-demoted");
+                            var fixedVolumeName = Utils.RemoveSuffix(volume, PrepareFailoverHandler.DemotedVolumeSuffix);
                             if (sourceVolumeIds.Contains(fixedVolumeName))
                             {
                                 logger.Verbose("PGroup {0} contains volume {1}", localPGroup.Name, volume);
@@ -94,7 +94,7 @@ namespace SelsaVio
                         }
                     }
 
-                    Dictionary<string, string> sourceSourceToPreferredPGroup = MapSourceToPreferredPgroup(
+                    Dictionary<string, string> sourceToPreferredPGroup = MapSourceToPreferredPgroup(
                         command,
                         localArray,
                         peerArray,
@@ -109,11 +109,11 @@ namespace SelsaVio
                         String source = pair.Key;
                         // A preference counts only if it names one of the pgroups that actually
                         // contain the volume.
-                        if (sourceSourceToPreferredPGroup.ContainsKey(source))
+                        if (sourceToPreferredPGroup.ContainsKey(source))
                         {
                             foreach (ProtectionGroup localPgroup in localPgroups)
                             {
-                                if (localPgroup.Name.Equals(sourceSourceToPreferredPGroup[source]))
+                                if (localPgroup.Name.Equals(sourceToPreferredPGroup[source]))
                                 {
                                     selectedPGroup = localPgroup;
                                     logger.Verbose("Volume {0} has a valid preferred pgroup configuration. Its preferred pgroup is {1}", source, localPgroup.Name);
