@@ -214,7 +214,7 @@ namespace SelsaVio
                         // and the volume name has no "::". Otherwise they are left out without any
                         // log entry.
                         if (Utils.GetSetting<bool>("NvmeSupport", false) && !volume.Name.Contains("::")) {
-                            var nativeNguidIdentifier = Utils.GetVolumeNguidIdentifer(volume);
+                            var nativeNguidIdentifier = Utils.GetVolumeNguidIdentifier(volume);
                             sourceDevices.Add(new SourceDevice(
                                 localArray: localArray,
                                 volumeName: volumeName,
@@ -226,7 +226,7 @@ namespace SelsaVio
                     }
                     else
                     {
-                        var nativeIdentifier = Utils.GetVolumeNAAIdentifer(volume);
+                        var nativeIdentifier = Utils.GetVolumeNAAIdentifier(volume);
                         sourceDevices.Add(new SourceDevice(
                             localArray: localArray,
                             volumeName: volumeName,
@@ -303,7 +303,7 @@ namespace SelsaVio
                         }
                         else
                         {
-                            var nativeIdentifier = Utils.GetVolumeNAAIdentifer(volume);
+                            var nativeIdentifier = Utils.GetVolumeNAAIdentifier(volume);
                             // Masked is always true at this point, because volumes with no
                             // connections were skipped above.
                             sourceDevices.Add(new SourceDevice(
@@ -461,7 +461,7 @@ namespace SelsaVio
                     {
                         if (Utils.GetSetting<bool>("NvmeSupport", false) && !volume.Name.Contains("::"))
                         {
-                            var nativeNguidIdentifier = Utils.GetVolumeNguidIdentifer(volume);
+                            var nativeNguidIdentifier = Utils.GetVolumeNguidIdentifier(volume);
                             details.Add(new FailedOverTargetDevice(
                                 peerArray: peerArray,
                                 targetVolume: volume,
@@ -474,7 +474,7 @@ namespace SelsaVio
                     }
                     else
                     {
-                        var nativeIdentifier = Utils.GetVolumeNAAIdentifer(volume);
+                        var nativeIdentifier = Utils.GetVolumeNAAIdentifier(volume);
                         details.Add(new FailedOverTargetDevice(
                             peerArray: peerArray,
                             targetVolume: volume,

@@ -315,7 +315,7 @@ namespace SelsaVio
                     // A reused volume gets its NAA identity up front, so it is still reported even
                     // if the connection check below does not record one.
                     if (overallResult == FailoverHelperBase.FailoverResult.SuccessWithExistingVolume) {
-                        this.failedOverVolumeWwns[vol] = Utils.GetVolumeNAAIdentifer(foVol);
+                        this.failedOverVolumeWwns[vol] = Utils.GetVolumeNAAIdentifier(foVol);
                     }
 
                     // A value of 0, which is also the default, connects to the host group first;
@@ -342,12 +342,12 @@ namespace SelsaVio
                             {
                                 if (Utils.GetSetting<bool>("NvmeSupport", false) && !foVol.Name.Contains("::"))
                                 {
-                                    this.failedOverVolumeNguids[vol] = Utils.GetVolumeNguidIdentifer(foVol);
+                                    this.failedOverVolumeNguids[vol] = Utils.GetVolumeNguidIdentifier(foVol);
                                 }
                             }
                             else
                             {
-                                this.failedOverVolumeWwns[vol] = Utils.GetVolumeNAAIdentifer(foVol);
+                                this.failedOverVolumeWwns[vol] = Utils.GetVolumeNAAIdentifier(foVol);
                             }
                         }
                     }
@@ -407,7 +407,7 @@ namespace SelsaVio
                     this.failoverResult[stretchedVolumeName] = overallResult;
                     if (stretchedVol != null)
                     {
-                        this.failedOverVolumeWwns[stretchedVolumeName] = Utils.GetVolumeNAAIdentifer(stretchedVol);
+                        this.failedOverVolumeWwns[stretchedVolumeName] = Utils.GetVolumeNAAIdentifier(stretchedVol);
                         this.deviceToIGroupMap[stretchedVolumeName] = this.localArray.GetReadWriteHosts(logger, stretchedVol.Name, new InitiatorGroupHelper(), new VolumeConnectivityHelper(), null, null, true);
                     }
                 }
@@ -441,7 +441,7 @@ namespace SelsaVio
                         }
                         else
                         {
-                            this.failedOverVolumeWwns[activeDRVolumeName] = Utils.GetVolumeNAAIdentifer(activeDRVolume);
+                            this.failedOverVolumeWwns[activeDRVolumeName] = Utils.GetVolumeNAAIdentifier(activeDRVolume);
                             this.failoverResult[activeDRVolumeName] = FailoverHelperBase.FailoverResult.Success;
                         }
                     }

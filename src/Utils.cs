@@ -392,7 +392,7 @@ namespace SelsaVio
         /// <summary>
         /// NAA id of a volume: "naa.624a9370" followed by the serial, lower case.
         /// </summary>
-        public static string GetVolumeNAAIdentifer(Volume volume)
+        public static string GetVolumeNAAIdentifier(Volume volume)
         {
             return (NaaPrefix + volume.Serial).ToLowerInvariant();
         }
@@ -401,7 +401,7 @@ namespace SelsaVio
         /// NGUID of a volume: "eui.00", the first 14 hex digits of the serial, the OUI "24a937",
         /// then the last 10 hex digits of the serial, lower case.
         /// </summary>
-        public static string GetVolumeNguidIdentifer(Volume volume)
+        public static string GetVolumeNguidIdentifier(Volume volume)
         {
             string serial = volume.Serial;
             return (NguidPrefix + serial.Substring(0, 14) + NguidOui + serial.Substring(14)).ToLowerInvariant();
