@@ -553,7 +553,7 @@ namespace SelsaVio
             {
                 if (sourceDevices.Count > 0)
                 {
-                    writeSourceDevices(command, writer, sourceDevices);
+                    WriteSourceDevices(command, writer, sourceDevices);
                 }
 
                 // The TargetDevices element is written only if at least one of the three lists is
@@ -637,7 +637,7 @@ namespace SelsaVio
                     writer.WriteAttributeString("key", GetTargetGroupId(localArray));
                     writer.WriteEndElement(); // TargetGroup
 
-                    writeSourceDevices(command, writer, activeDRSourceDevicesReadyForFailover);
+                    WriteSourceDevices(command, writer, activeDRSourceDevicesReadyForFailover);
 
                     writer.WriteEndElement(); // Consistency Group
                     writer.WriteEndElement(); // ConsistencyGroups
@@ -656,7 +656,7 @@ namespace SelsaVio
                     writer.WriteAttributeString("key", GetTargetGroupId(localArray));
                     writer.WriteEndElement(); // TargetGroup
 
-                    writeSourceDevices(command, writer, activeDRSourceDevicesDemoted);
+                    WriteSourceDevices(command, writer, activeDRSourceDevicesDemoted);
 
                     writer.WriteEndElement(); // Consistency Group
                     writer.WriteEndElement(); // ConsistencyGroups
@@ -783,7 +783,7 @@ namespace SelsaVio
         /// Writes one SourceDevices element. Each entry carries its target key so the pairing can
         /// be resolved.
         /// </summary>
-        private void writeSourceDevices(
+        private void WriteSourceDevices(
             SRMCommand command,
             XmlTextWriter writer,
             List<SourceDevice> sourceDevices)

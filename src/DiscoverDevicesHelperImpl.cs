@@ -8,7 +8,7 @@ namespace SelsaVio
 {
     public class DiscoverDevicesHelperImpl : DiscoverDevicesHelperBase
     {
-        private bool volumeHasIgnoreTag(string volume, Dictionary<string, Dictionary<string, string>> volumeTags)
+        private bool VolumeHasIgnoreTag(string volume, Dictionary<string, Dictionary<string, string>> volumeTags)
         {
             // Volumes with no tags at all are kept, so an empty tag map ignores nothing.
             if (!volumeTags.ContainsKey(volume))
@@ -29,7 +29,7 @@ namespace SelsaVio
                 var tagsOfVolumes = localArray.GetTagsOfVolumes(new HashSet<string>(sourceVolumes));
                 // This query is lazy and runs again on each enumeration, both in the warning loop
                 // and inside Except.
-                var ignoreVolumes = sourceVolumes.Where((v) => volumeHasIgnoreTag(v, tagsOfVolumes));
+                var ignoreVolumes = sourceVolumes.Where((v) => VolumeHasIgnoreTag(v, tagsOfVolumes));
                 foreach (var ignoredVolume in ignoreVolumes)
                 {
                     log.Warning("Ignoring volume {0} because it has ignore tag.", ignoredVolume);
@@ -120,7 +120,7 @@ namespace SelsaVio
                             var peerPgroupVolumes = Utils.GetVolumesInProtectionGroup(command, peerArray, peerPgroup.Name, peerProtocolEndpointNames);
 
                             var peerTagsOfVolumes = peerArray.GetTagsOfVolumes(new HashSet<string>(peerPgroupVolumes));
-                            var ignoreVolumes = peerPgroupVolumes.Where((v) => volumeHasIgnoreTag(v, peerTagsOfVolumes));
+                            var ignoreVolumes = peerPgroupVolumes.Where((v) => VolumeHasIgnoreTag(v, peerTagsOfVolumes));
                             foreach (var ignoredVolume in ignoreVolumes)
                             {
                                 log.Warning("Ignoring volume {0} because it has ignore tag.", ignoredVolume);

@@ -16,7 +16,7 @@ namespace SelsaVio
 
         private const string SraNamespace = "selsavio";
         /// <summary>
-        /// Batch limits used by Utils.batchVolumes for every tag request: at most 20000 characters
+        /// Batch limits used by Utils.BatchVolumes for every tag request: at most 20000 characters
         /// of names and 1000 names per request.
         /// </summary>
         private const int BatchMaxCharacterLength = 20000;
@@ -682,7 +682,7 @@ namespace SelsaVio
                     translatedVolumeNames.Add(TranslateToNameOfVolumeOrPgroupOnPhysicalArray(volumeName));
                 }
                 // Names are split so each request stays within 20000 characters and 1000 volumes.
-                foreach (List<String> batchVolumes in Utils.batchVolumes(translatedVolumeNames,
+                foreach (List<String> batchVolumes in Utils.BatchVolumes(translatedVolumeNames,
                                                                         BatchMaxCharacterLength, MaxVolumesPerBatch))
                 {
                     if (tagValue == null)
@@ -718,7 +718,7 @@ namespace SelsaVio
                 {
                     translatedVolumeNames.Add(TranslateToNameOfVolumeOrPgroupOnPhysicalArray(volumeName));
                 }
-                foreach (List<String> batchVolumes in Utils.batchVolumes(translatedVolumeNames,
+                foreach (List<String> batchVolumes in Utils.BatchVolumes(translatedVolumeNames,
                                                                         BatchMaxCharacterLength, MaxVolumesPerBatch))
                 {
                     // Removes only the given key in this adapter's namespace. Tags in other
@@ -731,7 +731,7 @@ namespace SelsaVio
         protected List<Tag> MakeBatchRequestsToGetAllVolumeTags(List<String> volumeNames, string filter = null)
         {
             List<Tag> result = new List<Tag>();
-            foreach (List<String> batchVolumes in Utils.batchVolumes(volumeNames,
+            foreach (List<String> batchVolumes in Utils.BatchVolumes(volumeNames,
                                                                     BatchMaxCharacterLength, MaxVolumesPerBatch))
             {
                 // Each batch is a separate request, and results are concatenated in batch order.
@@ -743,7 +743,7 @@ namespace SelsaVio
         protected List<Tag> MakeBatchRequestsToGetAllVolumeSnapshotTags(List<String> volumeSnapshots, string filter)
         {
             List<Tag> result = new List<Tag>();
-            foreach (List<String> batchvolumeSnapshots in Utils.batchVolumes(volumeSnapshots,
+            foreach (List<String> batchvolumeSnapshots in Utils.BatchVolumes(volumeSnapshots,
                                                                     BatchMaxCharacterLength, MaxVolumesPerBatch))
             {
                 result.AddRange(rest2Client.API.Get_VolumeSnapshotsTags(resourceNames: batchvolumeSnapshots, namespaces: new List<String>() { SraNamespace }, filter: filter).Data.Items);
@@ -800,7 +800,7 @@ namespace SelsaVio
         {
             // Preferred-pgroup tags are read only on API versions that support pgroup ids. Older
             // versions yield an empty map rather than an error.
-            if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
+            if (Utils.CompatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
                 return GetVolumeTagsMappingWithTagKey(volumes, PreferredPgroupTagKeyPrefix + peerArrayId);
             }
@@ -899,7 +899,7 @@ namespace SelsaVio
 
         public virtual Dictionary<string, string> GetVolumeSnapshotToPreferredPGroupMapping(List<String> volumeSnapshots, String targetArrayId)
         {
-            if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
+            if (Utils.CompatibleWithPgroupIdApiVersion(rest2Client.ApiVersion))
             {
                 return GetVolumeSnapshotsTagsMappingWithTagKey(volumeSnapshots, PreferredPgroupTagKeyPrefix + targetArrayId);
             }
@@ -935,7 +935,7 @@ namespace SelsaVio
         {
             // Newer API versions exclude destroyed members on the server. Older ones get an extra
             // full volume query and client-side filtering.
-            if (Utils.compatibleWithMemberDestroyedApiVersion(rest2Client.ApiVersion))
+            if (Utils.CompatibleWithMemberDestroyedApiVersion(rest2Client.ApiVersion))
             {
                 return
                     rest2Client.API.Get_ProtectionGroupsVolumes(groupNames: ((names.Count > 0) ? names : null),
@@ -975,7 +975,7 @@ namespace SelsaVio
 
         public virtual HashSet<String> GetArrayDefaultProtectionGroupNamesFromRest2Client()
         {
-            if (Utils.compatibleWithDefaultProtectionApiVersion(rest2Client.ApiVersion))
+            if (Utils.CompatibleWithDefaultProtectionApiVersion(rest2Client.ApiVersion))
             {
                 return
                     rest2Client.API.Get_ContainerDefaultProtections().Data.Items.Where(c => c.DefaultProtections != null && c.DefaultProtections.Count > 0)

@@ -115,7 +115,7 @@ namespace SelsaVio
             {
                 // Returns an empty list, rather than throwing, when the API version lacks pgroup
                 // ids, when ids is empty, or when the REST call fails.
-                if (Utils.compatibleWithPgroupIdApiVersion(rest2Client.ApiVersion) && ids.Count > 0)
+                if (Utils.CompatibleWithPgroupIdApiVersion(rest2Client.ApiVersion) && ids.Count > 0)
                 {
                     try
                     {
@@ -323,7 +323,7 @@ namespace SelsaVio
         {
             // A non-empty vgroup prefix must exist before the volume is posted, otherwise the
             // volume cannot be created inside it.
-            string vgroup = Utils.getVGroupName(volumeName);
+            string vgroup = Utils.GetVGroupName(volumeName);
 
             // if vgroup is non-empty, create the vgroup first, ignoring any error of prexisting
             if (vgroup != "")

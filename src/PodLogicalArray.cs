@@ -604,7 +604,7 @@ namespace SelsaVio
             VolumePost vPost = new VolumePost(source: new Reference() { Name = snapshotName });
             // Newer API versions accept addToPgs. Passing false keeps the temporary volume out of
             // any default protection group.
-            if (Utils.compatibleWithDefaultProtectionApiVersion(rest2Client.ApiVersion))
+            if (Utils.CompatibleWithDefaultProtectionApiVersion(rest2Client.ApiVersion))
             {
                 rest2Client.API.Post_Volumes(vPost, names: new List<string>() { temporaryVolumeName }, overwrite: false, addToPgs: false);
             }

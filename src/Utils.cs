@@ -120,17 +120,17 @@ namespace SelsaVio
 
         #region API versions
 
-        public static bool compatibleWithPgroupIdApiVersion(string apiVersion)
+        public static bool CompatibleWithPgroupIdApiVersion(string apiVersion)
         {
             return ApiVersionIsAtLeast(apiVersion, GetSetting<string>("PgroupIdAPIVersion", "2.26"));
         }
 
-        public static bool compatibleWithDefaultProtectionApiVersion(string apiVersion)
+        public static bool CompatibleWithDefaultProtectionApiVersion(string apiVersion)
         {
             return ApiVersionIsAtLeast(apiVersion, GetSetting<string>("DefaultProtectionAPIVersion", "2.16"));
         }
 
-        public static bool compatibleWithMemberDestroyedApiVersion(string apiVersion)
+        public static bool CompatibleWithMemberDestroyedApiVersion(string apiVersion)
         {
             return ApiVersionIsAtLeast(apiVersion, GetSetting<string>("MemberDestroyedAPIVersion", "2.9"));
         }
@@ -193,9 +193,9 @@ namespace SelsaVio
             return name.Replace(PodSeparator, "-");
         }
 
-        public static string getVGroupName(string volumeName)
+        public static string GetVGroupName(string volumeName)
         {
-            return VolumeConnectivityHelperBase.getVGroupName(volumeName);
+            return VolumeConnectivityHelperBase.GetVGroupName(volumeName);
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace SelsaVio
         /// Splits names into batches of at most maxCount names whose lengths add up to at most
         /// maxCharacters (a single longer name gets a batch of its own). No names give no batch.
         /// </summary>
-        public static IEnumerable<List<string>> batchVolumes(List<string> volumeNames, int maxCharacters, int maxCount)
+        public static IEnumerable<List<string>> BatchVolumes(List<string> volumeNames, int maxCharacters, int maxCount)
         {
             List<string> batch = new List<string>();
             int batchCharacters = 0;

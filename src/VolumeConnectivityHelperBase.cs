@@ -41,7 +41,7 @@ namespace SelsaVio
         {
             using var logger = command.MakeLogger();
             
-            var vGroupName = getVGroupName(volume);
+            var vGroupName = GetVGroupName(volume);
             var volumeWithoutVgroup = RemoveVgroupPrefixIfApplicable(volume);
             if (vGroupName != string.Empty) {
                 logger.Verbose("Move volume {0} out of vgroup {1}", volume, vGroupName);
@@ -55,7 +55,7 @@ namespace SelsaVio
             return volumeWithoutVgroup;
         }
 
-        internal static string getVGroupName(string volume)
+        internal static string GetVGroupName(string volume)
         {
             // For "vg1/vol1" this gives "vg1". With no '/', IndexOf returns -1, Max clamps it to
             // 0, and the result is empty.
@@ -72,7 +72,7 @@ namespace SelsaVio
         protected string AddVolumeToVGroup(ILoggerMaker command, string volume, PureClient client)
         {
             using var logger = command.MakeLogger();
-            var vGroupName = getVGroupName(volume);
+            var vGroupName = GetVGroupName(volume);
             var volumeWithoutVgroup = RemoveVgroupPrefixIfApplicable(volume);
             if (vGroupName != string.Empty) {
                 logger.Verbose("Move volume {0} back in vgroup {1}", volumeWithoutVgroup, vGroupName);
